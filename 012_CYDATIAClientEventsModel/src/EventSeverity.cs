@@ -1,0 +1,13 @@
+namespace CYDATIA.Client.Events.Model
+{
+    public enum EventSeverity
+    {
+        /// <summary>
+        /// The order sets the numeric values, so inserting a member shifts every later one.
+        /// </summary>
+        Verbose = 0,
+        Information,
+        Warning,
+        Error,
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace BravoTro.MigrationAssistant.WebServiceObjects
+{
+    /// <summary>
+    /// The members rely on implicit numbering, so intermediate is 0, initial is 1 and final is 2.
+    /// Reordering them changes the stored values.
+    /// </summary>
+    [Serializable]
+    public enum migrationUpdateMarkEnum
+    {
+        intermediate,
+        initial,
+        final
+    }
+}
