@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Text.RegularExpressions;
-using GALLANIX.Common.Types.ExtentionMethods;
 
 
 namespace GALLANIX.Common.Types

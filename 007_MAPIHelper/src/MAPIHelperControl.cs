@@ -53,7 +53,7 @@ namespace MAPIHelper
 			{
 				ClientAppLogging.Log("MAPIHelperControl: Unsupported or no Outlook.", TraceEventType.Verbose);
 				var issueReport = new IssueReport("MAPI Helper started, but not needed.");
-				issueReport.interventionLevel = InterventionLevelEnum.None;
+				issueReport.interventionLevel = InterventionLevelEnum.none;
 				_clientOperations.SendIssueReport(issueReport);
 				return;
 			}
@@ -71,7 +71,7 @@ namespace MAPIHelper
 
 				ClientAppLogging.Log("MAPIHelperControl: Office is 32bit but the MapiHelper is 64bit.", TraceEventType.Warning);
 				var issueReport = new IssueReport("MAPI Helper started, but not needed.");
-				issueReport.interventionLevel = InterventionLevelEnum.None;
+				issueReport.interventionLevel = InterventionLevelEnum.none;
 				_clientOperations.SendIssueReport(issueReport);
 				return;
 			}
@@ -86,7 +86,7 @@ namespace MAPIHelper
 			{
 				ClientAppLogging.Log("MAPIHelperControl: Office is 32bit and but the MAPIHelper isn't.", TraceEventType.Warning);
 				var issueReport = new IssueReport("MAPI Helper started, but is not compiled as 32-bit.");
-				issueReport.interventionLevel = InterventionLevelEnum.None;
+				issueReport.interventionLevel = InterventionLevelEnum.none;
 				_clientOperations.SendIssueReport(issueReport);
 			}
 		}
@@ -206,7 +206,7 @@ namespace MAPIHelper
 					if (hungIssueSent == false)
 					{
 						var issueReport = new IssueReport("CYDATIA Helper appears to have hung");
-						issueReport.AddIssue(message, InterventionLevelEnum.None);
+						issueReport.AddIssue(message, InterventionLevelEnum.none);
 						issueReport.interventionLevel = InterventionLevelEnum.RequiredForUser;
 						_clientOperations.SendIssueReport(issueReport);
 						hungIssueSent = true;

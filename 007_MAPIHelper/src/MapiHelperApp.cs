@@ -109,7 +109,7 @@ namespace MAPIHelper
 
             try
             {
-                LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.CydatiaLog, _eventDispatcher);
+                LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.Helper, _eventDispatcher);
                 ClientAppLogging.Log("====================================================================================================", TraceEventType.Verbose);
                 ClientAppLogging.Log($"Starting BravoTro {ApplicationTitle} Version: {AppSettings.AppVersion} Dated: {AppSettings.AppVersionDate:yyyy.MM.dd} running as {(IsCompiledAs64Bit ? "x64" : "x86")} LogFiles at {ApplicationConstants.SystemFolders.CYDATIAAppDataFolder}",TraceEventType.Information);
 

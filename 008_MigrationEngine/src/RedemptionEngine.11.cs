@@ -242,7 +242,7 @@ namespace MigrationEngine
             }
 
             // Migration update so we can send a partial packet
-            MigrationUpdate migrationUpdate = new MigrationUpdate("Intermediate Migration Update - post store scans", migrationUpdateMarkEnum.NullValue, statistics.MR);
+            MigrationUpdate migrationUpdate = new MigrationUpdate("Intermediate Migration Update - post store scans", migrationUpdateMarkEnum.intermediate, statistics.MR);
             _clientOperations.SendMigrationUpdate(migrationUpdate);
 
             // Scan the source folders and migrate

@@ -886,7 +886,7 @@ namespace MigrationEngine
                                         }
 
                                         // Send an event so the client knows how far along we are. This is used by the client to keep the computer awake.
-                                        var interLudeMigrationUpdate = new BravoTro.MigrationAssistant.WebServiceObjects.MigrationUpdate("Intermediate Migration Update - Partial", BravoTro.MigrationAssistant.WebServiceObjects.migrationUpdateMarkEnum.Ongoing, statistics.MR);
+                                        var interLudeMigrationUpdate = new BravoTro.MigrationAssistant.WebServiceObjects.MigrationUpdate("Intermediate Migration Update - Partial", BravoTro.MigrationAssistant.WebServiceObjects.migrationUpdateMarkEnum.intermediate, statistics.MR);
                                         // An update is sent after every chunk, so long folders
                                         // keep reporting progress.
                                         _clientOperations.SendMigrationUpdate(interLudeMigrationUpdate);
@@ -1295,7 +1295,7 @@ namespace MigrationEngine
                 currentFolderCount++;
 
                 // Send an event so the client knows how far along we are. This is used by the client to keep the computer awake.
-                var postFolderMigrationUpdate = new BravoTro.MigrationAssistant.WebServiceObjects.MigrationUpdate("Intermediate Migration Update - Post Top Folder", BravoTro.MigrationAssistant.WebServiceObjects.migrationUpdateMarkEnum.Ongoing, statistics.MR);
+                var postFolderMigrationUpdate = new BravoTro.MigrationAssistant.WebServiceObjects.MigrationUpdate("Intermediate Migration Update - Post Top Folder", BravoTro.MigrationAssistant.WebServiceObjects.migrationUpdateMarkEnum.intermediate, statistics.MR);
                 // An update is sent after each folder at every level, carrying the running totals.
                 _clientOperations.SendMigrationUpdate(postFolderMigrationUpdate);
             }

@@ -502,7 +502,7 @@ namespace MigrationEngine
 
             string sIssueSummary = "The target profile '" + newDefaultProfileName + "' was not set as default";
             var report = new BravoTro.MigrationAssistant.WebServiceObjects.IssueReport(sIssueSummary, true);
-            report.AddIssue(sb.ToString(), InterventionLevelEnum.None);
+            report.AddIssue(sb.ToString(), InterventionLevelEnum.none);
             _clientOperations.SendIssueReport(report);
 
             UpdateProgress(Resources.UpdateProgress_About_to_switch_Outlook_default_to_new_Office_365_Profile, -1, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
@@ -593,8 +593,8 @@ namespace MigrationEngine
 
             ClientAppLogging.Log(sbBefore.ToString(), TraceEventType.Verbose, 0);
             var report = new IssueReport("Email Configuration Report", false);
-            report.AddIssue(sbBefore.ToString(), InterventionLevelEnum.None);
-            report.interventionLevel = InterventionLevelEnum.None;
+            report.AddIssue(sbBefore.ToString(), InterventionLevelEnum.none);
+            report.interventionLevel = InterventionLevelEnum.none;
             _clientOperations.SendIssueReport(report);
 
             return true;

@@ -405,7 +405,7 @@ namespace MigrationEngine {
                 issueStrBld.AppendLine(reason);
             }
             IssueReport report = new IssueReport(issueTitle, false);
-            report.AddIssue(issueStrBld.ToString(), InterventionLevelEnum.None);
+            report.AddIssue(issueStrBld.ToString(), InterventionLevelEnum.none);
             _clientOperations.SendIssueReport(report);
 
             // We say that this function succeeded if it had no errors

@@ -167,7 +167,7 @@ namespace MigrationEngine
 
                 // The initial update is sent before any client change, so the service sees the
                 // start even if a later step throws.
-                MigrationUpdate initialUpdate = new MigrationUpdate("Initial Migration Update", migrationUpdateMarkEnum.Initial, cms.MR);
+                MigrationUpdate initialUpdate = new MigrationUpdate("Initial Migration Update", migrationUpdateMarkEnum.initial, cms.MR);
                 _clientOperations.SendMigrationUpdate(initialUpdate);
 
                 // The flag is set before the call so the finally block stops the loop even if
@@ -202,8 +202,8 @@ namespace MigrationEngine
                 {
                     String s = String.Format("Warning: The source profile '{0}' is missing.", sourceProfileName);
                     ClientAppLogging.Log(s, TraceEventType.Warning);
-                    issues.AddIssue(s, InterventionLevelEnum.None);
-                    issues.AddIssue(sbLog.ToString(), InterventionLevelEnum.None);
+                    issues.AddIssue(s, InterventionLevelEnum.none);
+                    issues.AddIssue(sbLog.ToString(), InterventionLevelEnum.none);
                 }
                 ClientAppLogging.Log(sbLog.ToString(), TraceEventType.Verbose);
 
@@ -225,7 +225,7 @@ namespace MigrationEngine
                         String msg = String.Format("Signature and autocomplete were captured within past 1 hour at {0:yyyyMMddHHmm} UTC.", emailDataBeforeMigration.EmailDataCapturedAt);
                         ClientAppLogging.Log(msg, TraceEventType.Information);
 
-                        issues.AddIssue(msg, InterventionLevelEnum.None);
+                        issues.AddIssue(msg, InterventionLevelEnum.none);
 
                         // need to update the progress to prevent it from looking like a "stuck" migration
                         UpdateProgress(Resources.UpdateProgress_Count_Autocomplete_Items_in_Source, 1, countBefore, TOTAL_NUMBER_OF_MIGRATION_TASKS);
@@ -235,14 +235,14 @@ namespace MigrationEngine
                         string msg = string.Format("No need to capture signature or autocomplete without source profile.");
                         ClientAppLogging.Log(msg, TraceEventType.Information);
 
-                        issues.AddIssue(msg, InterventionLevelEnum.None);
+                        issues.AddIssue(msg, InterventionLevelEnum.none);
                     }
                     else if (!FoundSource)
                     {
                         string msg = string.Format("Cannot capture signature or autocomplete without source profile.");
                         ClientAppLogging.Log(msg, TraceEventType.Warning);
 
-                        issues.AddIssue(msg, InterventionLevelEnum.None);
+                        issues.AddIssue(msg, InterventionLevelEnum.none);
 
                         // need to update the progress to prevent it from looking like a "stuck" migration
                         UpdateProgress(Resources.UpdateProgress_Count_Autocomplete_Items_in_Source, -1, countBefore, TOTAL_NUMBER_OF_MIGRATION_TASKS);
@@ -655,7 +655,7 @@ namespace MigrationEngine
                 // Truncate the trace data to the upper limit represented as a soap message
                 cms.MR.TRACE_Migration = sbTrace.ToString(0, Math.Min(sbTrace.Length, AppSettings.MaxSOAPStringBytes));
 
-                MigrationUpdate statistics = new MigrationUpdate("Final Migration Update", migrationUpdateMarkEnum.Final, cms.MR, detailedMigrationResults);
+                MigrationUpdate statistics = new MigrationUpdate("Final Migration Update", migrationUpdateMarkEnum.final, cms.MR, detailedMigrationResults);
                 _clientOperations.SendMigrationUpdate(statistics);
 
                 // Both outcomes pass true to TriggerMigrationComplete. Only the progress text
@@ -713,7 +713,7 @@ namespace MigrationEngine
 
                     msg = string.Format("Exception while attempting to migrate to new profile. Profile switched to {0} and customer told that the migration was complete, but some scopes may not have been attempted due to an exception. {1}", migrationConfig.DestinationProfile, x.ToString());
                     UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
-                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - Exception after switch", migrationUpdateMarkEnum.Final, cms.MR, detailedMigrationResults);
+                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - Exception after switch", migrationUpdateMarkEnum.final, cms.MR, detailedMigrationResults);
                     _clientOperations.SendMigrationUpdate(statistics);
 
                     TriggerMigrationComplete(true, detailedMigrationResults, noopMigration, cms);
@@ -728,7 +728,7 @@ namespace MigrationEngine
                     UpdateMilestones(Resources.UpdateProgress_Your_migration_encountered_errors_in_loading_the_migration_configuration_data_, false, noopMigration);
 
                     UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
-                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - No Configuration", migrationUpdateMarkEnum.Final, cms.MR, detailedMigrationResults);
+                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - No Configuration", migrationUpdateMarkEnum.final, cms.MR, detailedMigrationResults);
                     _clientOperations.SendMigrationUpdate(statistics);
 
                     TriggerMigrationComplete(false, detailedMigrationResults, noopMigration, null);
@@ -744,7 +744,7 @@ namespace MigrationEngine
 
                     msg = string.Format("Exception while attempting to migrate to new profile. This inhibited the completion of the selected scopes for migration to {0}. {1}", migrationConfig.DestinationProfile, x.ToString());
                     UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
-                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - Exception without switch scope", migrationUpdateMarkEnum.Final, cms.MR, detailedMigrationResults);
+                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - Exception without switch scope", migrationUpdateMarkEnum.final, cms.MR, detailedMigrationResults);
                     _clientOperations.SendMigrationUpdate(statistics);
 
                     TriggerMigrationComplete(true, detailedMigrationResults, noopMigration, cms);
@@ -761,7 +761,7 @@ namespace MigrationEngine
 
                     msg = string.Format("Exception while attempting to migrate to new profile. This inhibited the completion of the migration to {0}. {1}", migrationConfig.DestinationProfile, x.ToString());
                     UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
-                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - Exception prior to switch", migrationUpdateMarkEnum.Final, cms.MR, detailedMigrationResults);
+                    MigrationUpdate statistics = new MigrationUpdate("Final Migration Update - Exception prior to switch", migrationUpdateMarkEnum.final, cms.MR, detailedMigrationResults);
                     _clientOperations.SendMigrationUpdate(statistics);
 
                     TriggerMigrationComplete(false, detailedMigrationResults, noopMigration, null);

@@ -101,7 +101,7 @@ namespace MigrationEngine
                 // store is present.
                 if (MigrateFrom == null)
                 {
-                    var newMigrationUpdate = new MigrationUpdate("Intermediate Migration Update - null source", migrationUpdateMarkEnum.Incremental, statistics.MR);
+                    var newMigrationUpdate = new MigrationUpdate("Intermediate Migration Update - null source", migrationUpdateMarkEnum.intermediate, statistics.MR);
                     _clientOperations.SendMigrationUpdate(newMigrationUpdate);
                     RDOStore defaultStore = null;
                     if (sessionSource != null) defaultStore = SafeGetDefaultStore(sessionSource.Stores);

@@ -5,9 +5,12 @@ namespace CYDATIA.Client.Events.Model
         /// <summary>
         /// The order sets the numeric values, so inserting a member shifts every later one.
         /// </summary>
+        NotSpecified = -1,
         Verbose = 0,
         Information,
         Warning,
         Error,
+        High,
+        Fatal
     }
 }

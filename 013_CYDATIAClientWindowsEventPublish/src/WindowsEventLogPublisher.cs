@@ -33,7 +33,7 @@ namespace CYDATIA.Client.WindowsEventPublisher
         {
             switch (severity)
             {
-                case EventSeverity.Normal:
+                case EventSeverity.Information:
                     return EventLogEntryType.Information;
                 case EventSeverity.Warning:
                     return EventLogEntryType.Warning;
@@ -53,18 +53,18 @@ namespace CYDATIA.Client.WindowsEventPublisher
             string source;
             switch (origin)
             {
-                case EventOrigin.UI:
+                case EventOrigin.CydatiaClient:
                     source = "BravoTro Outlook Assistant UI";
                     break;
                 // This origin is the only one whose source name lacks the common "BravoTro Outlook
                 // Assistant" prefix.
-                case EventOrigin.BabyCydatiaUI:
+                case EventOrigin.BabyCydatia:
                     source = "Baby Cydatia UI";
                     break;
                 case EventOrigin.Service:
                     source = "BravoTro Outlook Assistant Service";
                     break;
-                case EventOrigin.SessionConfigurationManager:
+                case EventOrigin.SCM:
                     source = "BravoTro Outlook Assistant SCM";
                     break;
                 case EventOrigin.MapiHelper:
@@ -73,7 +73,7 @@ namespace CYDATIA.Client.WindowsEventPublisher
                 case EventOrigin.Migrator:
                     source = "BravoTro Outlook Assistant Migrator";
                     break;
-                case EventOrigin.ProfileConfigurator:
+                case EventOrigin.ProfileCreator:
                     source = "BravoTro Outlook Assistant Profile Creator";
                     break;
                 default:

@@ -455,7 +455,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
                 bool WebSvcSucceeded = (webServiceReturnObj.ErrorMessage == null && webServiceReturnObj.PCToken != System.Guid.Empty && webServiceReturnObj.UserToken != System.Guid.Empty);
 
                 if(WebSvcSucceeded) {
-                    registrationResults.NewState = ApplicationConstants.CYDATIAStates.IsSignedIn;
+                    registrationResults.NewState = ApplicationConstants.CYDATIAStates.SignedIn;
                     registrationResults.IoTDeviceToken = webServiceReturnObj.IoTDeviceToken;
 
                     PersistedObjects.SKUserData userData = PersistedClientData.GetUserData();
@@ -510,7 +510,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
                                 if((ClientStateDataInMemory.SaveSignedInCYDATIAState != ApplicationConstants.CYDATIAStates.OpeningMain) && (ClientStateDataInMemory.SaveSignedInCYDATIAState != ApplicationConstants.CYDATIAStates.ClosedMain)) {
                                     registrationResults.NewState = ClientStateDataInMemory.SaveSignedInCYDATIAState;
                                 } else {
-                                    registrationResults.NewState = ApplicationConstants.CYDATIAStates.IsSignedIn;
+                                    registrationResults.NewState = ApplicationConstants.CYDATIAStates.SignedIn;
                                 }
                             }
                         }

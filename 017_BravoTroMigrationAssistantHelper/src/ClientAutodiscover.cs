@@ -53,7 +53,7 @@ namespace BravoTro.MigrationAssistant.Helpers
 
                 ExploreAlternativeAutodiscoverPaths[] steps = new ExploreAlternativeAutodiscoverPaths[]
                 {
-                    new ExploreAlternativeAutodiscoverPaths(AutodiscoverOrigin.ActiveDirectory, request, testAutodiscover,
+                    new ExploreAlternativeAutodiscoverPaths(AutodiscoverOrigin.SCP, request, testAutodiscover,
                         () =>
                         {
                             // AD SCP requests (from the domain computer)
@@ -70,11 +70,11 @@ namespace BravoTro.MigrationAssistant.Helpers
                         {
                             return new List<IAutodiscoverVectorResponse>
                             {
-                                new AutodiscoverResultBase("Unchecked SCP Addresses: " + ((addresses != null && addresses.Any()) ? string.Join(", ", addresses) : "<none>"), AutodiscoverOrigin.ActiveDirectory)
+                                new AutodiscoverResultBase("Unchecked SCP Addresses: " + ((addresses != null && addresses.Any()) ? string.Join(", ", addresses) : "<none>"), AutodiscoverOrigin.SCP)
                             };
                         }),
 
-                    new ExploreAlternativeAutodiscoverPaths(AutodiscoverOrigin.SRVRecords, request, testAutodiscover,
+                    new ExploreAlternativeAutodiscoverPaths(AutodiscoverOrigin.SRV, request, testAutodiscover,
                         () =>
                         {
                             // SRV delegations for the email domain
@@ -84,7 +84,7 @@ namespace BravoTro.MigrationAssistant.Helpers
                         {
                             return new List<IAutodiscoverVectorResponse>
                             {
-                                new AutodiscoverResultBase("Unchecked SRV Addresses: " + ((addresses != null && addresses.Any()) ? string.Join(", ", addresses) : "<none>"), AutodiscoverOrigin.SRVRecords)
+                                new AutodiscoverResultBase("Unchecked SRV Addresses: " + ((addresses != null && addresses.Any()) ? string.Join(", ", addresses) : "<none>"), AutodiscoverOrigin.SRV)
                             };
                         }),
 
@@ -161,7 +161,7 @@ namespace BravoTro.MigrationAssistant.Helpers
                 var proxy = autodiscoverResponse.Proxy;
                 var server = autodiscoverResponse.Server;
                 certPrinName = autodiscoverResponse.CertPrinName;
-                if (autodiscoverResponse.ResponseType != ResponseTypeEnum.Success)
+                if (autodiscoverResponse.ResponseType != ResponseTypeEnum.OK)
                 {
                     reason = string.Format("Autodiscover failed: '{0}' Email: '{1}' Username: '{2}' Url: '{3}'",
                         autodiscoverResponse, EmailAddress365, UserName365, AutodiscoverEndpoint365);
@@ -329,7 +329,7 @@ ref string server365, ref string proxy365, ref string certPrinName, out string r
                 var autodiscoverResponse = GetServiceUrlAtOutlook(emailAddress, userName, userpw,
                     autodiscoverEndpoint, out reason, out ex, out http);
                 if (autodiscoverResponse != null) {
-                    success = autodiscoverResponse.ResponseType == ResponseTypeEnum.Success;
+                    success = autodiscoverResponse.ResponseType == ResponseTypeEnum.OK;
                     var proxy = autodiscoverResponse.Proxy;
                     var server = autodiscoverResponse.Server;
                     if (string.IsNullOrEmpty(server) || string.IsNullOrEmpty(proxy))
@@ -420,7 +420,7 @@ ref string server365, ref string proxy365, ref string certPrinName, out string r
             var mailboxCheck = new AutodiscoverMailboxCheck(emailAddress, userName, userpw, new Uri(AutodiscoverAddress), "15.0.4535");
             var excelLogWriter = new StringBuilder();
             var autodiscoverResponse = mailboxCheck.GetAutodiscoverResponse(60000, excelLogWriter);
-            if (autodiscoverResponse.ResponseType == ResponseTypeEnum.Success)
+            if (autodiscoverResponse.ResponseType == ResponseTypeEnum.OK)
             {
                 httpCode = 200;
                 LoggingHelper.Log("User name and password succeeded for server " + autodiscoverResponse.Server + " targeting " + AutodiscoverAddress + ".", System.Diagnostics.TraceEventType.Information, 2000209);

@@ -152,7 +152,7 @@ namespace BravoTro.MigrationAssistant.Helpers
 
             if (autodiscoverResult.DiscoverResponse != null)
             {
-                if (autodiscoverResult.DiscoverResponse.ResponseType == ResponseTypeEnum.Success)
+                if (autodiscoverResult.DiscoverResponse.ResponseType == ResponseTypeEnum.OK)
                 {
                     var statusMessage = "User name and password succeeded for " + vector.UserName + " targeting " + autodiscoverAddress + " and returned server '" + autodiscoverResult.DiscoverResponse.Server + "'.";
                     autodiscoverResult.Statuses.Add(statusMessage);

@@ -3,7 +3,7 @@ using System;
 namespace BravoTro.MigrationAssistant.WebServiceObjects
 {
     /// <summary>
-    /// The members rely on implicit numbering, so intermediate is 0, initial is 1 and final is 2.
+    /// The members rely on implicit numbering, so intermediate is 0, initial is 1, final is 2 and initialSendOnly is 3.
     /// Reordering them changes the stored values.
     /// </summary>
     [Serializable]
@@ -11,6 +11,7 @@ namespace BravoTro.MigrationAssistant.WebServiceObjects
     {
         intermediate,
         initial,
-        final
+        final,
+        initialSendOnly
     }
 }

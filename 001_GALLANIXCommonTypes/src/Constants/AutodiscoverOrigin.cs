@@ -25,6 +25,8 @@ namespace GALLANIX.Common.Types.Constants
         DNS = 0,
         SRV = 1,
         SCP = 2,
-        Autodiscover_Office365 = 3
+        Autodiscover_Office365 = 3,
+        UserInput = 4,
+        NotSet = 5
     }
 }

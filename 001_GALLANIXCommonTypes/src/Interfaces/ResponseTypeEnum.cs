@@ -20,6 +20,11 @@ namespace GALLANIX.Common.Types.Interfaces
         NonXMLResponse, 
         MissingServer,
         MissingInformation,
-        Other = 9
+        Other = 9,
+        Unsupported,
+        UnsupportedMediaType,
+        VirusInfected,
+        Maintenance,
+        Retry
     }
 }

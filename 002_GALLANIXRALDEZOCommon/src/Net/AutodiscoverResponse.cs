@@ -64,7 +64,7 @@ namespace GALLANIX.RALDEZO.Common.Net
             Proxy = exprServer;
             XMLDoc = xml;
             RedirectPath = redirectPath;
-            ResponseType = ResponseTypeEnum.Success;
+            ResponseType = ResponseTypeEnum.OK;
             ResponseString = responseString;
             ActualHttpCode = httpCode;
         }
@@ -133,7 +133,7 @@ namespace GALLANIX.RALDEZO.Common.Net
             }
             else
             {
-                ResponseType = ResponseTypeEnum.Success;
+                ResponseType = ResponseTypeEnum.OK;
             }
 
             // This is set after the validation branch on purpose, so the raw body and HTTP code
@@ -153,7 +153,7 @@ namespace GALLANIX.RALDEZO.Common.Net
 
         public override string ToString()
         {
-            if (ResponseType == ResponseTypeEnum.Success)
+            if (ResponseType == ResponseTypeEnum.OK)
             {
                 return string.Format(
                     "EWS\t{0}\nOWA\t{1}\nServer\t{2}\nProxy\t{3}\n",
@@ -206,22 +206,22 @@ namespace GALLANIX.RALDEZO.Common.Net
             {
                 switch (ResponseType)
                 {
-                    case ResponseTypeEnum.Success:
+                    case ResponseTypeEnum.OK:
                         statusCode = HttpStatusCode.OK;
                         break;
-                    case ResponseTypeEnum.Unauthorized:
+                    case ResponseTypeEnum.AuthenticationException:
                         statusCode = HttpStatusCode.Unauthorized;
                         break;
                     case ResponseTypeEnum.UnsupportedMediaType:
                         statusCode = HttpStatusCode.UnsupportedMediaType;
                         break;
-                    case ResponseTypeEnum.HttpConnectionFailure:
+                    case ResponseTypeEnum.HttpException:
                         // The "as" cast gives null if the exception is not an
                         // HttpRequestException, and the helper then throws. The catch below turns
                         // that into 500.
                         statusCode = GetHttpRequestExceptionStatusCode(ResponseException as HttpRequestException);
                         break;
-                    case ResponseTypeEnum.InvalidXML:
+                    case ResponseTypeEnum.XmlParsingException:
                     case ResponseTypeEnum.VirusInfected:
                     case ResponseTypeEnum.Unsupported:
                         statusCode = HttpStatusCode.NotAcceptable;

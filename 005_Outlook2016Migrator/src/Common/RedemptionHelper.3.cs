@@ -640,8 +640,8 @@ namespace Common
 
                 //We need internal logging
                 var report = new IssueReport($"{message}", false);
-                report.AddIssue($"Erased {nickNamesCount} items", InterventionLevelEnum.None);
-                report.interventionLevel = InterventionLevelEnum.None;
+                report.AddIssue($"Erased {nickNamesCount} items", InterventionLevelEnum.none);
+                report.interventionLevel = InterventionLevelEnum.none;
                 // The report is sent only after Clear and Save have both succeeded. If the send
                 // throws, the method returns false even though the entries are already erased.
                 _communications.SendIssueReport(report);
@@ -739,7 +739,7 @@ namespace Common
                                 string message = $"LegacyDN entry was found for Name: '{addressEntry.Name}' Entry Address: '{addressEntry.Address}' Alias: '{addressEntry.Alias}' SMTPAddress: '{addressEntry.SMTPAddress}' Type: {addressEntry.Type}";
                                 ClientAppLogging.Log(message, TraceEventType.Verbose, 0);
 
-                                report.AddIssue(message, InterventionLevelEnum.None);
+                                report.AddIssue(message, InterventionLevelEnum.none);
 
                                 // Reads the entry again with MAPI_NO_CACHE to compare it with the
                                 // cached copy. The outcome is only logged and never changes the

@@ -48,7 +48,7 @@ namespace Outlook2016Migrator
             _sharedOperations = myKernel.Get<ISharedOperations>();
             _dialogSearchHelper = myKernel.Get<IDialogSearchHelper>();
 
-            LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.UserHistoryLog, _eventDispatcher);
+            LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.Migrator, _eventDispatcher);
             // Registered right after logging is set up, so the exit message has a log to go to.
             AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 

@@ -122,7 +122,7 @@ namespace Outlook2016Migrator
                 bool hasScopesPriorToProfileSwitch = true;
                 bool showBlockedItems = !settings.CacheModeOff;
 
-                var mu1 = new MigrationUpdate("Initial Migration Update", migrationUpdateMarkEnum.Stage, mStats.MR);
+                var mu1 = new MigrationUpdate("Initial Migration Update", migrationUpdateMarkEnum.initial, mStats.MR);
                 _communications.SendMigrationUpdate(mu1);
 
                 loopStarted = true;
@@ -481,7 +481,7 @@ namespace Outlook2016Migrator
                 // Cap TRACE at a length that can be accepted into SOAP
                 mStats.MR.TRACE_Migration = migrationTrace.ToString(0, Math.Min(migrationTrace.Length, AppSettings.MaxSOAPStringBytes));
 
-                var mu = new MigrationUpdate("Final Migration Update", migrationUpdateMarkEnum.Final, mStats.MR, detailedMigrationResults);
+                var mu = new MigrationUpdate("Final Migration Update", migrationUpdateMarkEnum.final, mStats.MR, detailedMigrationResults);
                 _communications.SendMigrationUpdate(mu);
 
                 if (wasSomethingIncomplete)
@@ -533,7 +533,7 @@ namespace Outlook2016Migrator
                     msg = $"Exception while attempting to migrate to new profile. Profile switched to {config.DestinationProfile} and customer told that the migration was complete, but some scopes may not have been attempted due to an exception. {ex.ToString() }";
                     DetailedResultsHelper.UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
 
-                    var mu = new MigrationUpdate("Final Migration Update - Exception after switch", migrationUpdateMarkEnum.Final, mStats.MR, detailedMigrationResults);
+                    var mu = new MigrationUpdate("Final Migration Update - Exception after switch", migrationUpdateMarkEnum.final, mStats.MR, detailedMigrationResults);
                     _communications.SendMigrationUpdate(mu);
                     TriggerMigrationComplete(true, detailedMigrationResults, switchProfile, mStats);
 
@@ -547,7 +547,7 @@ namespace Outlook2016Migrator
                     UpdateMilestones(Resources.UpdateProgress_Your_migration_encountered_errors_in_loading_the_migration_configuration_data_, false, switchProfile);
                     DetailedResultsHelper.UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
 
-                    var mu = new MigrationUpdate("Final Migration Update - No Configuration", migrationUpdateMarkEnum.Final, mStats.MR, detailedMigrationResults);
+                    var mu = new MigrationUpdate("Final Migration Update - No Configuration", migrationUpdateMarkEnum.final, mStats.MR, detailedMigrationResults);
                     _communications.SendMigrationUpdate(mu);
                     TriggerMigrationComplete(false, detailedMigrationResults, switchProfile);
 
@@ -562,7 +562,7 @@ namespace Outlook2016Migrator
                     msg = $"Exception while attempting to migrate to new profile. This inhibited the completion of the selected scopes for migration to {config.DestinationProfile}. {ex.ToString() }";
                     DetailedResultsHelper.UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
 
-                    var mu = new MigrationUpdate("Final Migration Update - Exception without switch scope", migrationUpdateMarkEnum.Final, mStats.MR, detailedMigrationResults);
+                    var mu = new MigrationUpdate("Final Migration Update - Exception without switch scope", migrationUpdateMarkEnum.final, mStats.MR, detailedMigrationResults);
                     _communications.SendMigrationUpdate(mu);
                     TriggerMigrationComplete(true, detailedMigrationResults, switchProfile, mStats);
 
@@ -577,7 +577,7 @@ namespace Outlook2016Migrator
                     msg = $"Exception while attempting to migrate to new profile. This inhibited the completion of the migration to {config.DestinationProfile}. {ex.ToString() }";
                     DetailedResultsHelper.UpdateStatusInDetailedResults(detailedMigrationResults, "Exception", msg);
 
-                    var mu = new MigrationUpdate("Final Migration Update - Exception", migrationUpdateMarkEnum.Final, mStats.MR, detailedMigrationResults);
+                    var mu = new MigrationUpdate("Final Migration Update - Exception", migrationUpdateMarkEnum.final, mStats.MR, detailedMigrationResults);
                     _communications.SendMigrationUpdate(mu);
                     TriggerMigrationComplete(false, detailedMigrationResults, switchProfile);
 

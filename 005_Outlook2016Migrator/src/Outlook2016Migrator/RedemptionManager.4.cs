@@ -104,7 +104,7 @@ namespace Outlook2016Migrator
 					if (migrateFrom == null)
 					{
 						// This update is sent before falling back to the default source store.
-						MigrationUpdate migrationUpdate = new MigrationUpdate("Intermediate Migration Update - from default source store", migrationUpdateMarkEnum.accepted, statistics.MR);
+						MigrationUpdate migrationUpdate = new MigrationUpdate("Intermediate Migration Update - from default source store", migrationUpdateMarkEnum.intermediate, statistics.MR);
 						_communications.SendMigrationUpdate(migrationUpdate);
 
 						Redemption.RDOStore safeStore = null;

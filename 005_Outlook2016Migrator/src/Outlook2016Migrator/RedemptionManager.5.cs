@@ -529,7 +529,7 @@ namespace Outlook2016Migrator
 
             //Send intermediate migration update since folder scans have completed
             MigrationUpdate migUpdate = new MigrationUpdate(@"Intermediate Migration Update - post store scans",
-                migrationUpdateMarkEnum.mailboxFolderCounts, statistics.MR);
+                migrationUpdateMarkEnum.intermediate, statistics.MR);
             // The update is sent before the counters below are reset, so it carries the scan
             // results.
             _communications.SendMigrationUpdate(migUpdate);

@@ -318,7 +318,7 @@ namespace Outlook2016Migrator
             }
             IssueReport issueReport;
             issueReport = new IssueReport(resultClassificationString, false);
-            issueReport.AddIssue(detailedResults.ToString(), InterventionLevelEnum.None);
+            issueReport.AddIssue(detailedResults.ToString(), InterventionLevelEnum.none);
             _communications.SendIssueReport(issueReport);
 
             return (!failed);

@@ -366,7 +366,7 @@ namespace SelleNo
             try
             {
 
-                LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.Client, _eventDispatcher);
+                LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.App, _eventDispatcher);
                 ClientAppLogging.Log("====================================================================================================", TraceEventType.Verbose, 0);
                 ClientAppLogging.Log(string.Format("Starting BravoTro {0} Version: {1} Dated: {2:yyyy.MM.dd} running as {3} LogFiles at {4} culture {5}", ApplicationTitle, AppSettings.AppVersion, AppSettings.AppVersionDate, IsCompiledAs64Bit ? "x64" : "x86", ApplicationConstants.SystemFolders.CYDATIAAppDataFolder, Thread.CurrentThread.CurrentUICulture?.Name), TraceEventType.Information, 0);
 
@@ -894,7 +894,7 @@ namespace SelleNo
                 return false;
             }
 
-            if (_clientOperations.UserMigrationHasCompleted || state == ApplicationConstants.CYDATIAStates.JustCompleted || state == ApplicationConstants.CYDATIAStates.MigrationComplete || state == ApplicationConstants.CYDATIAStates.AllSet)
+            if (_clientOperations.UserMigrationHasCompleted || state == ApplicationConstants.CYDATIAStates.JustCompleted || state == ApplicationConstants.CYDATIAStates.MigrationCompleted || state == ApplicationConstants.CYDATIAStates.AllSet)
             {
                 return false;
             }
@@ -1047,7 +1047,7 @@ namespace SelleNo
                     _desktopStateTracker.SetLoggedOnState(false);
                     // Only an unfinished migration gets the issue note and the service sign-out.
                     // The process ends on every logoff.
-                    if (!_clientOperations.UserMigrationHasCompleted && state != ApplicationConstants.CYDATIAStates.JustCompleted && state != ApplicationConstants.CYDATIAStates.MigrationComplete && state != ApplicationConstants.CYDATIAStates.AllSet)
+                    if (!_clientOperations.UserMigrationHasCompleted && state != ApplicationConstants.CYDATIAStates.JustCompleted && state != ApplicationConstants.CYDATIAStates.MigrationCompleted && state != ApplicationConstants.CYDATIAStates.AllSet)
                     {
                         _clientOperations.SendNoteOnIssueReport(e.Reason.ToString(), $"Session ending for {_clientOperations.CurrentWindowsUserName}.");
                         SendMessageToService("Signout", null);

@@ -321,7 +321,7 @@ namespace SelleNo
                             EventTime = DateTime.UtcNow,
                             MachineName = MachineHelper.UniqueMachineID,
                             Message = "Outlook version change detected. Previous Outlook Version: [" + previousOutlookVersion + "] New Outlook Version: [" + reportedOutlookVersion + "]",
-                            Severity = EventSeverity.Info,
+                            Severity = EventSeverity.Information,
                             PreviousVersion = previousOutlookVersion,
                             NewVersion = reportedOutlookVersion,
                             OutlookVersion = OfficeHelper.RefreshedOutlookVersion

@@ -251,7 +251,7 @@ namespace SelleNo
                                 ActualHttpCode = actualAutodiscoverStatus,
                                 HttpResultReason = ndrMessage,
                                 TargetUrl = clientMigrationData.MigrationSettings.ConfigurationSettings.AutodiscoverEndpoint365,
-                                AutodiscoverType = AutodiscoverOrigin.Autodiscover365,
+                                AutodiscoverType = AutodiscoverOrigin.Autodiscover_Office365,
                             },
                         };
                         ClientAppLogging.Log("No valid credentials in configurationsettings", System.Diagnostics.TraceEventType.Verbose, 0);

@@ -407,5 +407,22 @@ namespace BravoTro.MigrationAssistant.Common.Constants
             /// </summary>
             public const int AuthenticationFailCode = 1000;
         }
+
+        /// <summary>
+        /// Event ids of the migration failures the client logs; the values are the ones its
+        /// migrator logs for the same failures.
+        /// </summary>
+        public static class Client2App
+        {
+            public enum Errors
+            {
+                MigrationKnownFailWithMessage = 2000400,
+                MigrateStoreGetFailed = 2000401,
+                SourceScanFailed = 2000402,
+                DestinationPreScanFailed = 2000403,
+                DestinationPostScanFailed = 2000404,
+                MigrateStoreMigrateFolderFailed = 2000431
+            }
+        }
     }
 }

@@ -250,7 +250,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Logging
                     return LoggingHelper.CreatorTraceListener;
                 case ApplicationConstants.LocalFiles.LogFiles.Migrator:
                     return LoggingHelper.MigratorTraceListener;
-                case ApplicationConstants.LocalFiles.LogFiles.IoTClient:
+                case ApplicationConstants.LocalFiles.LogFiles.OutlookAssistantSCM:
                     return LoggingHelper.IoTTraceListener;
                 default:
                     return LoggingHelper.HelperTraceListener;

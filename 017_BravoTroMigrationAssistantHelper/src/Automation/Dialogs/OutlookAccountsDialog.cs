@@ -81,7 +81,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Automation.Dialogs
                         EventTime = DateTime.UtcNow,
                         MachineName = MachineHelper.UniqueMachineID,
                         Message = "Submiting credentials for " + UserName,
-                        Severity = EventSeverity.Info,
+                        Severity = EventSeverity.Information,
                         ProcessName = ProcessName,
                         ClassName = ClassName,                  
                         Text = Texts?.FirstOrDefault(),

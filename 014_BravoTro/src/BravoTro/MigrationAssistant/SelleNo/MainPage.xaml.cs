@@ -415,7 +415,7 @@ namespace BravoTro.MigrationAssistant.SelleNo {
 					this.ActiveUnderlinePreparing.Visibility = Visibility.Visible;
 					this.PreparingIcon.Style = (Style)Application.Current.Resources["iconTitleHighlighted"];
 					break;
-				case BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants.CYDATIAStates.ManuallyCompleted:
+				case BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants.CYDATIAStates.MarkedManuallyComplete:
 					this.ManuallyCompleteMigrationTime.Text = App.LocalDateTimeString;
 					this.ActiveUnderlinePreparing.Visibility = Visibility.Visible;
 					this.MarkedManuallyComplete.Visibility = Visibility.Visible;

@@ -473,7 +473,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                     MachineName = MachineHelper.UniqueMachineID,
                     Message = "Succesfully signed in as " + _signInInfo.UserName,
                     Severity = EventSeverity.Information,
-                    Origin = EventOrigin.ClientApp,
+                    Origin = EventOrigin.CydatiaClient,
                     OutlookVersion = OfficeHelper.LastDeterminedOutlookVersion
                 };
 

@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds the whole suite and runs every test under Mono; ends with "N passed, N failed".
+set -uo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build OutlookAssistant.sln -c Release -nologo -v q || exit 1
+log=$(mktemp)
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/Tests.dll -noshadow "$@" | tee "$log"
+status=${PIPESTATUS[0]}
+summary=$(grep -E "Total: [0-9]+" "$log" | tail -1)
+rm -f "$log"
+total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<< "$summary")
+failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<< "$summary")
+errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "$summary")
+skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<< "$summary")
+echo "Tests: $((total - failed - skipped)) passed, $((failed + errors)) failed"
+exit $status
