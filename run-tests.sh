@@ -3,6 +3,8 @@
 set -uo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+# Mono keeps the event log in files only when told where (EventLog.WriteEntry is a no-op otherwise).
+export MONO_EVENTLOG_TYPE="${MONO_EVENTLOG_TYPE:-local:$HOME/.mono/eventlog}"
 dotnet build OutlookAssistant.sln -c Release -nologo -v q || exit 1
 log=$(mktemp)
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/Tests.dll -noshadow "$@" | tee "$log"
