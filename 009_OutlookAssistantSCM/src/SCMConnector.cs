@@ -341,7 +341,7 @@ namespace OutlookAssistantSCM
 			{
 				if (disposing)
 				{
-					_deviceClient?.SetMethodHandlerAsync("pollnow", null, null).Wait();
+					_deviceClient?.SetMethodHandlerAsync("command", null, null).Wait();
 					_deviceClient?.CloseAsync().Wait();
 				}
 				_disposed = true;
