@@ -80,6 +80,9 @@ namespace BravoTro.MigrationAssistant.Common.Constants
         {
             get
             {
+                // A "WebServiceRoot" appSetting (e.g. http://127.0.0.1:8085/) points the program at another server.
+                if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["WebServiceRoot"]))
+                    return ConfigurationManager.AppSettings["WebServiceRoot"];
                 if (string.IsNullOrEmpty(Environment))
                     return "https://assistant.example/";
 
