@@ -16,7 +16,7 @@ namespace MigrationWebService
         /// <summary>
         /// Host name and base64 key of the IoT hub the device tokens are issued for.
         /// </summary>
-        public string IoTHub = "127.0.0.1";
+        public string IoTHub = "/tmp/outlook-assistant-iothub";
         public string IoTHubKey = "";
         public List<User> Users = new List<User>();
         public List<PC> PCs = new List<PC>();
