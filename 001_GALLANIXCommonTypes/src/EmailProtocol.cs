@@ -3,7 +3,7 @@ namespace GALLANIX.Common.Types
     public enum EmailProtocol
     {
         /// <summary>
-        /// Values are explicit, so new protocols should take the next free number, 12.
+        /// Values are explicit, so new protocols should take the next free number, 13.
         /// </summary>
         Unknown = 0,
         Pop = 1,
@@ -16,6 +16,7 @@ namespace GALLANIX.Common.Types
         MimeStream = 8,
         CPanel = 9,
         ImapWithDav = 10,
-        ImapWithActiveSync = 11
+        ImapWithActiveSync = 11,
+        Smtp = 12
     }
 }

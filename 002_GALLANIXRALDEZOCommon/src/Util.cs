@@ -17,7 +17,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using GALLANIX.RALDEZO.Common.Logging;
 using GALLANIX.Common.Types;
-using HtmlAgilityPack;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 

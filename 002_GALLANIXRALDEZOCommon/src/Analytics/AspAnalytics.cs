@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using GALLANIX.Common.Configuration;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Table;
 
@@ -13,7 +14,7 @@ namespace GALLANIX.RALDEZO.Common.Analytics
     /// </summary>
     public class AspAnalytics
     {
-        private const string TelemetryConnectionString = "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;AccountKey=<storage-account-key>";
+        private static string TelemetryConnectionString => CommonSettingsManager.CommonSettings["Telemetry Storage Connection String"];
         private const string TelemetryTableName = "PasswordReceptionPageOld";
         private readonly string _source;
 

@@ -56,6 +56,17 @@ namespace GALLANIX.RALDEZO.Common.Logging
             };
 
         /// <summary>
+        /// The whole exception with its inner ones, as ToStringWithAllInfo gives it.
+        /// </summary>
+        public static string Walk(this Exception ex) => ex.ToStringWithAllInfo();
+
+        public static string WalkEx(this Exception ex) => Util.WalkEx(ex);
+
+        public static string WalkWithType(this Exception ex) => Util.WalkExWithType(ex);
+
+        public static string FormatExceptionData(this Exception ex) => Util.FormatExceptionData(ex);
+
+        /// <summary>
         /// Attaches Relevant(Contextually) information.
         /// </summary>
         /// <returns>The same exception to support chaining</returns>

@@ -21,27 +21,33 @@ namespace GALLANIX.RALDEZO.Common.Logging
         {
             try 
             {
-                Trace.WriteLine(new LogMessage
-                {
-                    Assembly = Assembly, 
-                    Class = Class, 
-                    Message = message, 
-                    Severity = severity, 
-                    Prefix = LogManager.LogPrefix, 
-                    Context = LogManager.LogContext, 
-                    ServerName = Environment.MachineName, 
-                    ThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId, 
-                    FlowContext = Log.Context(), 
-                    ApplicationContext = LogManager.ContextVariables, 
-                    ThreadContext = LogManager.ThreadLocalContext.IsValueCreated ? LogManager.ThreadLocalContext.Value : null, 
-                    CallContext = LogManager.CallContextVariables, 
-                    ClassContext = ClassContext,
-                    MethodContext = methodContext
-                });
+                Trace.WriteLine(CreateLogMessage(methodContext, message, severity));
             }
             catch (Exception) 
             {
             }
+        }
+
+        /// <summary> The entry written for a message: the message with every context of the logger, the thread and the call. </summary>
+        protected LogMessage CreateLogMessage(System.Collections.Specialized.NameValueCollection methodContext, string message, TraceEventType severity)
+        {
+            return new LogMessage
+            {
+                Assembly = Assembly, 
+                Class = Class, 
+                Message = message, 
+                Severity = severity, 
+                Prefix = LogManager.LogPrefix, 
+                Context = LogManager.LogContext, 
+                ServerName = Environment.MachineName, 
+                ThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId, 
+                FlowContext = Log.Context(), 
+                ApplicationContext = LogManager.ContextVariables, 
+                ThreadContext = LogManager.ThreadLocalContext.IsValueCreated ? LogManager.ThreadLocalContext.Value : null, 
+                CallContext = LogManager.CallContextVariables, 
+                ClassContext = ClassContext,
+                MethodContext = methodContext
+            };
         }
 
         /// <summary> Flushes the trace log. </summary>

@@ -13,7 +13,6 @@ using Ninject.Extensions.Conventions;
 
 using GALLANIX.Common.Configuration;
 
-using GALLANIX.RALDEZO.Common.Events;
 using GALLANIX.RALDEZO.Common.Logging;
 using GALLANIX.RALDEZO.Common.PerfCounters;
 

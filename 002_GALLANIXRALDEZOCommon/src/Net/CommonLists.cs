@@ -115,20 +115,20 @@ namespace GALLANIX.RALDEZO.Common.Net
 		public static Dictionary<string, EmailProtocol[]> CommonMailSchemesProtocols =
 				new Dictionary<string, EmailProtocol[]>
 				{
-					{ MailServerPortType.PopExternalScheme, new[] { EmailProtocol.POP3 } },
-					{ MailServerPortType.ImapExternalScheme, new[] { EmailProtocol.IMAP } },
-					{ MailServerPortType.SmtpExternalScheme, new[] { EmailProtocol.SMTP } },
+					{ MailServerPortType.PopExternalScheme, new[] { EmailProtocol.Pop } },
+					{ MailServerPortType.ImapExternalScheme, new[] { EmailProtocol.Imap } },
+					{ MailServerPortType.SmtpExternalScheme, new[] { EmailProtocol.Smtp } },
 				};
 
 		/// <summary>
-		/// Lower is preferred: IMAP first, then POP3, SMTP and NONE.
+		/// Lower is preferred: IMAP first, then POP3, SMTP and unknown.
 		/// </summary>
 		public static Dictionary<EmailProtocol, int> MailProtocolRanking =
 				new Dictionary<EmailProtocol, int> {
-					{EmailProtocol.IMAP, 1},
-					{EmailProtocol.POP3, 3},
-					{EmailProtocol.SMTP, 5},
-					{EmailProtocol.NONE, 15},
+					{EmailProtocol.Imap, 1},
+					{EmailProtocol.Pop, 3},
+					{EmailProtocol.Smtp, 5},
+					{EmailProtocol.Unknown, 15},
 				};
 
 		public static HashSet<string> ImapSubdomainDepriorityList =

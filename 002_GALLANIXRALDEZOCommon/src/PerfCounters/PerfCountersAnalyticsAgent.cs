@@ -205,7 +205,7 @@ namespace GALLANIX.RALDEZO.Common.PerfCounters
                 AnalyticsEvent.EventGroup.Count,
                 counterValue.Counter.DisplayName,
                 counterValue.Counter.InstanceName == defaultInstanceName ? null : counterValue.Counter.InstanceName,
-                value: counterValue.Value)
+                null, null, counterValue.Value)
             {
                 Time = timestamp
             });

@@ -417,6 +417,14 @@ namespace GALLANIX.RALDEZO.Common.ServiceExecution
 			{
 				get { return "Unexpected"; }
 			}
+
+			/// <summary>
+			/// The default profile, for any exception no expected profile identifies.
+			/// </summary>
+			public override bool Identify(Exception ex)
+			{
+				return true;
+			}
 		}
 	}
 }

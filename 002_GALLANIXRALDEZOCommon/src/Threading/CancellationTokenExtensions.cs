@@ -8,6 +8,15 @@ namespace GALLANIX.RALDEZO.Common.Threading
         private static readonly Task CompletedTask = Task.FromResult(true);
         private static readonly Task NeverEndingTask = new Task(() => { });
 
+        /// <summary>
+        /// Cancels the source and throws the OperationCanceledException of its token.
+        /// </summary>
+        public static void CancelAndThrow(this CancellationTokenSource source)
+        {
+            source.Cancel();
+            source.Token.ThrowIfCancellationRequested();
+        }
+
         public static Task WhenCanceled(this CancellationToken cancellationToken)
         {
             if (!cancellationToken.CanBeCanceled)

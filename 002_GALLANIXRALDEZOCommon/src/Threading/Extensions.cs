@@ -7,7 +7,7 @@ using System;
 
 namespace GALLANIX.RALDEZO.Common.Threading {
   public static class Extensions {
-    public static Task HandleExceptionsAsync(this Task task, bool critical, CancellationToken cancellationToken) {
+    public static Task HandleExceptionsAsync(this Task task, bool critical = false, CancellationToken cancellationToken = default(CancellationToken)) {
       // The continuation runs only when the task faulted, so t.Exception is never null here. The
       // original task is returned rather than the continuation, so callers still observe the
       // fault.
@@ -85,6 +85,27 @@ namespace GALLANIX.RALDEZO.Common.Threading {
       count.AddCount();
      
       return task;
+    }
+
+    /// <summary>
+    /// Adds every item to the collection, then completes adding when completeAdding is set.
+    /// </summary>
+    public static void AddFromEnumerable<T>(this System.Collections.Concurrent.BlockingCollection<T> collection, System.Collections.Generic.IEnumerable<T> items, bool completeAdding) {
+      foreach(var item in items) {
+        collection.Add(item);
+      }
+      if(completeAdding) {
+        collection.CompleteAdding();
+      }
+    }
+
+    /// <summary>
+    /// Takes every item out of the collection.
+    /// </summary>
+    public static void Clear<T>(this System.Collections.Concurrent.BlockingCollection<T> collection) {
+      T item;
+      while(collection.TryTake(out item)) {
+      }
     }
 
     /// <summary>
