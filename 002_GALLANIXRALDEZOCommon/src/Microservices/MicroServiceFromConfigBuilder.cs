@@ -13,7 +13,12 @@ namespace GALLANIX.RALDEZO.Common.Microservices
     {
         private readonly IMicroserviceKernelBinderProvider _binderProvider;
 
-        public MicroServiceFromConfigBuilder(IMicroserviceKernelBinderProvider binderProvider = null)
+        public MicroServiceFromConfigBuilder()
+            : this(null)
+        {
+        }
+
+        public MicroServiceFromConfigBuilder(IMicroserviceKernelBinderProvider binderProvider)
         {
             _binderProvider = binderProvider;
         }
