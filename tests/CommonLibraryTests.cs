@@ -179,21 +179,33 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void AnalyticsEventsReachTheEventHubAsCsv()
+        /// <summary>
+        /// The first event file of the test hub (the event hub stand-in's folder) written since the
+        /// given time that holds the text.
+        /// </summary>
+        private static string HubFileContaining(string text, DateTime since)
         {
             var hub = Path.Combine(Path.GetTempPath(), "eventhubs", "tests.local", "telemetry");
-            var store = Guid.NewGuid().ToString();
-
-            new AnalyticsController(AnalyticsEvent.EventFeature.Migration).WriteCount("Stores", store, "Migrate", 3);
-
             string csv = null;
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (csv == null && DateTime.UtcNow < deadline)
             {
                 Thread.Sleep(100);
-                csv = Directory.Exists(hub) ? Directory.GetFiles(hub).Select(File.ReadAllText).FirstOrDefault(c => c.Contains(",Migration,Count,Stores," + store + ",Migrate,0,3")) : null;
+                csv = Directory.Exists(hub) ? Directory.GetFiles(hub).Where(f => File.GetLastWriteTimeUtc(f) >= since).Select(File.ReadAllText).FirstOrDefault(c => c.Contains(text)) : null;
             }
+
+            return csv;
+        }
+
+        [Fact]
+        public void AnalyticsEventsReachTheEventHubAsCsv()
+        {
+            var store = Guid.NewGuid().ToString();
+            var since = DateTime.UtcNow.AddSeconds(-1);
+
+            new AnalyticsController(AnalyticsEvent.EventFeature.Migration).WriteCount("Stores", store, "Migrate", 3);
+
+            var csv = HubFileContaining(",Migration,Count,Stores," + store + ",Migrate,0,3", since);
 
             Assert.NotNull(csv);
             Assert.StartsWith("Time,Host,Service,RoleName", csv);
@@ -230,13 +242,18 @@ namespace Tests
         }
 
         [Fact]
-        public void TheServiceControllerRunsEachConfiguredInstance()
+        public void TheServiceControllerRunsEachConfiguredInstanceAndReportsTheCounters()
         {
+            var since = DateTime.UtcNow.AddSeconds(-1);
             var kernel = new StandardKernel(new GALLANIX.RALDEZO.Common.NinjectModule(), new BravoTro.Bcl.PerfCounters.NinjectModule());
 
-            kernel.Get<IServiceController>().Run(TimeSpan.FromSeconds(10));
+            using (var controller = kernel.Get<IServiceController>())
+            {
+                controller.Run(TimeSpan.FromSeconds(10));
 
-            Assert.Equal(new[] { "Counter#1/counting", "Counter/counting" }, CountingService.Ran.OrderByDescending(n => n.Length));
+                Assert.Equal(new[] { "Counter#1/counting", "Counter/counting" }, CountingService.Ran.OrderByDescending(n => n.Length));
+                Assert.NotNull(HubFileContaining(",PerfCounter,Count,CPU,", since));
+            }
         }
 
         private class Connection
@@ -283,8 +300,9 @@ namespace Tests
             var done = new ConcurrentBag<int>();
 
             new AsyncEnumeration(4, AsyncEnumeration.SchedulerType.LimitedConcurrencyLevelTaskScheduler).ForEach(Enumerable.Range(0, 20), done.Add);
+            new PriorityAsyncEnumeration(2, 4, AsyncEnumeration.SchedulerType.DefaultTaskScheduler, CancellationToken.None).ForEach(1, Enumerable.Range(20, 20), done.Add);
 
-            Assert.Equal(Enumerable.Range(0, 20), done.OrderBy(i => i));
+            Assert.Equal(Enumerable.Range(0, 40), done.OrderBy(i => i));
         }
     }
 }
