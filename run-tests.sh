@@ -3,6 +3,14 @@
 set -uo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+# Azurite's table service on 127.0.0.1:10002 (UseDevelopmentStorage=true) for 002's analytics,
+# unless it already runs.
+if command -v azurite-table >/dev/null 2>&1 && ! (exec 3<>/dev/tcp/127.0.0.1/10002) 2>/dev/null; then
+    azurite_data=$(mktemp -d)
+    azurite-table --tableHost 127.0.0.1 --tablePort 10002 --location "$azurite_data" --silent &
+    azurite_pid=$!
+    trap 'kill "$azurite_pid" 2>/dev/null; rm -rf "$azurite_data"' EXIT
+fi
 dotnet build OutlookAssistant.sln -c Release -nologo -v q || exit 1
 log=$(mktemp)
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/Tests.dll -noshadow "$@" | tee "$log"
