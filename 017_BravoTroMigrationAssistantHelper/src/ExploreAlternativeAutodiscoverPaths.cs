@@ -2,14 +2,8 @@ using GALLANIX.Common.Types;
 using GALLANIX.Common.Types.Autodiscover;
 using GALLANIX.Common.Types.Constants;
 using GALLANIX.Common.Types.Interfaces;
-using GALLANIX.Common.Types.Utils;
 using GALLANIX.RALDEZO.Common.Net;
-using GALLANIX.RALDEZO.Common.Types;
-using GALLANIX.RALDEZO.Common.Utils;
 using GALLANIX.RALDEZO.EventManagement;
-using GALLANIX.RALDEZO.EventManagement.LogModels;
-using GALLANIX.RALDEZO.EventManagement.Poster;
-using GALLANIX.RALDEZO.EventManagement.WebApi;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using CYDATIA.Client.Events;
 using System;
@@ -30,7 +24,7 @@ namespace BravoTro.MigrationAssistant.Helpers
     {
         public IAutodiscoverVectorRequest Request { get; set; }
         public ExploreAlternativeAutodiscoverPaths(
-            Constants.AutodiscoverOrigin target,
+            AutodiscoverOrigin target,
             IAutodiscoverVectorRequest request,
             bool testAutodiscover,
             Func<List<string>> acquireAddresses,
@@ -112,7 +106,7 @@ namespace BravoTro.MigrationAssistant.Helpers
         public bool TestAutodiscover { get; set; }
         public List<string> Addresses { get; set; }
         public List<IAutodiscoverVectorResponse> Responses { get; set; }
-        public Constants.AutodiscoverOrigin AutodiscoverType { get; set; }
+        public AutodiscoverOrigin AutodiscoverType { get; set; }
 
         /// <summary>
         /// Any exception from the work becomes one extra response carrying it, and WorkDone is set

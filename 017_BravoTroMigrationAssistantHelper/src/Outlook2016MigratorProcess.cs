@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Common.Models;
-using BravoTro.MigrationAssistant.Common.Strings;
 using System.Windows.Forms;
 
 namespace BravoTro.MigrationAssistant.Helpers

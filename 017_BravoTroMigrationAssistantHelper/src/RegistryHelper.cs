@@ -220,7 +220,7 @@ namespace BravoTro.MigrationAssistant.Helpers
         /// <summary>
         /// The writable argument is not used.
         /// </summary>
-        public static RegistryKey CurrentUserRegistryKey(bool writable)
+        public static RegistryKey CurrentUserRegistryKey(bool writable = false)
         {
             return Registry.CurrentUser;
         }

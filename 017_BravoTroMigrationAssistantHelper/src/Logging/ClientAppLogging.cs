@@ -38,6 +38,30 @@ namespace BravoTro.MigrationAssistant.Helpers.Logging
             }
         }
 
+        /// <summary>
+        /// The event id given by name, as the migration engine passes it.
+        /// </summary>
+        public static void Log(string message, Exception ex, int logEventId)
+        {
+            Log(message, ex, TraceEventType.Error, logEventId);
+        }
+
+        /// <summary>
+        /// The event id as a member of an event id enum; its number is logged.
+        /// </summary>
+        public static void Log(string message, TraceEventType eventType, Enum logEventId)
+        {
+            Log(message, eventType, Convert.ToInt32(logEventId));
+        }
+
+        /// <summary>
+        /// The event id as a member of an event id enum; its number is logged.
+        /// </summary>
+        public static void Log(string message, Exception ex, TraceEventType eventType, Enum logEventId)
+        {
+            Log(message, ex, eventType, Convert.ToInt32(logEventId));
+        }
+
         /// <remarks>Logging is secondary, should not throw an exception, breaking the normal application workflow.</remarks>
         public static void LogExceptionStack(string message, Exception ex, TraceEventType eventType = TraceEventType.Error, int eventId = 0)
         {

@@ -10,7 +10,6 @@ using GALLANIX.RALDEZO.EventManagement;
 using BravoTro.MigrationAssistant.Common.Constants;
 
 using CYDATIA.Client.Events.Model;
-using CYDATIA.Client.Events.Types;
 
 #endregion //Using Directives
 

@@ -31,7 +31,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
                     var mr = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
                     var ms = new MutexSecurity();
                     ms.AddAccessRule(mr);
-                    _mutexLock.SetAccessControl(ms);
+                    try { _mutexLock.SetAccessControl(ms); } catch (PlatformNotSupportedException) { } // no ACLs on named mutexes under Mono
                 }
 
                 return _mutexLock;
@@ -430,7 +430,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
 
             try
             {
-                byte[] clearBytes = ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine);
+                byte[] clearBytes = ProtectedData.Unprotect(encryptedBytes, null, scope);
                 return Encoding.UTF8.GetString(clearBytes);
             }
             catch (Exception ex)

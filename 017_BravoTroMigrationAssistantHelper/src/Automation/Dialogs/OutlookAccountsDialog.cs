@@ -8,7 +8,6 @@ namespace BravoTro.MigrationAssistant.Helpers.Automation.Dialogs
     using Properties;
     using BravoTro.MigrationAssistant.Helpers.SystemHelpers;
     using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
-    using BravoTro.MigrationAssistant.Helpers.Listeners;
     using BravoTro.MigrationAssistant.Common.Constants;
     using CYDATIA.Client.Events.Model;
     using System.Linq;

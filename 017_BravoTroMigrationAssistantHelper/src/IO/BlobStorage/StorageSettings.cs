@@ -8,7 +8,10 @@ namespace BravoTro.MigrationAssistant.Helpers.IO.BlobStorage
         {
             get
             {
-                return string.Format("DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1}",
+                // The StorageConnectionString app setting, when given, names the account instead
+                // (e.g. a local emulator).
+                return System.Configuration.ConfigurationManager.AppSettings["StorageConnectionString"]
+                    ?? string.Format("DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1}",
                     ServiceName, ServiceKey);
             }
         }

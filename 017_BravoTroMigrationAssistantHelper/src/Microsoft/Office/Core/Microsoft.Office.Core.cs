@@ -90,7 +90,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Automation {
         bool IsBlockingDialog(AutomationElement window, out AutomationElement buttonToClick, StringBuilder sb);
         bool IsCredentialsDialog(AutomationElement window, string sUserName, string outlookVersion);
         bool SelectAccountAndSubmit(AutomationElement credentialsDialog, string username, string password, string outlookVersion, bool checkRememberCredentialsCheckBox);
-        bool SubmitCredentials(AutomationElement credentialsDialog, string username, string password, string outlookVersion, bool checkRememberCredentialsCheckBox);
+        bool SubmitCredentials(AutomationElement credentialsDialog, string username, string password, string outlookVersion = "", bool checkRememberCredentialsCheckBox = false);
     }
 }
 

@@ -1,5 +1,6 @@
 using Ninject.Infrastructure.Language;
 using BravoTro.MigrationAssistant.Common.Constants;
+using BravoTro.MigrationAssistant.Helpers.Storage;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +26,14 @@ namespace BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.Pers
             InProcess,
             Errored,
             Skipped,
-            Completed
+            Completed,
+
+            // The names the client's screens use for the same states.
+            Idle = Pending,
+            NotStarted = Pending,
+            InProgress = InProcess,
+            Problem = Errored,
+            Done = Completed
         }
 
         public static bool Encrypted { get { return ApplicationConstants.LocalFiles.ClientStateDataXMLFile.Encrypt && AppSettings.EncryptData; } }

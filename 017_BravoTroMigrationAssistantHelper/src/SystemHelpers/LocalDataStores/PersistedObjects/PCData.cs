@@ -1,4 +1,5 @@
 using BravoTro.MigrationAssistant.Common.Constants;
+using BravoTro.MigrationAssistant.Helpers.Storage;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using System;
 using System.Runtime.Serialization;
