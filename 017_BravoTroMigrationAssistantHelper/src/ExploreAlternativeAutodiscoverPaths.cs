@@ -89,7 +89,7 @@ namespace BravoTro.MigrationAssistant.Helpers
                         autodiscoverResult = new AutodiscoverResultBase
                         {
                             TargetUrl = address,
-                            AutodiscoverFinalResult = AutodiscoverResult.False,
+                            AutodiscoverFinalResult = AutodiscoverResult.FailureOther,
                             ExpectedProxy = Request.ExpectedProxy,
                             ExpectedServer = Request.ExpectedServer,
                             AutodiscoverType = AutodiscoverType,

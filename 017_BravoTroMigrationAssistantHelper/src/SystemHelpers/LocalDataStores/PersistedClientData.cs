@@ -179,7 +179,7 @@ namespace BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores
             lock (lockReadWrite)
             {
 
-                var data = StorageHelper.GetStoreDataFromFile<ClientMigrationData>(ClientMigrationDataFilePath, SKUserData.Encrypted, false);
+                var data = StorageHelper.GetStoreDataFromFile<ClientMigrationData>(ClientMigrationDataFilePath, ClientMigrationData.Encrypted, false);
                 if (data == null)
                 {
                     ClientAppLogging.Log(string.Format("Create empty ClientMigrationData object. The file '{0}' could not be read.", ClientMigrationDataFilePath), TraceEventType.Warning);
@@ -206,7 +206,7 @@ namespace BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores
         {
             lock (lockReadWrite)
             {
-                var data = StorageHelper.GetStoreDataFromFile<ClientStateData>(ClientStateDataFilePath, SKUserData.Encrypted, false);
+                var data = StorageHelper.GetStoreDataFromFile<ClientStateData>(ClientStateDataFilePath, ClientStateData.Encrypted, false);
                 if (data == null)
                 {
                     ClientAppLogging.Log(string.Format("Create empty ClientStateData object. The file '{0}' could not be read.", ClientStateDataFilePath), TraceEventType.Warning);
