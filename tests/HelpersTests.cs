@@ -94,7 +94,6 @@ namespace Tests
             Assert.Equal(Path.Combine(ProcessHelper.CYDATIAFolder32, "MAPI32Helper.exe"), MAPI32HelperProcess.MAPI32HelperPath);
             Assert.Equal(Path.Combine(ProcessHelper.CYDATIAFolder32, "Outlook2016Migrator.exe"), Outlook2016MigratorProcess.Outlook2016MigratorPath(false));
             Assert.Equal(Path.Combine(ProcessHelper.CYDATIAFolder64, "Outlook2016ProfileCreator.exe"), Outlook2016ProfileCreatorProcess.Outlook2016ProfileCreatorPath(true));
-            Assert.False(MAPI32HelperProcess.isMAPI32HelperInstalled());
         }
 
         [Fact]

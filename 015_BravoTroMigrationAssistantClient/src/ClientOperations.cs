@@ -521,7 +521,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
                     var currentSID = CurrentUserSID;
                     var homePath = CurrentUserRootFolder;
 
-                    var pathFromRegistry = OfficeHelper.SafeGetProfilePathForSid(currentSID, homePath);
+                    var pathFromRegistry = RegistryHelper.SafeGetProfilePathForSid(currentSID, homePath);
 
                     userData.AppDataFolderPath = userData.Folder;
                     userData.SID = currentSID;
@@ -672,7 +672,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
                     }
                     var currentSID = CurrentUserSID;
                     var homePath = CurrentUserRootFolder;
-                    var pathFromRegistry = OfficeHelper.SafeGetProfilePathForSid(currentSID, homePath);
+                    var pathFromRegistry = RegistryHelper.SafeGetProfilePathForSid(currentSID, homePath);
 
                     userData.AppDataFolderPath = userData.Folder;
                     userData.SID = currentSID;
