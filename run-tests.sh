@@ -14,6 +14,11 @@ if command -v azurite-table >/dev/null 2>&1 && ! (exec 3<>/dev/tcp/127.0.0.1/100
     trap 'kill "$azurite_pid" 2>/dev/null; rm -rf "$azurite_data"' EXIT
 fi
 dotnet build OutlookAssistant.sln -c Release -nologo -v q || exit 1
+# Give a just-started Azurite up to 30 s to listen.
+for _ in $(seq 30); do
+    [ -z "${azurite_pid:-}" ] || (exec 3<>/dev/tcp/127.0.0.1/10002) 2>/dev/null && break
+    sleep 1
+done
 log=$(mktemp)
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/Tests.dll -noshadow "$@" | tee "$log"
 status=${PIPESTATUS[0]}
