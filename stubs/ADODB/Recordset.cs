@@ -1,5 +1,5 @@
-// Plain stand-in of ADODB for this machine, written from the project's callers: the forward-only
-// recordset that the Outlook MAPI stand-in's MAPITable.ExecSQL returns (rows of named fields).
+// Plain stand-in of Outlook's MAPI (ADODB) for this machine, written from the project's callers: the
+// forward-only recordset that a MAPI table's ExecSQL returns (rows of named fields).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;

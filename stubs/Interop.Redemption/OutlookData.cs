@@ -79,6 +79,33 @@ namespace Redemption
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, JsonConvert.SerializeObject(value, Settings));
+            lock (Loaded)
+            {
+                if (Loaded.ContainsKey(path))
+                    Loaded[path] = Tuple.Create(File.GetLastWriteTimeUtc(path), value);
+            }
+        }
+
+        private static readonly Dictionary<string, Tuple<DateTime, object>> Loaded = new Dictionary<string, Tuple<DateTime, object>>();
+
+        /// <summary>
+        /// Profiles and stores are read once and shared by the objects that show them, so that one
+        /// object's save keeps another's changes; a file changed by someone else is read again.
+        /// </summary>
+        private static T ReadShared<T>(string path) where T : class
+        {
+            if (!File.Exists(path))
+                return null;
+            lock (Loaded)
+            {
+                DateTime written = File.GetLastWriteTimeUtc(path);
+                if (!Loaded.TryGetValue(path, out Tuple<DateTime, object> loaded) || loaded.Item1 != written)
+                {
+                    loaded = Tuple.Create(written, (object)Read<T>(path));
+                    Loaded[path] = loaded;
+                }
+                return (T)loaded.Item2;
+            }
         }
 
         /// <summary>
@@ -111,7 +138,7 @@ namespace Redemption
         {
             if (string.IsNullOrEmpty(name))
                 return null;
-            ProfileData profile = Read<ProfileData>(Path.Combine(ProfilesFolder, name, "profile.json"));
+            ProfileData profile = ReadShared<ProfileData>(Path.Combine(ProfilesFolder, name, "profile.json"));
             if (profile != null)
                 profile.Name = name;
             return profile;
@@ -128,7 +155,7 @@ namespace Redemption
                 throw new ArgumentException("The profile " + name + " already exists", nameof(name));
             ProfileData profile = new ProfileData { Name = name };
             profile.Save();
-            return profile;
+            return LoadProfile(name);
         }
 
         internal static void SetDefaultProfile(string name)
@@ -156,6 +183,7 @@ namespace Redemption
         {
             StoreData store = new StoreData { Id = Guid.NewGuid().ToString("N").ToUpperInvariant(), Name = name, Kind = kind };
             store.Save();
+            store = LoadStore(store.Id);
             string ipm = Path.Combine(store.FoldersPath, IpmSubtree);
             WriteFolder(ipm, new FolderData());
             foreach (var folder in DefaultFolders)
@@ -165,7 +193,7 @@ namespace Redemption
 
         internal static StoreData LoadStore(string id)
         {
-            StoreData store = Read<StoreData>(Path.Combine(StoresFolder, id ?? string.Empty, "store.json"));
+            StoreData store = ReadShared<StoreData>(Path.Combine(StoresFolder, id ?? string.Empty, "store.json"));
             if (store != null)
                 store.Id = id;
             return store;
