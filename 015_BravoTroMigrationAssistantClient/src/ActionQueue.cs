@@ -11,7 +11,6 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
-using BravoTro.MigrationAssistant.Helpers.Settings;
 
 namespace BravoTro.MigrationAssistant.ClientFramework
 {
@@ -91,7 +90,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
                     // Each cancelled action is reported as failed with the given reason. The store
                     // is saved after every removal, so the saved queue stays in step with the
                     // reports.
-                    _serviceOperations.ReportCompletedAction(queuedAction, result);
+                    _serviceOperations.ReportCompletedAction(queuedAction, result, 0);
                     PersistedClientData.UpdateStoreData(serviceActivityDataInMemory);
                 }
             }
@@ -175,7 +174,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
                             {
                                 Status = message
                             };
-                            _serviceOperations.ReportCompletedAction(nextAction, result);
+                            _serviceOperations.ReportCompletedAction(nextAction, result, 0);
                         }
                         else
                         {

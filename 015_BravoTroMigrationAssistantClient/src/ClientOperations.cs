@@ -969,7 +969,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
                 iWebRequestObj.PCToken = this.GetPCToken();
                 iWebRequestObj.UserToken = this.GetUserToken();
                 iWebRequestObj.EmailAccounts = new EmailAccountCollection();
-                var configurationSettings = _ClientMigrationData.MigrationSettings.ConfigurationSettings;
+                var configurationSettings = ClientMigrationDataInMemory.MigrationSettings.ConfigurationSettings;
 
                 ClientAppLogging.Log("Get config settings.",TraceEventType.Verbose);
                 if(configurationSettings.NonMigratingAccounts?.Count > 0) {

@@ -9,9 +9,7 @@ using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.Storage;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
-using BravoTro.MigrationAssistant.ObjectModels;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.WebServiceObjects.InteropEnumerations;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -49,7 +47,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         public volatile List<ActionResult> actionResultQueue;
         private string DotNetFile = @"C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Design.dll";
         private string DotNetFilePatchRequired = "3023215";
-        private Guid BundleUpgradeCode = new Guid("{00755CBC-C42C-4E7F-9816-B4A5797BE8FC}");
+        internal static readonly Guid BundleUpgradeCode = new Guid("{00755CBC-C42C-4E7F-9816-B4A5797BE8FC}");
 
         public event EventHandler OnUnsupportedOutlookFound;
 

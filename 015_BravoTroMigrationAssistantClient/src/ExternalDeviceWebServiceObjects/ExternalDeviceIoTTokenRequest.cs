@@ -1,0 +1,13 @@
+using System.Runtime.Serialization;
+using BravoTro.MigrationAssistant.WebServiceObjects;
+
+namespace BravoTro.MigrationAssistant.ExternalDeviceWebServiceObjects
+{
+    /// <summary>
+    /// Asks the external device events web service for an IoT token of an external device.
+    /// </summary>
+    [DataContract(Namespace = "")]
+    public class ExternalDeviceIoTTokenRequest : RequestMessage
+    {
+    }
+}
