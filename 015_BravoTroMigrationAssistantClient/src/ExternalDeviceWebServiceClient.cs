@@ -4,6 +4,7 @@ using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.ExternalDeviceWebServiceObjects;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
+using BravoTro.MigrationAssistant.WebServiceObjects;
 
 namespace BravoTro.MigrationAssistant.ClientFramework
 {
