@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using GALLANIX.Common.Types;
-using BravoTro.MigrationAssistant.Helpers.SettingsHelpers;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
 using UpdateArgs = MigrationEngine.UpdateArgs;
 

@@ -1,25 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using Archive2PST;
 using GALLANIX.Common.Types;
-using GALLANIX.Common.Types.Settings;
 using Redemption;
-using BravoTro.MigrationAssistant.ClientFramework.Settings;
-using BravoTro.MigrationAssistant.Common.Diagnostics;
-using BravoTro.MigrationAssistant.Common.EmailParsing;
-using static Redemption.CdoDefaultFolders;
-using GALLANIX.Common.Types.Common;
-using ItemTypeEnum = Domain.ItemTypeEnum;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using RDOFid = Redemption.RDOFolderID;
-using BravoTro.MigrationAssistant.WebServiceObjects.Objects.DataObjects;
 using BravoTro.MigrationAssistant.Helpers.IO;
-using MigrationSettings = BravoTro.MigrationAssistant.ClientFramework.Settings.MigrationSettings;
-using GALLANIX.Common.Types.Common.EmailParsing;
-using BravoTro.MigrationAssistant.ClientFramework.Common;
-using BravoTro.MigrationAssistant.Common.EmailParsing.Export;
-using CV.Version._1.Builders;
 
 namespace MigrationEngine
 {

@@ -6,7 +6,7 @@ namespace MigrationEngine
     using System.Linq;
     using System.Text;
     using CVCommonTypes = global::GALLANIX.Common.Types;
-    using Domain.Model;
+    using global::Domain.Model;
     using Redemption;
     using BravoTro.MigrationAssistant.ClientFramework;
     using BravoTro.MigrationAssistant.Common;

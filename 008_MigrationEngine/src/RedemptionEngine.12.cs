@@ -1,26 +1,18 @@
 namespace MigrationEngine
 {
-    using GALLANIX.Common.Helpers;
     using GALLANIX.Common.Types;
-    using GALLANIX.RALDEZO.Common.Constants;
     using Domain;
-    using Domain.Model;
+    using global::Domain.Model;
     using Microsoft.Win32;
-    using MigrationEngine.Reporting;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
     using System.Text;
-    using BravoTro.MigrationAssistant.ClientFramework.Constants;
     using BravoTro.MigrationAssistant.Helpers.Logging;
-    using BravoTro.MigrationAssistant.Helpers.Helpers;
-    using BravoTro.MigrationAssistant.Helpers.Helpers.Registry;
-    using BravoTro.MigrationAssistant.Interfaces.Manager;
     using BravoTro.MigrationAssistant.WebServiceObjects;
     using BravoTro.MigrationAssistant.Common;
     using BravoTro.MigrationAssistant.Common.Constants;
-    using BravoTro.MigrationAssistant.WebServiceObjects.Options;
     using Common;
 
     public partial class RedemptionEngine : IMigrationEngine, IProgressReporter

@@ -9,7 +9,6 @@ using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Common.Properties;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.Services.WebService;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using System;
 using System.Diagnostics;

@@ -5,11 +5,8 @@ using System.Diagnostics;
 
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Helpers;
-using BravoTro.MigrationAssistant.WebServiceObjects.Utilities;
 using Common;
-using OutlookMAPIHelper;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using MigrationEngine.EmailAddressTypes;
 using ProfMan;
 
 namespace MigrationEngine
@@ -162,7 +159,7 @@ namespace MigrationEngine
                                         try
                                         {
                                             Service serv = p.Services[j];
-                                            sb.AppendLine(this.GetProperyListOnProviders(serv, isConnectionPoint));
+                                            sb.AppendLine(GetProperyListOnProviders(serv, isConnectionPoint));
                                         }
                                         catch (Exception exS)
                                         {

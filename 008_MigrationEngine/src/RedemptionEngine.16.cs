@@ -5,14 +5,9 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using GALLANIX.Common.Types;
 using Microsoft.Win32;
-using MigrationEngine.DataBase;
-using MigrationEngine.Items;
-using MigrationEngine.Presentation;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using WebServiceInt.Migration;
-using Relog = MigrationEngine.Helpers.Relog;
 
 namespace MigrationEngine
 {

@@ -431,7 +431,7 @@ namespace MigrationEngine
                         }
                         else
                         {
-                            if (this.SafeIsProfileDefault(targetProfile) == true)
+                            if (SafeIsProfileDefault(targetProfile) == true)
                             {
                                 reason = "Exception adding the new office 365 Outlook profile because it apparently already exists and is the default.";
                                 ClientAppLogging.Log(reason, aex, TraceEventType.Error, 757575);

@@ -1,12 +1,8 @@
 using Newtonsoft.Json;
 using ProfMan;
 using Redemption;
-using SKYPE4COMLib;
-using BravoTro.CV.Licensing.Apis;
-using Common.Constants;
+using static Common.Constants;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.MigrationRunFiles;
-using BravoTro.MigrationAssistant.Helpers.Utilities;
 using BravoTro.MigrationAssistant.Common.Properties;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using System;
@@ -21,13 +17,8 @@ using System.Windows.Forms;
 
 namespace MigrationEngine
 {
-    using GALLANIX.RALDEZO.Common.Roles;
-    using Domain.Outlook;
-    using Domain.Roles;
     using Redemption;
-    using BravoTro.CV.Mailbox;
     using System.Runtime.CompilerServices;
-    using BravoTro.MigrationAssistant.Common.Reports;
     using BravoTro.MigrationAssistant.Common;
 
     public partial class RedemptionEngine : IMigrationEngine, IProgressReporter
@@ -166,12 +157,12 @@ namespace MigrationEngine
                         System.Diagnostics.TraceEventType.Verbose);
                     // The "as int?" cast gives null when the value is missing or is not an int, so
                     // resourceFlags may be null below.
-                    int? resourceFlags = this.GetProviderValue(provider, MAPITags.PR_RESOURCE_FLAGS)as int?;
+                    int? resourceFlags = GetProviderValue(provider, MAPITags.PR_RESOURCE_FLAGS)as int?;
                     switch (provider.ResourceType)
                     {
                         case 33: //Private Exchange Store
-                            int? openFlags = this.GetProviderValue(provider, MAPITags.PR_PROFILE_OPEN_FLAGS) as int?;
-                            int? providerType = this.GetProviderValue(provider, MAPITags.PR_PROFILE_TYPE) as int?;
+                            int? openFlags = GetProviderValue(provider, MAPITags.PR_PROFILE_OPEN_FLAGS) as int?;
+                            int? providerType = GetProviderValue(provider, MAPITags.PR_PROFILE_TYPE) as int?;
                             ClientAppLogging.Log(string.Format("MSEMS Store: '{0}' - '{1}' OpenFlags '{2}' ProfileType '{3}' ResourceFlags '{4}'",
                         provider.ServiceName, providerDisplayName, openFlags, providerType, resourceFlags),
                         System.Diagnostics.TraceEventType.Verbose);
@@ -499,7 +490,7 @@ namespace MigrationEngine
                     ClientAppLogging.Log($"Provider# {j} '{providerDisplayName}' ResourceType:'{provider.ResourceType.ToString()}' ServiceName:'{provider.ServiceName}'",
                         System.Diagnostics.TraceEventType.Verbose);
 
-                    int? resourceFlags = this.GetProviderValue(provider, MAPITags.PR_RESOURCE_FLAGS) as int?;
+                    int? resourceFlags = GetProviderValue(provider, MAPITags.PR_RESOURCE_FLAGS) as int?;
                     switch (provider.ResourceType)
                     {
                         // Private Exchange Store

@@ -1,4 +1,3 @@
-using ClientEditorLogicLayer;
 using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
@@ -13,22 +12,11 @@ using System.Threading;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common.Properties;
 using BravoTro.MigrationAssistant.Helpers;
-using BravoTro.MigrationAssistant.Helpers.FilesAndSchema;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.Modals;
-using BravoTro.MigrationAssistant.Helpers.PS;
-using BravoTro.MigrationAssistant.Helpers.ServerAccess;
-using BravoTro.MigrationAssistant.Helpers.SharedValues;
-using BravoTro.MigrationAssistant.Helpers.SharedValues.EmailData;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
-using BravoTro.MigrationAssistant.Helpers.UI;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.WebServiceObjects.EmailData;
-using utilZ = BravoTro.MigrationAssistant.Helpers.BravoTroUtilityFunctions;
-using testFx = BravoTro.MigrationAssistant.Helpers.WorkstationTests.Diagnostics;
-using reportFx = BravoTro.MigrationAssistant.Helpers.UI.DataGridOperations;
 
 namespace MigrationEngine {
     public partial class RedemptionEngine : IMigrationEngine, IProgressReporter {

@@ -4,16 +4,9 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Common;
-using Common.Types;
 using Redemption;
-using BravoTro.MigrationAssistant.Common.Helpers;
-using BravoTro.MigrationAssistant.Common.Types;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Interfaces;
-using BravoTro.MigrationAssistant.ServiceContract;
-using StoreProgress = BravoTro.MigrationAssistant.WebServiceObjects.StoreProgress;
-using BravoTro.MigrationAssistant.WebServiceObjects.Logging;
 using OutlookItem = Microsoft.Office.Interop.Outlook.OlItemType;
 
 namespace MigrationEngine

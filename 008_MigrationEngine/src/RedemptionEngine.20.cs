@@ -478,7 +478,7 @@ namespace MigrationEngine
                             ClientAppLogging.Log(
                                 String.Format("Profile '{0}' CacheMode is currently: {1}, but will be reconfigured to be: {2}",
                                 destProfileName,
-                                destCachedModeIsOn.NullableValueString(),
+                                LoggingHelper.NullableValueString(destCachedModeIsOn),
                                 configCacheModeOff ? "On" : "Off")
                                 , TraceEventType.Verbose);
                         }

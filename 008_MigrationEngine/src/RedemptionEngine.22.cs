@@ -1,19 +1,12 @@
-using Autofac;
 using GALLANIX.Common.Types;
-using CV.GUI.WinForms.Utilities;
-using CV.GUI.WinForms.Utilities.TaskProcessing;
-using CV.GUI.WinForms.Utilities.TaskProcessing.Interfaces;
 using GALLANIX.RALDEZO.Common;
 using Domain;
 using Redemption;
 using BravoTro.MigrationAssistant.ClientFramework;
-using BravoTro.MigrationAssistant.ClientFramework.AdalAuthentication;
 using BravoTro.MigrationAssistant.Common;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.WebServiceObjects.DataContracts;
-using BravoTro.MigrationAssistant.WebServiceObjects.Resource.String;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -25,8 +18,6 @@ using System.Security;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Windows.Forms;
-using static Domain.DomainInternals;
-using static Domain.DomainEvents;
 
 namespace MigrationEngine
 {

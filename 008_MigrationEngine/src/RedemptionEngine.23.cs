@@ -1,24 +1,19 @@
 using System;
 using System.Collections.Generic;
 using BravoTro.MigrationAssistant.ClientFramework;
-using BravoTro.MigrationAssistant.Common.Actions;
 using GALLANIX.Common.Types;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.ClientFramework.SystemHelpers;
 using System.Diagnostics;
-using BravoTro.MigrationAssistant.ClientFramework.Model;
-using BravoTro.MigrationAssistant.Helpers.FileSystem;
 using BravoTro.MigrationAssistant.Common.Constants;
-using BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions;
+using static BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions;
 using System.Threading;
 using BravoTro.MigrationAssistant.Helpers;
-using BravoTro.MigrationAssistant.Helpers.UnSafeNative;
 using BravoTro.MigrationAssistant.Common.Properties;
 using Redemption;
-using BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
+using static BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
 
 namespace MigrationEngine
 {

@@ -7,7 +7,6 @@ namespace MigrationEngine
     using BravoTro.MigrationAssistant.Helpers;
     using BravoTro.MigrationAssistant.Helpers.Automation;
     using BravoTro.MigrationAssistant.Helpers.Automation.Dialogs;
-    using BravoTro.MigrationAssistant.Helpers.DataObjects;
     using BravoTro.MigrationAssistant.Helpers.Logging;
     using BravoTro.MigrationAssistant.Helpers.SystemHelpers;
     using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
@@ -21,7 +20,7 @@ namespace MigrationEngine
     using System.Threading;
     using WebServiceConstants = BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants;
 
-    public partial class RedemptionEngine : GALLANIX.RALDEZO.Common.MigrationEngine.IMigrationEngine, GALLANIX.RALDEZO.Common.MigrationEngine.IProgressReporter
+    public partial class RedemptionEngine : IMigrationEngine, IProgressReporter
     {
         /// <summary>
         /// Copies every source category into the destination, then marks the category whose name
@@ -661,7 +660,7 @@ namespace MigrationEngine
                     if (loading)
                     {
 #                       pragma warning disable 618
-                        List<IDialog> ListDialogs = _dialogSearchHelper.FindAndHandlePopupDialogs(ConfigurationSettings.UserName365, m_strPasswordForDestinationProfile);
+                        List<IDialog> ListDialogs = new List<IDialog>(_dialogSearchHelper.FindAndHandlePopupDialogs(ConfigurationSettings.UserName365, m_strPasswordForDestinationProfile));
                         foreach (IDialog dlg in ListDialogs)
                         {
                             if (dlg.GetType() == typeof(MicrosoftSsoDialog) || dlg.GetType() == typeof(WorkOrSchoolDialog) || dlg.GetType() == typeof(OutlookAccountsDialog))

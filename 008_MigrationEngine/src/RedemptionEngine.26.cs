@@ -5,12 +5,10 @@ using System.Threading;
 using GALLANIX.Common.Types;
 using MigrationEngine.Arguments;
 using Redemption;
-using BravoTro.Cloud.Migration.Library.WebServicesLibrary;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.Processes;
 using Application = Microsoft.Office.Interop.Outlook.Application;
 using System.Runtime.InteropServices;
 using DetailedResults = GALLANIX.Common.Types.DetailedResults;
@@ -244,7 +242,7 @@ namespace MigrationEngine
         /// subscribed, only the log line is written. The percent is written with the P0 format, so
         /// callers pass a fraction: 0.25 is logged as "25 %".
         /// </summary>
-        private void UpdateProgress(string currentTask, double currentPercent = 0, int currentTaskNamber = 1, int totalNumberOfTasks = 10, bool bringToFront = false, bool nolog = false)
+        private void UpdateProgress(string currentTask, double currentPercent = 0, int currentTaskNamber = 1, int totalNumberOfTasks = 10, bool bringToFront = false, bool nolog = false, bool incrementProgress = false, bool progressIsIntermediate = false)
         {
 
             if (OnUpdate != null)
@@ -269,7 +267,7 @@ namespace MigrationEngine
         /// <summary>
         /// Unlike UpdateProgress, this always logs, whether or not anyone is subscribed.
         /// </summary>
-        private void UpdateMilestones(string message, bool passed, bool bringToFront)
+        private void UpdateMilestones(string message, bool? passed = null, bool bringToFront = false)
         {
 
             if (OnMilestone != null)

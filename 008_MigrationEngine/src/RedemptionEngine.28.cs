@@ -1,38 +1,17 @@
 using System;
 using System.Diagnostics;
-using ADODB_CV;
 using ADODB;
-using CommonInterfaces;
 using GALLANIX.Common.Types;
-using Domain.Extensions;
 using global::Common;
-using BravoTro.MigrationAssistant.Helpers.Environment;
 using MigrationEngine.Arguments;
 using MigrationEngine.Domain;
-using MigrationEngine.Handlers;
-using MigrationEngine.Providers;
-using Microsoft.Practices.Prism.Logging;
 using Microsoft.Win32;
 using Redemption;
 using ProfMan;
 using RDO = Redemption;
-using Prop = BravoTro.MigrationAssistant.Helpers.Values.PropertyHelpers.Properties;
-using Time = BravoTro.MigrationAssistant.Helpers.Values.TimeHelpers;
-using Error = BravoTro.MigrationAssistant.Helpers.Values.Error;
-using Func = BravoTro.MigrationAssistant.Helpers.Values.Functions;
-using FieldValues = GALLANIX.RALDEZO.Common.Fields.FieldValues;
-using FilterHelpers = GALLANIX.Common.Types.FilterHelpers;
-using MAPITags = BravoTro.MigrationAssistant.Helpers.Values.MAPITags;
 using ClientAppLogging = BravoTro.MigrationAssistant.Helpers.Logging.ClientAppLogging;
-using MigrationSettingsHelper = BravoTro.MigrationAssistant.Helpers.SettingsHelpers.MigrationSettingsHelper;
-using AppSettingsHelper = BravoTro.MigrationAssistant.Helpers.SystemHelpers.AppSettingsHelper;
-using MigrationTypeNames = BravoTro.MigrationAssistant.WebServiceObjects.MigrationTypeNames;
 using Profile = ProfMan.Profile;
-using ProsDBData = BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects.ProsDBData;
-using PulsedPST = BravoTro.MigrationAssistant.Helpers.SettingsHelpers.PulsedPST;
 using EmailData = BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects.EmailData;
-using EnvironmentHelper = BravoTro.MigrationAssistant.Helpers.Environment.EnvironmentHelper;
-using MigrationSourceType = BravoTro.MigrationAssistant.WebServiceObjects.MigrationSourceType;
 
 namespace MigrationEngine
 {

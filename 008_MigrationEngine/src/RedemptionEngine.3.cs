@@ -1,29 +1,14 @@
 using System;
 using System.Diagnostics;
-using Annotations;
 using Redemption;
-using Redemption.API;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common;
-using BravoTro.MigrationAssistant.Common.Attributes;
-using BravoTro.MigrationAssistant.Common.MessageHandlers;
-using BravoTro.MigrationAssistant.Common.WebProxy;
 using BravoTro.MigrationAssistant.Helpers;
-using BravoTro.MigrationAssistant.Helpers.AnalyticsCollectionHelper;
-using BravoTro.MigrationAssistant.Helpers.BatchMessageHandlers;
-using BravoTro.MigrationAssistant.Helpers.ClientConfigurationSettingsValidator;
-using BravoTro.MigrationAssistant.Helpers.Crypto;
-using BravoTro.MigrationAssistant.Helpers.ErrorsAndWarnings;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
-using BravoTro.MigrationAssistant.Helpers.SystemHelpers.OutlookInterop;
-using BravoTro.MigrationAssistant.Helpers.SystemHelpers.OutlookInterop.RedemptionInterop;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using Domain.Model.MigrationEngine.Redemption.Imap;
-using MigrationEngine.ImapClientHelper;
 using Common;
-using GALLANIX.RALDEZO.Redemption;
 
 
 namespace MigrationEngine
@@ -142,6 +127,86 @@ namespace MigrationEngine
             }
             // Reached only when the open check failed, so this always returns false.
             return validateDestinationProfileCanBeOpenedResult;
+        }
+
+        /// <summary>
+        /// Logs on to the destination profile and opens its default store; on failure the reason
+        /// says why.
+        /// </summary>
+        private bool ValidateDestinationProfileCanBeOpened(ConfigurationSettings configurationSettings, ref string reason)
+        {
+            RDOSession session = null;
+            try
+            {
+                session = RedemptionLoader.new_RDOSession();
+                session.Logon(configurationSettings.ProfileName);
+                RDOStore store = session.Stores.DefaultStore;
+                if (store == null)
+                {
+                    reason = string.Format("The destination profile '{0}' has no default store", configurationSettings.ProfileName);
+                    return false;
+                }
+                SafeReleaseComObject(store);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                reason = string.Format("The destination profile '{0}' cannot be opened: {1}", configurationSettings.ProfileName, ex.Message);
+                ClientAppLogging.Log(reason, ex, TraceEventType.Error, 7575757);
+                return false;
+            }
+            finally
+            {
+                if (session != null)
+                {
+                    SafeLogOffAndReleaseSession(session, nameof(ValidateDestinationProfileCanBeOpened));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The destination profile is correct once it exists and holds an Exchange service, that is
+        /// it is no longer in the IMAP, POP and SMTP state it has before it is changed to Exchange.
+        /// </summary>
+        private bool ValidateDestinationProfileIsCorrect(ProfMan.Profile profile, ConfigurationSettings configurationSettings, ref string reason)
+        {
+            if (profile == null)
+            {
+                return false;
+            }
+
+            for (int i = 1; i <= profile.Services.Count; i++)
+            {
+                if (profile.Services[i].ServiceName == "MSEMS")
+                {
+                    reason = string.Empty;
+                    return true;
+                }
+            }
+
+            reason = string.Format("The destination profile '{0}' has no Exchange service", configurationSettings.ProfileName);
+            return false;
+        }
+
+        /// <summary>
+        /// The profile of that name (names compared without regard to case, as MAPI does), or null
+        /// with the reason set.
+        /// </summary>
+        private ProfMan.Profile FindProfileByName(ProfMan.Profiles profiles, string profileName, out string reason)
+        {
+            reason = string.Empty;
+            for (int i = 1; profiles != null && i <= profiles.Count; i++)
+            {
+                ProfMan.Profile profile = profiles[i];
+                if (string.Equals(profile.Name, profileName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return profile;
+                }
+                SafeReleaseComObject(profile);
+            }
+
+            reason = string.Format("The profile '{0}' was not found", profileName);
+            return null;
         }
     }
 }

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using Domain.Model;
-using MigrationEngine.Exceptions;
-using MigrationEngine.RdoUtilities.DAO;
 using Redemption;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common.Constants;
@@ -19,9 +17,6 @@ using ConfigurationSettings = BravoTro.MigrationAssistant.WebServiceObjects.Conf
 
 using GALLANIX.Common.Types;
 using GALLANIX.RALDEZO.Common;
-using MigrationEngine.Utilities.Helpers;
-using MigrationEngine.Utilities.Redemption;
-using RdoHelpers = MigrationEngine.RdoUtilities.Helpers;
 using SystemHelpers = BravoTro.MigrationAssistant.Helpers.SystemHelpers;
 using WebServiceConstants = BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants;
 

@@ -1,40 +1,19 @@
 using GALLANIX.Common.Types;
-using Domain.Logging.ExceptionHandling;
 using Redemption;
-using BravoTro.MigrationAssistant.ClientFramework.Models;
-using BravoTro.MigrationAssistant.Client.Engine.ClientProcessServices;
-using BravoTro.MigrationAssistant.Client.Engine.Interfaces;
-using BravoTro.MigrationAssistant.Client.Engine.MigrationTools;
-using BravoTro.MigrationAssistant.Client.Engine.MigrationTools.DataToLocal;
 using BravoTro.MigrationAssistant.Common;
-using BravoTro.MigrationAssistant.Helpers.Data;
 using BravoTro.MigrationAssistant.Helpers.IO;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.Security;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
-using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects.Enums;
-using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.Settings;
-using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.WorkItems;
-using BravoTro.MigrationAssistant.WebServicesClient.CloudRestClient;
-using BravoTro.MigrationAssistant.WebServiceObjects.Enums;
-using BravoTro.MigrationAssistant.WebServiceObjects.GenericObjects;
-using BravoTro.MigrationAssistant.WebServiceObjects.WorkItems.Queues;
-using BravoTro.MigrationAssistant.WebServicesClient;
-using BravoTro.MigrationAssistant.WebServicesClient.Helpers;
 using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using Text = BravoTro.MigrationAssistant.Client.Engine.MigrationTools.TextMigrationTools;
-using BravoTro.MigrationAssistant.Helpers.SystemHelpers.SystemSupport;
-using BravoTro.MigrationAssistant.Client.Engine.ClientProcessServices.HealthMonitor;
-using BravoTro.MigrationAssistant.Helpers.Encoding;
 
 namespace MigrationEngine
 {
-    public partial class RedemptionEngine : GALLANIX.RALDEZO.Common.IMigrationEngine, GALLANIX.RALDEZO.Common.IProgressReporter
+    public partial class RedemptionEngine : IMigrationEngine, IProgressReporter
     {
         /// <summary>
         /// Safe version of set ExchangeStore.IsCached that logs and does not throw exceptions

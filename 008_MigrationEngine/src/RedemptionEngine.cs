@@ -7,13 +7,9 @@ using ProfMan;
 using Redemption;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common;
-using BravoTro.MigrationAssistant.Configuration.Properties;
-using BravoTro.MigrationAssistant.Configuration;
-using BravoTro.MigrationAssistant.DomainObjects;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Automation;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.SourcewareClient;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using System;
 using System.Collections.Generic;
@@ -201,7 +197,7 @@ namespace MigrationEngine
                                                          System.Diagnostics.TraceEventType.Verbose);
                         }
                         catch (Exception ex)
-                        { ClientAppLogging.Log("Exception getting default profile", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+                        { ClientAppLogging.Log("Exception getting default profile", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
                     }
                     else
                         ClientAppLogging.Log(string.Format("PickLogonProfile is not set and there are no profiles."),
@@ -233,11 +229,11 @@ namespace MigrationEngine
                         }
                     }
                     catch (Exception ex)
-                    { ClientAppLogging.Log(string.Format("Exception getting profile #{0}", i), ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+                    { ClientAppLogging.Log(string.Format("Exception getting profile #{0}", i), ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
                 }
             }
             catch (Exception ex)
-            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
 
             profiles = null;
             return profileList;
@@ -320,7 +316,7 @@ namespace MigrationEngine
                 }
             }
             catch (Exception ex)
-            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
 
             return profileList;
         }

@@ -5,6 +5,7 @@
 // PST service (MSUPST MS, MSPST MS) gets a store of its own.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Redemption;
@@ -77,6 +78,19 @@ namespace ProfMan
         public void Delete()
         {
             OutlookData.DeleteProfile(Data.Name);
+        }
+
+        /// <summary>
+        /// A new profile of that name with this one's sections and services, opening the same stores.
+        /// </summary>
+        public Profile Copy(string NewProfileName)
+        {
+            OutlookData.AddProfile(NewProfileName);
+            ProfileData copy = OutlookData.Read<ProfileData>(Path.Combine(OutlookData.ProfilesFolder, Data.Name, "profile.json"));
+            copy.Name = NewProfileName;
+            copy.Default = false;
+            copy.Save();
+            return new Profile(OutlookData.LoadProfile(NewProfileName));
         }
     }
 
