@@ -76,10 +76,9 @@ namespace MigrationEngine
                 if (_ProfManClassType == null)
                 {
                     ClientAppLogging.Log($"Get ClassType of ProfMan.Profiles");
-                    // Passing true makes GetTypeFromProgID throw when the ProgID is not registered
-                    // instead of returning null, so a missing registration shows up as an
-                    // exception that the callers catch and retry.
-                    _ProfManClassType = Type.GetTypeFromProgID("ProfMan.Profiles", true);
+                    // The class of the ProgID "ProfMan.Profiles"; a missing registration shows up as
+                    // an exception when it is created, which the callers catch and retry.
+                    _ProfManClassType = typeof(ProfMan.Profiles);
                     ClientAppLogging.Log($"ClassType of ProfMan.Profiles = {(_ProfManClassType == null ? "" : _ProfManClassType.ToString())}");
                 }
 
@@ -263,7 +262,7 @@ namespace MigrationEngine
             // System.Runtime.InteropServices.InvalidComObjectException: COM object that has been separated from its underlying RCW cannot be used.
             // System.TypeLoadException: Inconsistent specification of inheritance between type 'Redemption.RDOFolderClass' and its parent.
             ProfMan.Profiles _Profiles = (ProfMan.Profiles)Activator.CreateInstance(ProfManClassType);
-            // CreateInstance on a type from GetTypeFromProgID is not expected to return null, so
+            // CreateInstance on the ProfMan class type is not expected to return null, so
             // this throws COMException to make any such case take the same re-register-and-retry
             // path in ProfManProfilesInstance as a failed activation.
             if (_Profiles == null)

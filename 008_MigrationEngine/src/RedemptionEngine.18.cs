@@ -99,9 +99,9 @@ namespace MigrationEngine
                 exchangeService = targetProfile.Services.Add("MSEMS", emailAddress, false, 0);
             }
 
-            // The property bag is created through its COM ProgID. It collects the settings passed
+            // The property bag is created from its COM class. It collects the settings passed
             // to Configure below.
-            PropertyBag pb = (PropertyBag)Activator.CreateInstance(Type.GetTypeFromProgID("ProfMan.PropertyBag"));
+            PropertyBag pb = (PropertyBag)Activator.CreateInstance(typeof(PropertyBag));
 
             pb.Add(0x662A001F, server);
             pb.Add(0x3001001F, emailAddress);
@@ -462,7 +462,7 @@ namespace MigrationEngine
                 mapiVULEService = targetProfile.Services.Add("MSEMS", emailAddress, false, 0);
             }
 
-            PropertyBag pb = (PropertyBag)Activator.CreateInstance(Type.GetTypeFromProgID("ProfMan.PropertyBag"));
+            PropertyBag pb = (PropertyBag)Activator.CreateInstance(typeof(PropertyBag));
 
 
             pb.Add(0x3001001F, emailAddress);

@@ -96,7 +96,7 @@ namespace MigrationEngine
                             {
                                 ClientAppLogging.Log(String.Format("Attempt to use existing session for pre-check"), TraceEventType.Verbose);
                                 // Activator section
-                                Type outlookType = Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046"));
+                                Type outlookType = typeof(Microsoft.Office.Interop.Outlook.Application);
                                 // This uses the Outlook COM application for its running session
                                 // and its add-in list. The cast throws if the object is not an
                                 // Outlook.Application, and the catch below handles that.

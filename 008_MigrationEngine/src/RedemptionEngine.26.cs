@@ -551,7 +551,7 @@ namespace MigrationEngine
             finally
             {
                 if (session != null)
-                    Marshal.ReleaseComObject(session);
+                    SafeReleaseComObject(session);
             }
 
             return outlookVer;

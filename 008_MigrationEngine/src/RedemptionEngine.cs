@@ -254,7 +254,7 @@ namespace MigrationEngine
 
             // Creates the Redemption session directly from its COM class ID rather than through
             // RedemptionLoader. This relies on that class being registered on the machine.
-            RDOSession session = (RDOSession)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("29ab7a12-b531-450e-8f7a-ea94c2f3c05f")));
+            RDOSession session = (RDOSession)Activator.CreateInstance(typeof(RDOSession));
             RDOProfiles profiles = session.Profiles;
 
             try
@@ -804,13 +804,13 @@ namespace MigrationEngine
             {
                 try
                 {
-                    RDOSession session = (RDOSession)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("29ab7a12-b531-450e-8f7a-ea94c2f3c05f")));
+                    RDOSession session = (RDOSession)Activator.CreateInstance(typeof(RDOSession));
                     ClientAppLogging.Log(string.Format("Attempt to access existing session in IsProfileOpenInOutlook"),
                                      System.Diagnostics.TraceEventType.Verbose);
                     // Attaches to the Outlook application by its COM class ID. Its MAPI session is
                     // then shared into the Redemption session, so ProfileName reflects the profile
                     // Outlook has open.
-                    Outlook.Application app = (Outlook.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                    Outlook.Application app = (Outlook.Application)Activator.CreateInstance(typeof(Outlook.Application));
 
                     session.MAPIOBJECT = app.Session.MAPIOBJECT;
 
