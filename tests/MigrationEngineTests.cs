@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BravoTro.MigrationAssistant.ClientFramework;
+using BravoTro.MigrationAssistant.Common.Constants;
+using BravoTro.MigrationAssistant.Helpers.Automation;
+using BravoTro.MigrationAssistant.Helpers.Storage;
+using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
+using BravoTro.MigrationAssistant.WebServiceObjects;
+using GALLANIX.Common.Types;
+using MigrationEngine;
+using MigrationEngine.Arguments;
+using Ninject;
+using Redemption;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// 008: RedemptionEngine built as the MAPI helper builds it, from the kernel of its modules, on an
+    /// Outlook laid out under a temp OUTLOOK_STANDIN_ROOT: the default profile "Outlook" with the PST
+    /// stores "Personal Folders" (a mail, a contact, an appointment, a category) and "Archive", the
+    /// profile "Office 365" with the Exchange mailbox of ann@contoso.com, and one the tool made.
+    /// The engine reports to the web-service stand-in.
+    /// </summary>
+    [Collection("Client data")]
+    public class MigrationEngineTests : IClassFixture<StandInServer>, IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "MigrationEngineTests-" + Guid.NewGuid().ToString("N"));
+        private readonly string dataFolder = ApplicationConstants.SystemFolders.CYDATIAAppDataFolder;
+        private readonly RedemptionEngine engine;
+        private readonly List<EventArgs> events = new List<EventArgs>();
+
+        public MigrationEngineTests(StandInServer server)
+        {
+            Environment.SetEnvironmentVariable("OUTLOOK_STANDIN_ROOT", root);
+            ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = StorageHelper._UserDataFolder = Path.Combine(root, "data");
+            ApplicationConstants.WebServiceEndPoints.PostMigrationUpdate = server.Root + "CVMigration.svc/PostMigrationUpdate";
+            ApplicationConstants.WebServiceEndPoints.PostIssueReport = server.Root + "CVMigration.svc/PostIssueReport";
+            Lay("profiles/Outlook/profile.json", "{ 'Default': true, 'Services': [ " + Pst("Personal Folders", "SRC") + ", " + Pst("Archive", "ARC") + " ] }");
+            Lay("stores/SRC/store.json", "{ 'Name': 'Personal Folders', 'Kind': 'skPstUnicode', 'PstPath': 'ann.pst', 'Categories': [ { 'Name': 'Travel' } ] }");
+            Folder("SRC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Quarterly report', 'Body': 'Figures attached' }");
+            Folder("SRC", "Contacts", "olFolderContacts", "IPM.Contact", "{ 'MessageClass': 'IPM.Contact', 'FullName': 'Bob Stone' }");
+            Folder("SRC", "Calendar", "olFolderCalendar", "IPM.Appointment", "{ 'MessageClass': 'IPM.Appointment', 'Subject': 'Dentist', 'Start': '2026-12-01T09:00:00' }");
+            Lay("stores/ARC/store.json", "{ 'Name': 'Archive', 'Kind': 'skPstUnicode', 'PstPath': 'archive.pst' }");
+            Folder("ARC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Old news' }");
+            Lay("profiles/Office 365/profile.json", "{ 'Services': [ { 'ServiceName': 'MSEMS', 'DisplayName': 'ann@contoso.com', 'StoreId': 'DST', 'Providers': [ { 'ResourceType': 33 } ] } ] }");
+            Lay("profiles/O365_ann/profile.json", "{ }");
+            Lay("stores/DST/store.json", "{ 'Name': 'Mailbox - Ann', 'Kind': 'skPrimaryExchangeMailbox' }");
+            Folder("DST", "Inbox", "olFolderInbox", "IPM.Note");
+            Folder("DST", "Contacts", "olFolderContacts", "IPM.Contact");
+            Folder("DST", "Calendar", "olFolderCalendar", "IPM.Appointment");
+
+            var kernel = new StandardKernel(
+                new CYDATIA.Client.Events.NinjectModule(),
+                new CYDATIA.Client.EventHandlers.NinjectModule(),
+                new CYDATIA.Client.WindowsEventPublisher.NinjectModule(),
+                new GALLANIX.RALDEZO.EventManagement.NinjectModule(),
+                new BravoTro.MigrationAssistant.Helpers.NinjectModule(),
+                new BravoTro.MigrationAssistant.ClientFramework.NinjectModule());
+            engine = new RedemptionEngine(kernel.Get<IClientOperations>(), kernel.Get<IAutomationHelper>(), kernel.Get<ISharedOperations>(), kernel.Get<IDialogSearchHelper>(), null);
+            engine.OnUpdate += (s, e) => events.Add(e);
+            engine.OnMilestone += (s, e) => events.Add(e);
+            engine.OnError += (s, e) => events.Add(e);
+            engine.OnMigrationComplete += (s, e) => events.Add(e);
+        }
+
+        public void Dispose()
+        {
+            ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = StorageHelper._UserDataFolder = dataFolder;
+            Directory.Delete(root, true);
+        }
+
+        private static string Pst(string name, string store)
+        {
+            return "{ 'ServiceName': 'MSUPST MS', 'DisplayName': '" + name + "', 'StoreId': '" + store + "', 'Providers': [ { 'ResourceType': 33 } ] }";
+        }
+
+        private void Lay(string path, string json)
+        {
+            path = Path.Combine(root, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, json.Replace('\'', '"'));
+        }
+
+        private void Folder(string store, string name, string defaultFolder, string messageClass, string item = null)
+        {
+            string folder = "stores/" + store + "/folders/Top of Information Store/" + name + "/";
+            Lay(folder + "folder.json", "{ 'DefaultFolder': '" + defaultFolder + "', 'DefaultMessageClass': '" + messageClass + "' }");
+            if (item != null)
+                Lay(folder + "item.json", item);
+        }
+
+        private DetailedResults Migrate(string sourceProfile)
+        {
+            var store = new MigrationStore { StoreID = "Personal Folders", Scopes = { "Mail", "Contacts", "Calendar", "Categories" } };
+            var settings = new ConfigurationSettings { ProfileName = "Office 365", UserName365 = "ann@contoso.com", SourceProfileName = sourceProfile, SourceStoreName = "Personal Folders", StoreSettings = new MigrationStoreCollection { store } };
+            new ClientMigrationData { MigrationSettings = new UserMigrationSettings { ConfigurationSettings = settings } }.SaveDataToFile();
+            return engine.PerformMigrationScopes(new DetailedResults());
+        }
+
+        [Fact]
+        public void TheProfilesTheirStoresAndAStoresSizeAreReadFromOutlook()
+        {
+            Assert.Equal(new[] { "Outlook", "Office 365" }, engine.GetListOfProfiles(out string defaultProfile));
+            Assert.Equal("Outlook", defaultProfile);
+
+            Assert.Equal(new[] { "Personal Folders [PST Store]", "Archive [PST Store]" }, engine.GetNamesOfStoresAvailableToMigrateOnProfile("Outlook", out string defaultStore, out bool isOutlookProfile));
+            Assert.Equal("Personal Folders", defaultStore);
+
+            long itemBytes = Directory.GetFiles(Path.Combine(root, "stores/SRC"), "item.json", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+            Assert.Equal(itemBytes, engine.CalculateStoreSize("Outlook", "Personal Folders", out int? rules, out int? connections));
+        }
+
+        [Fact]
+        public void ACreatedProfileBecomesTheDefault()
+        {
+            Assert.True(engine.CreateProfile("Ann", "ann@contoso.com", "pw", "ann@contoso.com", "outlook.office365.com", "", "", false, false, "Outlook", out string reason), reason);
+            bool wasAlreadyDefault = false;
+            Assert.True(engine.MakeProfileDefaultByName("Ann", ref reason, ref wasAlreadyDefault), reason);
+
+            Assert.False(wasAlreadyDefault);
+            engine.GetListOfProfiles(out string defaultProfile);
+            Assert.Equal("Ann", defaultProfile);
+        }
+
+        [Fact]
+        public void TheMigrationCopiesTheSourceStoreIntoTheDestinationMailbox()
+        {
+            var results = Migrate("Outlook");
+
+            Assert.All(new[] { "Mail", "Contacts", "Calendar", "Categories" }, scope => Assert.Equal("Completed", results.value(scope)));
+            var session = RedemptionLoader.new_RDOSession();
+            session.Logon("Office 365");
+            var mailbox = session.Stores.DefaultStore;
+            Assert.Equal("Quarterly report", mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderInbox).Items.GetFirst().Subject);
+            Assert.Equal("Bob Stone", ((RDOContactItem)mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderContacts).Items.GetFirst()).FullName);
+            Assert.Equal("Dentist", mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar).Items.GetFirst().Subject);
+            Assert.Contains(mailbox.Categories.Cast<RDOCategory>(), c => c.Name == "Travel");
+            Assert.Contains(events, e => e is UpdateArgs);
+            Assert.Contains(events, e => e is MilestoneArgs);
+            Assert.True(((CompletedArgs)events.Last()).Success);
+        }
+
+        [Fact]
+        public void AMissingSourceProfileFailsTheDataScopesWithoutACrash()
+        {
+            var results = Migrate("Gone");
+
+            Assert.All(new[] { "Mail", "Contacts", "Calendar" }, scope => Assert.Equal("Failed", results.value(scope)));
+            Assert.Equal(0, Directory.GetFiles(Path.Combine(root, "stores/DST"), "*.json", SearchOption.AllDirectories).Count(f => !f.EndsWith("folder.json") && !f.EndsWith("store.json")));
+            Assert.IsType<CompletedArgs>(events.Last());
+        }
+    }
+}
