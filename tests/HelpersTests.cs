@@ -17,6 +17,7 @@ namespace Tests
     /// 017: the persisted client data, the log files, the launcher paths and the registry.
     /// The data store is pointed at a folder of its own, as the store's folders are settings.
     /// </summary>
+    [Collection("Persisted client data")]
     public class HelpersTests
     {
         static HelpersTests()

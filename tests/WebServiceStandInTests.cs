@@ -17,17 +17,26 @@ namespace Tests
     public class StandInServer : IDisposable
     {
         private readonly Process process;
-        private readonly string dataFile = Path.GetTempFileName();
+        public readonly string dataFile = Path.GetTempFileName();
         public readonly string Root;
 
-        public StandInServer()
+        public StandInServer() : this(FreePort())
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
-            File.Copy(Path.Combine(bin, "example-data.json"), dataFile, true);
+        }
+
+        private static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        protected StandInServer(int port)
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            File.Copy(Path.Combine(bin, "example-data.json"), dataFile, true);
             Root = "http://127.0.0.1:" + port + "/";
             process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(bin, "MigrationWebService.exe"), port, dataFile)) { UseShellExecute = false, RedirectStandardOutput = true });
             for (int i = 0; i < 100; i++)

@@ -1544,6 +1544,25 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         }
 
         /// <summary>
+        /// The running processes whose names could be read. Under Mono a name is read from the live
+        /// process, which fails for one that exits meanwhile.
+        /// </summary>
+        private static IEnumerable<Process> RunningProcesses()
+        {
+            return Process.GetProcesses().Where(p =>
+            {
+                try
+                {
+                    return p.ProcessName != null;
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
+            });
+        }
+
+        /// <summary>
         /// Scans the running processes for a name ending in .scr and records the outcome in the
         /// desktop state tracker.
         /// </summary>
@@ -1551,7 +1570,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         {
             bool screenSaverActive = false;
             // when a screensaver is running it usually terminates with the file extension of .scr
-            var localByName = System.Diagnostics.Process.GetProcesses();
+            var localByName = RunningProcesses();
 
             foreach (Process p in localByName)
             {
@@ -1571,7 +1590,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
             bool remoteClipRunning = false;
 
             // LogonUI.exe will be running on a locked desktop, but could be running (and does not exit) when as locked desktop is then unlocked - so checking for an RDPCLIP.EXE ensures that we are not on a remote desktop.
-            var localByName = System.Diagnostics.Process.GetProcesses();
+            var localByName = RunningProcesses();
             foreach(Process p in localByName)
             {
                 if(!logUIIsRunning && p.ProcessName.Equals("logonui", StringComparison.InvariantCultureIgnoreCase))
