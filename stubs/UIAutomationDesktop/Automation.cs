@@ -24,9 +24,9 @@ namespace System.Windows.Automation
         Indeterminate
     }
 
-    public sealed class AutomationProperty
+    public class AutomationIdentifier
     {
-        internal AutomationProperty(string programmaticName)
+        internal AutomationIdentifier(string programmaticName)
         {
             ProgrammaticName = programmaticName;
         }
@@ -34,17 +34,21 @@ namespace System.Windows.Automation
         public string ProgrammaticName { get; }
     }
 
-    public sealed class AutomationPattern
+    public sealed class AutomationProperty : AutomationIdentifier
     {
-        internal AutomationPattern(string programmaticName)
+        internal AutomationProperty(string programmaticName) : base(programmaticName)
         {
-            ProgrammaticName = programmaticName;
         }
-
-        public string ProgrammaticName { get; }
     }
 
-    public sealed class ControlType
+    public sealed class AutomationPattern : AutomationIdentifier
+    {
+        internal AutomationPattern(string programmaticName) : base(programmaticName)
+        {
+        }
+    }
+
+    public sealed class ControlType : AutomationIdentifier
     {
         public static readonly ControlType Window = new ControlType("Window");
         public static readonly ControlType Pane = new ControlType("Pane");
@@ -55,12 +59,9 @@ namespace System.Windows.Automation
         public static readonly ControlType ComboBox = new ControlType("ComboBox");
         public static readonly ControlType ListItem = new ControlType("ListItem");
 
-        private ControlType(string name)
+        private ControlType(string name) : base("ControlType." + name)
         {
-            ProgrammaticName = "ControlType." + name;
         }
-
-        public string ProgrammaticName { get; }
     }
 
     /// <summary>
