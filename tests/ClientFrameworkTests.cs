@@ -53,7 +53,7 @@ namespace Tests
             var folder = Path.Combine(Path.GetTempPath(), "ClientFrameworkTests-" + Guid.NewGuid().ToString("N"));
             ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = ApplicationConstants.SystemFolders.CYDATIAServiceDataFolder = folder;
             StorageHelper._UserDataFolder = StorageHelper._SystemDataFolder = folder;
-            kernel = new StandardKernel(new BravoTro.MigrationAssistant.ClientFramework.NinjectModule(), new GALLANIX.RALDEZO.EventManagement.NinjectModule());
+            kernel = new StandardKernel(new BravoTro.MigrationAssistant.ClientFramework.NinjectModule(), new BravoTro.MigrationAssistant.Helpers.NinjectModule(), new GALLANIX.RALDEZO.EventManagement.NinjectModule());
             kernel.Bind<IEventHandler, DesktopStatusRecorder>().To<DesktopStatusRecorder>().InSingletonScope();
         }
 
