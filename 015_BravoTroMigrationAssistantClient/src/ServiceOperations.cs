@@ -557,11 +557,8 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         public void EnableOrDisableOutlookLogging(StringBuilder sbResult, bool enable, bool setFastClose, bool useETWLoggingIfAvailable = true)
         {
             var userKey = UserRegistryKey;
-            var entries = Entries(OpenOrCreate(userKey, OutlookKeyPath(@"Options\Mail")), "EnableLogging", 1);
-            if (useETWLoggingIfAvailable)
-            {
-                entries.AddRange(Entries(entries.FirstOrDefault()?.key, "EnableETWLogging", 1));
-            }
+            var mailKey = OpenOrCreate(userKey, OutlookKeyPath(@"Options\Mail"));
+            var entries = useETWLoggingIfAvailable ? Entries(mailKey, "EnableLogging", 1, "EnableETWLogging", 1) : Entries(mailKey, "EnableLogging", 1);
             if (setFastClose)
             {
                 entries.AddRange(Entries(OpenOrCreate(userKey, OutlookKeyPath(@"Options\Shutdown")), "FastShutdownBehavior", 1));
