@@ -5,11 +5,13 @@ using System.Linq;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.ClientFramework.Domain;
 using BravoTro.MigrationAssistant.Common.Constants;
+using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Storage;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using CYDATIA.Client.Events.Model;
 using GALLANIX.RALDEZO.EventManagement;
+using Microsoft.Win32;
 using MigrationWebService;
 using Ninject;
 using Xunit;
@@ -29,7 +31,8 @@ namespace Tests
 
     /// <summary>
     /// 015 as its module binds it, against the web-service stand-in: registration, action reports,
-    /// inventory, the IoT token, the service's action queue and the desktop state events.
+    /// inventory, the IoT token, the service's action queue and registry actions, and the desktop
+    /// state events.
     /// </summary>
     [Collection("Persisted client data")]
     public class ClientFrameworkTests : IClassFixture<ConfiguredStandInServer>
@@ -151,6 +154,23 @@ namespace Tests
             queue.AddActions(new CVActions { Actions = new ActionCollection { new CVAction { ActionID = 15 } } });
             Assert.Empty(queue.serviceActivityDataInMemory.ActionQueue);
             Assert.Equal("Failed", DataFile.Load(server.dataFile).Actions.Single(a => a.Action.ActionID == 23).Status);
+        }
+
+        [Fact]
+        public void TheServiceSetsAndResetsTheAutodiscoverKeysInTheUsersHive()
+        {
+            var sid = "S-1-5-21-" + Environment.TickCount;
+            var hive = Registry.Users.CreateSubKey(sid);
+            var service = kernel.Get<IServiceOperations>();
+            service.CurrentSID = sid;
+            string result = "";
+
+            Assert.True(service.PerformServiceAction(new CVAction { ActionID = 26, ActionDescription = "Set Autodiscover Registry Keys" }));
+            Assert.True(OfficeHelper.HaveAutodiscoverRegistryKeysBeenSet(hive, ref result));
+            Assert.True(service.PerformServiceAction(new CVAction { ActionID = 27, ActionDescription = "Reset Autodiscover Registry Keys" }));
+            Assert.False(OfficeHelper.HaveAutodiscoverRegistryKeysBeenSet(hive, ref result));
+            Assert.Contains("reversed", result);
+            Registry.Users.DeleteSubKeyTree(sid);
         }
 
         [Fact]

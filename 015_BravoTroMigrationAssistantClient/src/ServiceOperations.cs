@@ -490,7 +490,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
 
         private static string OutlookKeyPath(string subPath)
         {
-            return string.Format(@"Software\Microsoft\Office\{0}\Outlook\{1}", OfficeHelper.OutlookVersionForRegistry, subPath);
+            return OfficeHelper.OutlookKey + "\\" + subPath;
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         private static RegistryList AutodiscoverRegistryKeys(RegistryKey userKey)
         {
             return Entries(OpenOrCreate(userKey, OutlookKeyPath("AutoDiscover")),
-                "ExcludeScpLookup", 1, "ExcludeHttpsRootDomain", 1, "ExcludeSrvRecord", 1, "ExcludeLastKnownGoodUrl", 1);
+                "ExcludeScpLookup", 1, "ExcludeHttpsRootDomain", 1, "ExcludeSrvRecord", 1, "ExcludeLastKnownGoodURL", 1);
         }
 
         /// <summary>

@@ -150,7 +150,7 @@ namespace BravoTro.MigrationAssistant.Helpers
             }
         }
 
-        private static string OutlookKey
+        public static string OutlookKey
         {
             get { return string.Format(@"Software\Microsoft\Office\{0}\Outlook", string.IsNullOrEmpty(OutlookVersionForRegistry) ? "16.0" : OutlookVersionForRegistry); }
         }
