@@ -11,7 +11,7 @@ if command -v azurite-table >/dev/null 2>&1 && ! (exec 3<>/dev/tcp/127.0.0.1/100
     azurite_data=$(mktemp -d)
     azurite-table --tableHost 127.0.0.1 --tablePort 10002 --location "$azurite_data" --silent &
     azurite_pid=$!
-    trap 'kill "$azurite_pid" 2>/dev/null; rm -rf "$azurite_data"' EXIT
+    trap 'kill "$azurite_pid" 2>/dev/null; wait "$azurite_pid" 2>/dev/null; rm -rf "$azurite_data"' EXIT
 fi
 dotnet build OutlookAssistant.sln -c Release -nologo -v q || exit 1
 # Give a just-started Azurite up to 30 s to listen.

@@ -206,11 +206,11 @@ namespace GALLANIX.RALDEZO.Common.Microservices
                     _logger.Info(namedValueCollection, "Service controller starting: {0}", microserviceName);
                     kv.Value.RunTask.Start();
                 }
-            }
 
-            // Read outside the lock; OnServiceExit may remove entries concurrently, but the array
-            // captured here is what the rest of Run waits on.
-            tasks = _services.Select(kv => kv.Value.RunTask).ToArray();
+                // Read under the lock, since OnServiceExit removes entries under it; the array
+                // captured here is what the rest of Run waits on.
+                tasks = _services.Select(kv => kv.Value.RunTask).ToArray();
+            }
 
             // WaitAny, and then WAIT for the rest for at most waitOnFault!
             // This forces all tasks to have completed or be attempting to complete (e.g. HTTP Server graceful shutdown) after they raise Cancelation.
