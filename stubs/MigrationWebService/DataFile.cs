@@ -33,6 +33,7 @@ namespace MigrationWebService
         {
             TypeNameHandling = TypeNameHandling.Auto,
             SerializationBinder = new ContractNameBinder(),
+            ContractResolver = new ContractResolver(),
             NullValueHandling = NullValueHandling.Ignore,
             DefaultValueHandling = DefaultValueHandling.Ignore,
             Formatting = Formatting.Indented
@@ -100,6 +101,23 @@ namespace MigrationWebService
             public string Operation;
             public DateTime Time;
             public JToken Request;
+        }
+
+        /// <summary>
+        /// Builds the contracts as DataContractSerializer does, without their constructors, whose
+        /// parameters may differ from the members (PollingIntervalData takes an Int32 for a Double).
+        /// </summary>
+        private class ContractResolver : DefaultContractResolver
+        {
+            protected override JsonObjectContract CreateObjectContract(Type objectType)
+            {
+                var contract = base.CreateObjectContract(objectType);
+                if (typeof(ActionData).IsAssignableFrom(objectType))
+                {
+                    contract.DefaultCreator = () => System.Runtime.Serialization.FormatterServices.GetUninitializedObject(objectType);
+                }
+                return contract;
+            }
         }
 
         private class ContractNameBinder : DefaultSerializationBinder
