@@ -22,22 +22,19 @@ namespace Tests
     /// Outlook laid out under a temp OUTLOOK_STANDIN_ROOT: the default profile "Outlook" with the PST
     /// stores "Personal Folders" (a mail, a contact, an appointment, a category) and "Archive", the
     /// profile "Office 365" with the Exchange mailbox of ann@contoso.com, and one the tool made.
-    /// The engine reports to the web-service stand-in.
+    /// The engine reports to the web-service stand-in on the tests' WebServiceRoot.
     /// </summary>
-    [Collection("Client data")]
-    public class MigrationEngineTests : IClassFixture<StandInServer>, IDisposable
+    [Collection("Persisted client data")]
+    public class MigrationEngineTests : IClassFixture<ConfiguredStandInServer>, IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "MigrationEngineTests-" + Guid.NewGuid().ToString("N"));
-        private readonly string dataFolder = ApplicationConstants.SystemFolders.CYDATIAAppDataFolder;
         private readonly RedemptionEngine engine;
         private readonly List<EventArgs> events = new List<EventArgs>();
 
-        public MigrationEngineTests(StandInServer server)
+        public MigrationEngineTests()
         {
             Environment.SetEnvironmentVariable("OUTLOOK_STANDIN_ROOT", root);
             ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = StorageHelper._UserDataFolder = Path.Combine(root, "data");
-            ApplicationConstants.WebServiceEndPoints.PostMigrationUpdate = server.Root + "CVMigration.svc/PostMigrationUpdate";
-            ApplicationConstants.WebServiceEndPoints.PostIssueReport = server.Root + "CVMigration.svc/PostIssueReport";
             Lay("profiles/Outlook/profile.json", "{ 'Default': true, 'Services': [ " + Pst("Personal Folders", "SRC") + ", " + Pst("Archive", "ARC") + " ] }");
             Lay("stores/SRC/store.json", "{ 'Name': 'Personal Folders', 'Kind': 'skPstUnicode', 'PstPath': 'ann.pst', 'Categories': [ { 'Name': 'Travel' } ] }");
             Folder("SRC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Quarterly report', 'Body': 'Figures attached' }");
@@ -68,7 +65,6 @@ namespace Tests
 
         public void Dispose()
         {
-            ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = StorageHelper._UserDataFolder = dataFolder;
             Directory.Delete(root, true);
         }
 

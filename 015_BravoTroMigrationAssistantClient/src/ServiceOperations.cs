@@ -490,7 +490,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
 
         private static string OutlookKeyPath(string subPath)
         {
-            return string.Format(@"Software\Microsoft\Office\{0}\Outlook\{1}", OfficeHelper.OutlookVersionForRegistry, subPath);
+            return OfficeHelper.OutlookKey + "\\" + subPath;
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         private static RegistryList AutodiscoverRegistryKeys(RegistryKey userKey)
         {
             return Entries(OpenOrCreate(userKey, OutlookKeyPath("AutoDiscover")),
-                "ExcludeScpLookup", 1, "ExcludeHttpsRootDomain", 1, "ExcludeSrvRecord", 1, "ExcludeLastKnownGoodUrl", 1);
+                "ExcludeScpLookup", 1, "ExcludeHttpsRootDomain", 1, "ExcludeSrvRecord", 1, "ExcludeLastKnownGoodURL", 1);
         }
 
         /// <summary>
@@ -557,11 +557,8 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         public void EnableOrDisableOutlookLogging(StringBuilder sbResult, bool enable, bool setFastClose, bool useETWLoggingIfAvailable = true)
         {
             var userKey = UserRegistryKey;
-            var entries = Entries(OpenOrCreate(userKey, OutlookKeyPath(@"Options\Mail")), "EnableLogging", 1);
-            if (useETWLoggingIfAvailable)
-            {
-                entries.AddRange(Entries(entries.FirstOrDefault()?.key, "EnableETWLogging", 1));
-            }
+            var mailKey = OpenOrCreate(userKey, OutlookKeyPath(@"Options\Mail"));
+            var entries = useETWLoggingIfAvailable ? Entries(mailKey, "EnableLogging", 1, "EnableETWLogging", 1) : Entries(mailKey, "EnableLogging", 1);
             if (setFastClose)
             {
                 entries.AddRange(Entries(OpenOrCreate(userKey, OutlookKeyPath(@"Options\Shutdown")), "FastShutdownBehavior", 1));
