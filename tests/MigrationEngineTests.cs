@@ -88,11 +88,16 @@ namespace Tests
                 Lay(folder + "item.json", item);
         }
 
-        private DetailedResults Migrate(string sourceProfile)
+        private void Settings(string sourceProfile, string destinationProfile = "Office 365")
         {
             var store = new MigrationStore { StoreID = "Personal Folders", Scopes = { "Mail", "Contacts", "Calendar", "Categories" } };
-            var settings = new ConfigurationSettings { ProfileName = "Office 365", UserName365 = "ann@contoso.com", SourceProfileName = sourceProfile, SourceStoreName = "Personal Folders", StoreSettings = new MigrationStoreCollection { store } };
+            var settings = new ConfigurationSettings { ProfileName = destinationProfile, UserName365 = "ann@contoso.com", SourceProfileName = sourceProfile, SourceStoreName = "Personal Folders", StoreSettings = new MigrationStoreCollection { store } };
             new ClientMigrationData { MigrationSettings = new UserMigrationSettings { ConfigurationSettings = settings } }.SaveDataToFile();
+        }
+
+        private DetailedResults Migrate(string sourceProfile)
+        {
+            Settings(sourceProfile);
             return engine.PerformMigrationScopes(new DetailedResults());
         }
 
@@ -119,6 +124,21 @@ namespace Tests
             Assert.False(wasAlreadyDefault);
             engine.GetListOfProfiles(out string defaultProfile);
             Assert.Equal("Ann", defaultProfile);
+        }
+
+        [Fact]
+        public void OnlyAProfileWithAnExchangeServiceIsAValidDestination()
+        {
+            string reason = null;
+            Settings("Outlook");
+            Assert.True(engine.ValidateDestinationProfile(ref reason), reason);
+
+            Settings("Outlook", "Outlook");
+            Assert.False(engine.ValidateDestinationProfile(ref reason));
+            Assert.Contains("no Exchange service", reason);
+            Settings("Outlook", "Gone");
+            Assert.False(engine.ValidateDestinationProfile(ref reason));
+            Assert.Contains("cannot be opened", reason);
         }
 
         [Fact]
