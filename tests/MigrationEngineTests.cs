@@ -20,8 +20,9 @@ namespace Tests
     /// <summary>
     /// 008: RedemptionEngine built as the MAPI helper builds it, from the kernel of its modules, on an
     /// Outlook laid out under a temp OUTLOOK_STANDIN_ROOT: the default profile "Outlook" with the PST
-    /// stores "Personal Folders" (a mail, a contact, an appointment, a category) and "Archive", the
-    /// profile "Office 365" with the Exchange mailbox of ann@contoso.com, and one the tool made.
+    /// stores "Personal Folders" (a mail, a contact, an appointment, a category) and "Archive" (an
+    /// invitation mail), the profile "Office 365" with the Exchange mailbox of ann@contoso.com, and
+    /// one the tool made.
     /// The engine reports to the web-service stand-in on the tests' WebServiceRoot.
     /// </summary>
     [Collection("Persisted client data")]
@@ -41,7 +42,7 @@ namespace Tests
             Folder("SRC", "Contacts", "olFolderContacts", "IPM.Contact", "{ 'MessageClass': 'IPM.Contact', 'FullName': 'Bob Stone' }");
             Folder("SRC", "Calendar", "olFolderCalendar", "IPM.Appointment", "{ 'MessageClass': 'IPM.Appointment', 'Subject': 'Dentist', 'Start': '2026-12-01T09:00:00' }");
             Lay("stores/ARC/store.json", "{ 'Name': 'Archive', 'Kind': 'skPstUnicode', 'PstPath': 'archive.pst' }");
-            Folder("ARC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Old news' }");
+            Folder("ARC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Ann Still Needs Some of Your User Information', 'ReceivedTime': '2026-12-01T08:00:00' }");
             Lay("profiles/Office 365/profile.json", "{ 'Services': [ { 'ServiceName': 'MSEMS', 'DisplayName': 'ann@contoso.com', 'StoreId': 'DST', 'Providers': [ { 'ResourceType': 33 } ] } ] }");
             Lay("profiles/O365_ann/profile.json", "{ }");
             Lay("stores/DST/store.json", "{ 'Name': 'Mailbox - Ann', 'Kind': 'skPrimaryExchangeMailbox' }");
@@ -112,6 +113,14 @@ namespace Tests
 
             long itemBytes = Directory.GetFiles(Path.Combine(root, "stores/SRC"), "item.json", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
             Assert.Equal(itemBytes, engine.CalculateStoreSize("Outlook", "Personal Folders", out int? rules, out int? connections));
+        }
+
+        [Fact]
+        public void AnInvitationIsFoundInTheStoreThatHoldsItWhenItCameInTime()
+        {
+            Assert.True(engine.IsBravoTroInvitationInProfile("Outlook", new DateTime(2026, 11, 1), out string store));
+            Assert.StartsWith("Archive", store);
+            Assert.False(engine.IsBravoTroInvitationInProfile("Outlook", new DateTime(2026, 12, 2), out store));
         }
 
         [Fact]

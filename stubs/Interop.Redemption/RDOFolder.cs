@@ -208,23 +208,65 @@ namespace Redemption
         }
 
         /// <summary>
-        /// The items matching a filter of terms such as [ReceivedTime] > '2024-03-01' joined by AND
-        /// or OR (AND binds first).
+        /// The items matching a filter of terms such as [ReceivedTime] > '2024-03-01' or
+        /// [Subject] LIKE 'Re:%', joined by AND or OR (AND binds first) and grouped by parentheses.
         /// </summary>
         public RDOItems Restrict(string Filter)
         {
-            List<RDOMail> matches = List.Where(item => Filter.Split(new[] { " OR " }, StringSplitOptions.None)
-                .Any(any => any.Split(new[] { " AND " }, StringSplitOptions.None).All(term => Matches(item, term)))).ToList();
-            return new RDOItems(_folder, _path, matches);
+            return new RDOItems(_folder, _path, List.Where(item => Evaluate(item, Filter)).ToList());
+        }
+
+        private static bool Evaluate(RDOMail item, string filter)
+        {
+            List<string> any = SplitOutside(filter, " OR ");
+            if (any.Count > 1)
+                return any.Any(f => Evaluate(item, f));
+            List<string> all = SplitOutside(filter, " AND ");
+            if (all.Count > 1)
+                return all.All(f => Evaluate(item, f));
+            filter = filter.Trim();
+            if (filter.StartsWith("(") && filter.EndsWith(")"))
+                return Evaluate(item, filter.Substring(1, filter.Length - 2));
+            return Matches(item, filter);
+        }
+
+        /// <summary>
+        /// The parts of a filter between the separators that stand outside parentheses and quotes.
+        /// </summary>
+        private static List<string> SplitOutside(string filter, string separator)
+        {
+            List<string> parts = new List<string>();
+            int depth = 0, start = 0;
+            bool quoted = false;
+            for (int i = 0; i < filter.Length; i++)
+            {
+                char c = filter[i];
+                if (c == '\'')
+                    quoted = !quoted;
+                else if (!quoted && c == '(')
+                    depth++;
+                else if (!quoted && c == ')')
+                    depth--;
+                else if (!quoted && depth == 0 && string.Compare(filter, i, separator, 0, separator.Length, StringComparison.OrdinalIgnoreCase) == 0)
+                {
+                    parts.Add(filter.Substring(start, i - start));
+                    start = i + separator.Length;
+                    i = start - 1;
+                }
+            }
+            parts.Add(filter.Substring(start));
+            return parts;
         }
 
         private static bool Matches(RDOMail item, string term)
         {
-            Match match = Regex.Match(term.Trim(), @"^\[(\w+)\]\s*(<=|>=|<>|=|<|>)\s*'([^']*)'$");
+            Match match = Regex.Match(term.Trim(), @"^\[(\w+)\]\s*(<=|>=|<>|=|<|>|LIKE)\s*'([^']*)'$", RegexOptions.IgnoreCase);
             if (!match.Success)
                 throw new System.Runtime.InteropServices.COMException("Unsupported restriction: " + term, unchecked((int)0x80070057));
             object value = item.GetProperty(match.Groups[1].Value);
             string text = match.Groups[3].Value;
+            if (match.Groups[2].Value.Equals("LIKE", StringComparison.OrdinalIgnoreCase))
+                return value != null && Regex.IsMatch(Convert.ToString(value, CultureInfo.InvariantCulture), "^" + Regex.Escape(text).Replace("%", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             int comparison;
             if (value is DateTime date && DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime limit))
                 comparison = date.CompareTo(limit);
