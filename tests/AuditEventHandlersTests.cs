@@ -11,6 +11,7 @@ using static BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
 
 namespace Tests
 {
+    [Collection("SCM pipe")]
     public class AuditEventHandlersTests
     {
         private static IEventDispatcher Dispatcher()

@@ -194,7 +194,7 @@ namespace OutlookAssistantSCM
 
 					// failureCount is reset after every successful iteration, so only 100 failures
 					// in a row end the process. Exit code 0 is used here.
-					if (failureCount >= MaxFailureAllowed || GC.GetTotalMemory(true) > 3 * 1024 * 1024)
+					if (failureCount >= MaxFailureAllowed || GC.GetTotalMemory(true) > 300 * 1024 * 1024)
 					{
 						ClientAppLogging.Log(
 							$"Exiting due to execptions SCM will be restarted in 2 minutes, Memory: {GC.GetTotalMemory(true) / 1048576} MB",

@@ -16,8 +16,9 @@ namespace GALLANIX.RALDEZO.Common.Http
         private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
         /// <summary>
-        /// Posts body with the given content type and headers and returns the response text. A
-        /// failure status, a timeout (ms, 0 for none) or a network error fails the task.
+        /// Posts body with the given content type and headers and returns the response text, or
+        /// null on a failure status, a timeout (ms, 0 for none) or a network error: the JSON trace
+        /// writer posts and forgets, and LogManager ends the process on an unobserved failed task.
         /// </summary>
         public static async Task<string> HttpPostAsync(Uri target, string contentType, string body, Dictionary<string, string> headers = null,
             NetworkCredential credentials = null, int timeout = 100000, bool fakeAgent = false)
@@ -45,10 +46,17 @@ namespace GALLANIX.RALDEZO.Common.Http
                     request.Headers.TryAddWithoutValidation("User-Agent", HttpSession.BrowserUserAgent);
                 }
 
-                using (var response = await Client.SendAsync(request, cancel.Token).ConfigureAwait(false))
+                try
                 {
-                    response.EnsureSuccessStatusCode();
-                    return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    using (var response = await Client.SendAsync(request, cancel.Token).ConfigureAwait(false))
+                    {
+                        response.EnsureSuccessStatusCode();
+                        return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    }
+                }
+                catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException)
+                {
+                    return null;
                 }
             }
         }

@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using AsyncPipes;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs OutlookAssistantSCM.exe under Mono on a device token for a new stand-in hub folder and
+    /// talks to it as the client does, on its pipe; kills it when disposed.
+    /// </summary>
+    public sealed class ScmProcess : IDisposable
+    {
+        public readonly string Hub = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hub-" + Guid.NewGuid().ToString("N"))).FullName;
+        public readonly NamedPipeStreamClient Client = new NamedPipeStreamClient(Pipe.Names.OutlookAssistantSCMPipe);
+        private readonly BlockingCollection<ActionMessage> received = new BlockingCollection<ActionMessage>();
+        private readonly Process process;
+
+        public ScmProcess(int validSeconds)
+        {
+            Client.MessageReceived += (sender, args) => received.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookAssistantSCM.exe");
+            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Token(validSeconds)}\"") { UseShellExecute = false });
+        }
+
+        public string Device => Path.Combine(Hub, "pc");
+
+        public string Token(int validSeconds)
+        {
+            return $"HostName={Hub};DeviceId=pc;SharedAccessSignature=SharedAccessSignature sr=pc&sig=x&se={DateTimeOffset.UtcNow.AddSeconds(validSeconds).ToUnixTimeSeconds()}";
+        }
+
+        /// <summary>
+        /// The first heartbeat reaches the hub once the link is up.
+        /// </summary>
+        public void WaitForHeartbeat()
+        {
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(Device, "reported.json")), 30000));
+        }
+
+        /// <summary>
+        /// Puts a file into the device's folder on the hub, written beside it first.
+        /// </summary>
+        public void Drop(string folder, string name, string content)
+        {
+            var path = Path.Combine(Device, folder, name);
+            File.WriteAllText(path + ".tmp", content);
+            File.Move(path + ".tmp", path);
+        }
+
+        public void InvokeCommand(string payload)
+        {
+            Drop("methods", Guid.NewGuid().ToString("N") + ".json", "{\"name\": \"command\", \"payload\": " + payload + "}");
+        }
+
+        /// <summary>
+        /// The data of the next message from the SCM, which must be of that action.
+        /// </summary>
+        public string Next(string action)
+        {
+            Assert.True(received.TryTake(out var message, 30000));
+            Assert.Equal(action, message.Action);
+            return message.Data;
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                process.Kill();
+            }
+            process.WaitForExit();
+            Client.Dispose();
+            Directory.Delete(Hub, true);
+        }
+    }
+
+    [Collection("SCM pipe")]
+    public class ScmProgramTests
+    {
+        [Fact]
+        public void CloudMessagesAndDirectCommandsReachTheClientAsPollNow()
+        {
+            using (var scm = new ScmProcess(3600))
+            {
+                scm.WaitForHeartbeat();
+                // One message is received a pass; the receive loop goes on to the second.
+                scm.Drop("inbox", "1", "first");
+                scm.Drop("inbox", "2", "second");
+                Assert.Equal("first", scm.Next("PollNow"));
+                Assert.Equal("second", scm.Next("PollNow"));
+
+                scm.InvokeCommand("{\"poll\": 7}");
+                Assert.Equal("{\"poll\":7}", scm.Next("PollNow"));
+            }
+        }
+
+        [Fact]
+        public void AMessageForTheIoTHubIsSentAsAnAuditingDeviceMessage()
+        {
+            using (var scm = new ScmProcess(3600))
+            {
+                scm.WaitForHeartbeat();
+                scm.Client.SendMessage(Pipe.Targets.Client, Pipe.Targets.OutlookAssistantSCM, "SendMessageToIoT", "{\"Message\": \"signed in\"}");
+
+                var events = Path.Combine(scm.Device, "events");
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(events, "*.json").Length > 0, 30000));
+                var sent = JObject.Parse(File.ReadAllText(Directory.GetFiles(events, "*.json")[0]));
+                Assert.Equal("auditing", (string)sent["properties"]["messageType"]);
+                Assert.Contains("signed in", (string)JObject.Parse((string)sent["body"])["Data"]);
+            }
+        }
+
+        [Fact]
+        public void AnExpiredTokenAsksTheClientForANewOneAndTheRegisteredTokenLinksAgain()
+        {
+            using (var scm = new ScmProcess(8))
+            {
+                scm.WaitForHeartbeat();
+                scm.Next("RefreshToken");
+
+                scm.Client.SendMessage(Pipe.Targets.Client, Pipe.Targets.OutlookAssistantSCM, "Register", scm.Token(3600));
+                scm.InvokeCommand("{}");
+                scm.Next("PollNow");
+            }
+        }
+    }
+}
