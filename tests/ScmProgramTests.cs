@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using AsyncPipes;
 using Newtonsoft.Json.Linq;
@@ -108,11 +109,11 @@ namespace Tests
                 scm.WaitForHeartbeat();
                 scm.Client.SendMessage(Pipe.Targets.Client, Pipe.Targets.OutlookAssistantSCM, "SendMessageToIoT", "{\"Message\": \"signed in\"}");
 
-                var events = Path.Combine(scm.Device, "events");
-                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(events, "*.json").Length > 0, 30000));
-                var sent = JObject.Parse(File.ReadAllText(Directory.GetFiles(events, "*.json")[0]));
+                JObject sent = null;
+                Assert.True(SpinWait.SpinUntil(() => (sent = Directory.GetFiles(Path.Combine(scm.Device, "events"), "*.json")
+                    .Select(file => JObject.Parse(File.ReadAllText(file))).FirstOrDefault(e => ((string)e["body"]).Contains("signed in"))) != null, 30000));
                 Assert.Equal("auditing", (string)sent["properties"]["messageType"]);
-                Assert.Contains("signed in", (string)JObject.Parse((string)sent["body"])["Data"]);
+                Assert.Equal("{\"Message\": \"signed in\"}", (string)JObject.Parse((string)sent["body"])["Data"]);
             }
         }
 
