@@ -9,9 +9,7 @@ using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.Storage;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
-using BravoTro.MigrationAssistant.ObjectModels;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.WebServiceObjects.InteropEnumerations;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -49,7 +47,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         public volatile List<ActionResult> actionResultQueue;
         private string DotNetFile = @"C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Design.dll";
         private string DotNetFilePatchRequired = "3023215";
-        private Guid BundleUpgradeCode = new Guid("{00755CBC-C42C-4E7F-9816-B4A5797BE8FC}");
+        internal static readonly Guid BundleUpgradeCode = new Guid("{00755CBC-C42C-4E7F-9816-B4A5797BE8FC}");
 
         public event EventHandler OnUnsupportedOutlookFound;
 
@@ -1546,6 +1544,25 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         }
 
         /// <summary>
+        /// The running processes whose names could be read. Under Mono a name is read from the live
+        /// process, which fails for one that exits meanwhile.
+        /// </summary>
+        private static IEnumerable<Process> RunningProcesses()
+        {
+            return Process.GetProcesses().Where(p =>
+            {
+                try
+                {
+                    return p.ProcessName != null;
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
+            });
+        }
+
+        /// <summary>
         /// Scans the running processes for a name ending in .scr and records the outcome in the
         /// desktop state tracker.
         /// </summary>
@@ -1553,7 +1570,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         {
             bool screenSaverActive = false;
             // when a screensaver is running it usually terminates with the file extension of .scr
-            var localByName = System.Diagnostics.Process.GetProcesses();
+            var localByName = RunningProcesses();
 
             foreach (Process p in localByName)
             {
@@ -1573,7 +1590,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
             bool remoteClipRunning = false;
 
             // LogonUI.exe will be running on a locked desktop, but could be running (and does not exit) when as locked desktop is then unlocked - so checking for an RDPCLIP.EXE ensures that we are not on a remote desktop.
-            var localByName = System.Diagnostics.Process.GetProcesses();
+            var localByName = RunningProcesses();
             foreach(Process p in localByName)
             {
                 if(!logUIIsRunning && p.ProcessName.Equals("logonui", StringComparison.InvariantCultureIgnoreCase))
