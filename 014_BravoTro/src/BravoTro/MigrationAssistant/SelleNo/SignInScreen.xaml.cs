@@ -10,7 +10,6 @@ using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
 using SelleNo;
-using SelleNo.Models.OrganizationRegistration;
 using CYDATIA.Client.Events.Model;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using BravoTro.MigrationAssistant.Common.Properties;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using SelleNo;
-using SelleNo.UserControls;
 using System;
 using System.Diagnostics;
 using System.Windows;

@@ -1,0 +1,52 @@
+// Thin replacement of Hardcodet.NotifyIcon.Wpf (its package is not served), written from the tray
+// app's calls: the Hardcodet names it uses, handing on to H.NotifyIcon.Wpf's tray icon, which does
+// the work (H.NotifyIcon.TaskbarIcon, H.NotifyIcon.Core.NotificationIcon and PopupActivationMode).
+using H.NotifyIcon.Core;
+
+namespace Hardcodet.Wpf.TaskbarNotification
+{
+    /// <summary>
+    /// The icon shown in a balloon tip.
+    /// </summary>
+    public enum BalloonIcon
+    {
+        None = NotificationIcon.None,
+        Info = NotificationIcon.Info,
+        Warning = NotificationIcon.Warning,
+        Error = NotificationIcon.Error
+    }
+
+    /// <summary>
+    /// The mouse events that open the tray popup.
+    /// </summary>
+    public enum PopupActivationMode
+    {
+        LeftClick = H.NotifyIcon.Core.PopupActivationMode.LeftClick,
+        RightClick = H.NotifyIcon.Core.PopupActivationMode.RightClick,
+        DoubleClick = H.NotifyIcon.Core.PopupActivationMode.DoubleClick,
+        LeftOrRightClick = H.NotifyIcon.Core.PopupActivationMode.LeftOrRightClick,
+        LeftOrDoubleClick = H.NotifyIcon.Core.PopupActivationMode.LeftOrDoubleClick,
+        MiddleClick = H.NotifyIcon.Core.PopupActivationMode.MiddleClick,
+        All = H.NotifyIcon.Core.PopupActivationMode.All
+    }
+
+    /// <summary>
+    /// The tray icon, with its popup, context menu, commands and events, as H.NotifyIcon's.
+    /// </summary>
+    public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
+    {
+        public new PopupActivationMode PopupActivation
+        {
+            get { return (PopupActivationMode)base.PopupActivation; }
+            set { base.PopupActivation = (H.NotifyIcon.Core.PopupActivationMode)value; }
+        }
+
+        /// <summary>
+        /// Shows a balloon tip (a notification) next to the tray icon.
+        /// </summary>
+        public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
+        {
+            ShowNotification(title, message, (NotificationIcon)symbol);
+        }
+    }
+}
