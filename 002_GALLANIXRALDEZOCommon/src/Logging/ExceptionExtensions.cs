@@ -64,6 +64,11 @@ namespace GALLANIX.RALDEZO.Common.Logging
 
         public static string WalkWithType(this Exception ex) => Util.WalkExWithType(ex);
 
+        /// <summary>
+        /// Type and message of the exception and of each inner one, without stack traces.
+        /// </summary>
+        public static string WalkWithTypeAndMessageOnly(this Exception ex) => ex.GetType().FullName + ": " + ex.Message + (ex.InnerException == null ? string.Empty : "; " + ex.InnerException.WalkWithTypeAndMessageOnly());
+
         public static string FormatExceptionData(this Exception ex) => Util.FormatExceptionData(ex);
 
         /// <summary>

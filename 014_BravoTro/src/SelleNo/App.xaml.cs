@@ -568,7 +568,7 @@ namespace SelleNo
                     LogManager.LogPrefix = macAddress;
                     // Removing the key first lets registration run again in the same process, as
                     // after a sign-out, without adding this key twice.
-                    if (LogManager.ContextVariables.ContainsKey("BravoTroUser"))
+                    if (LogManager.ContextVariables["BravoTroUser"] != null)
                     {
                         LogManager.ContextVariables.Remove("BravoTroUser");
                     }
@@ -1426,7 +1426,7 @@ namespace SelleNo
             return foundChild;
         }
 
-        public void SendMessageToService(string action, string data, object result = null)
+        public void SendMessageToService(string action, string data = null, object result = null)
         {
             // Failures, including a pipe not yet created, are logged and swallowed. Callers get no
             // signal that the message was not sent.

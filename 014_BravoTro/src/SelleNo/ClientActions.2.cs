@@ -193,7 +193,7 @@ namespace SelleNo
                         {
                             ClientAppLogging.Log(string.Format("All required Outlook version and patches are now present. Send new inventory to server."), TraceEventType.Warning);
                             (Application.Current as App).SendMessageToService("SendPCInventory");
-                            GenericConfigurationData mS = App.Instance.RefreshMigrationData?.MigrationSettings.ConfigurationSettings;
+                            ConfigurationSettings mS = App.Instance.RefreshMigrationData?.MigrationSettings.ConfigurationSettings;
                             FixedPreparingError("$Outlook has been updated");
                         }
                         else

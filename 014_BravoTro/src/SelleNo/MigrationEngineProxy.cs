@@ -285,6 +285,15 @@ namespace SelleNo
             return version;
         }
 
+        /// <summary>
+        /// allowIgnoringDefaultingBlock: neither the engine nor the helper holds the list back while
+        /// a default profile is being set, so there is no block to ignore and the list is the same.
+        /// </summary>
+        public List<string> GetListOfProfiles(out string defaultProfile, bool skipBravoTroProfiles, bool useProfMan = true, bool allowIgnoringDefaultingBlock = false)
+        {
+            return GetListOfProfiles(out defaultProfile, skipBravoTroProfiles, useProfMan);
+        }
+
         public List<string> GetListOfProfiles(out string defaultProfile,
                                               bool skipBravoTroProfiles = true,
                                               bool useProfMan = true)

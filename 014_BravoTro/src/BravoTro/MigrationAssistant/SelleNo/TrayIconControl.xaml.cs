@@ -128,9 +128,9 @@ namespace BravoTro.MigrationAssistant.SelleNo
         {
             // Get our current version
 
-            var Version = string.Format(Resources.AboutDialog_version + " {0}", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            var Version = string.Format(Common.Properties.Resources.AboutDialog_version + " {0}", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
 
-            displayPopup(Resources.App_Title, Version);
+            displayPopup(Common.Properties.Resources.App_Title, Version);
         }
 
         private void TrayIcon_TrayLeftMouseDown(object sender, RoutedEventArgs e)
