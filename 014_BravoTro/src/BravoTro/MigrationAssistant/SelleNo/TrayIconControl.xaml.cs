@@ -79,7 +79,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                     _BravotroSource = new BitmapImage();
                     _BravotroSource.BeginInit();
                     _BravotroSource.UriSource =
-                        new Uri("pack://application:,,,/BravoTro.MigrationAssistant;component/Icons/app-icon.ico");
+                        new Uri("pack://application:,,,/Icons/app-icon.ico");
                     _BravotroSource.EndInit();
 
                     ClientAppLogging.Log("Successfully loaded tray icon bitmaps", System.Diagnostics.TraceEventType.Verbose);
