@@ -31,10 +31,16 @@ namespace Hardcodet.Wpf.TaskbarNotification
     }
 
     /// <summary>
-    /// The tray icon, with its popup, context menu, commands and events, as H.NotifyIcon's.
+    /// The tray icon, with its popup, context menu, commands and events, as H.NotifyIcon's. It is
+    /// in the tray from its creation on, also when it is in no window that is shown.
     /// </summary>
     public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
     {
+        public TaskbarIcon()
+        {
+            ForceCreate(false);
+        }
+
         public new PopupActivationMode PopupActivation
         {
             get { return (PopupActivationMode)base.PopupActivation; }
