@@ -389,7 +389,8 @@ namespace SelleNo
             configurationSettings.ProxyServer = proxy;
             configurationSettings.CertPrinName = certPrinName;
             clientMigrationData.SaveDataToFile();
-            if (pwToTry != _clientOperations.GetLocalPassword())
+            var clientStateData = _clientOperations.ClientStateDataInMemory;
+            if (!clientStateData.UseLocalPassword || clientStateData.LocalPassword != pwToTry)
             {
                 _clientOperations.SaveNewLocalPassword(pwToTry, pwSource);
             }
