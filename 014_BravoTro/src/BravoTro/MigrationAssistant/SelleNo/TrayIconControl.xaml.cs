@@ -79,7 +79,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                     _BravotroSource = new BitmapImage();
                     _BravotroSource.BeginInit();
                     _BravotroSource.UriSource =
-                        new Uri("pack://application:,,,/BravoTro.MigrationAssistant;component/Icons/app-icon.ico");
+                        new Uri("pack://application:,,,/Icons/app-icon.ico");
                     _BravotroSource.EndInit();
 
                     ClientAppLogging.Log("Successfully loaded tray icon bitmaps", System.Diagnostics.TraceEventType.Verbose);
@@ -128,9 +128,9 @@ namespace BravoTro.MigrationAssistant.SelleNo
         {
             // Get our current version
 
-            var Version = string.Format(Resources.AboutDialog_version + " {0}", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            var Version = string.Format(Common.Properties.Resources.AboutDialog_version + " {0}", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
 
-            displayPopup(Resources.App_Title, Version);
+            displayPopup(Common.Properties.Resources.App_Title, Version);
         }
 
         private void TrayIcon_TrayLeftMouseDown(object sender, RoutedEventArgs e)
