@@ -5,8 +5,6 @@ using System.Text;
 using AsyncPipes;
 using MigrationEngine;
 using ProfMan;
-using BravoTro.MigrationAssistant.Helpers.AsyncAwait;
-using BravoTro.MigrationAssistant.Helpers.DependencyInjection;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using Redemption;
 namespace Common

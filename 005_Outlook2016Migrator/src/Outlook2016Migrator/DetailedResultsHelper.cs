@@ -1,6 +1,6 @@
 using System;
 using GALLANIX.Common.Types;
-using Outlook2016Migrator.Common;
+using Common;
 using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 

@@ -1,5 +1,5 @@
 using Ninject.Extensions.Conventions;
-using Outlook2016Migrator.Common;
+using Common;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 
 namespace Outlook2016Migrator

@@ -9,7 +9,7 @@ using BravoTro.MigrationAssistant.WebServiceObjects;
 using BravoTro.MigrationAssistant.Helpers.Automation.Dialogs;
 using GALLANIX.RALDEZO.EventManagement;
 using MigrationEngine;
-using Outlook2016Migrator.Common;
+using Common;
 
 #endregion
 

@@ -9,6 +9,7 @@ using Ninject;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common;
 using BravoTro.MigrationAssistant.Common.Constants;
+using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Automation;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.Storage;
@@ -63,7 +64,7 @@ namespace Outlook2016Migrator
             #endregion
 
             // All responses and actions sent to this one action. That way all results and responses are handled the same.
-            var helperActionResultData = new HelperActionResultData("N/A") { success = false };
+            var helperActionResultData = new HelperActionResultData("N/A", Guid.Empty) { success = false };
 
             // The first two arguments are always the action and the name of the response pipe.
             var numberOfFirstParameters = 2;

@@ -1,17 +1,9 @@
-using GALLANIX.Common.Compression;
-using GALLANIX.Common.Impersonation;
 using GALLANIX.Common.Types;
-using GALLANIX.RALDEZO.Common.Helpers;
-using GALLANIX.RALDEZO.EventManagement.Utilities.Functional;
-using MAPI;
-using MM2_Step;
 using MigrationEngine;
 using Redemption;
-using BravoTro.MigrationAssistant.ClientFramework.Interfaces;
 using BravoTro.MigrationAssistant.Common;
 using BravoTro.MigrationAssistant.Common.Constants;
-using BravoTro.MigrationAssistant.Common.Messaging.Web;
-using BravoTro.MigrationAssistant.Helpers.Extensions;
+using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
 using BravoTro.MigrationAssistant.WebServiceObjects;
@@ -20,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Principal;
-using EntryID = Redemption.EntryID;
 
 namespace Outlook2016Migrator
 {

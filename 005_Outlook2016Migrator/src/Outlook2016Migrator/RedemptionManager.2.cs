@@ -588,11 +588,10 @@ namespace Outlook2016Migrator
             }
             finally
             {
-                // The dialog automation loop is stopped only if it was started, and it closes any
-                // windows it left open.
+                // The dialog automation loop is stopped only if it was started.
                 if (loopStarted)
                 {
-                    OutlookDialogHandling.StopWindowsAutomationLoop(closeOpenWindows: true);
+                    OutlookDialogHandling.StopWindowsAutomationLoop(true);
                 }
                 ClientAppLogging.Log(mStats.ToString(), TraceEventType.Information, 0);
             }

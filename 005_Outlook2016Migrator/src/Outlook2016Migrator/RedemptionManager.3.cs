@@ -1,4 +1,3 @@
-using Common.Types;
 using Redemption;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common;
@@ -6,7 +5,6 @@ using BravoTro.MigrationAssistant.Common.Properties;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.WebServiceObjects.Proxy;
 using System;
 using System.Diagnostics;
 using System.Linq;

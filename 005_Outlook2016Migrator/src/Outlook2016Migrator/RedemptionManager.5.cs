@@ -17,22 +17,6 @@ namespace Outlook2016Migrator
 
     public partial class RedemptionManager
     {
-        #region Private Constants
-
-        // ReSharper disable once InconsistentNaming set in initalize.
-        private const Int32 TOTAL_NUMBER_OF_MIGRATION_TASKS = 10;
-
-        #endregion Private Constants
-
-        #region Private Fields
-
-        private Common.ICommunications _communications;
-        private Common.IRedemptionHelper _redemptionHelper;
-
-        private double noLimitToMailBytes;
-
-        #endregion Private Fields
-
         private void MigratePostOutlookReopened(ConfigurationSettings configurationSettings, Common.Configuration configuration, Boolean sourceIsExchange,
             Boolean tryToUseExistingOutlookSessionForDestinationSession, String sourceProfileName, String storeToMigrate, String userName, String password,
             DetailedResults detailedMigrationResults, bool doNotAttachAdditionalStores, MigrationEngine.ClientMigrationStatistics statistics, IssueReport issueReport3, StringBuilder sb, EmailData emailData, ref int nextTaskNumber)

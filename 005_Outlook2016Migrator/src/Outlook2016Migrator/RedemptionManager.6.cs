@@ -1,24 +1,18 @@
 using Redemption;
-using BravoTro.MigrationAssistant.Common.Constants.Enums;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
-using Outlook2016Migrator.Common;
-using Outlook2016Migrator.Enums;
+using Common;
 using MigrationEngine;
-using MigrationEngine.Common;
-using MigrationEngine.Constants.Enums;
-using Outlook2016Migrator.Utils;
 using GALLANIX.Common.Types;
 
 namespace Outlook2016Migrator
 {
     public partial class RedemptionManager
     {
-        private Common.IRedemptionHelper _redemptionHelper;
         /// <summary>
         /// Scans the topFolder and all sub-folders for items - it will calculate the size of the MAPI entry ID
         /// for each item as this is how Outlook consumes the space on the MSEX database / mailbox size.
@@ -189,7 +183,7 @@ namespace Outlook2016Migrator
                     {
                         string logMessage = string.Format("Error scanning source sourceFolder {0}.", folder.Name);
 
-                        ClientAppLogging.Log(logMessage, ex, TraceEventType.Error, (int)ClientLogEvents.SourceScanFilteredFoldersException);
+                        ClientAppLogging.Log(logMessage, ex, TraceEventType.Error, (int)LogEvents.SourceScanFilteredFoldersException);
                         statistics.RecordError(ex.Message, logMessage);
                     }
                     // This runs even after an exception, so the trace line holds the last value
@@ -272,7 +266,7 @@ namespace Outlook2016Migrator
                         // written to the trace.
                         string logMessage = string.Format("Error scanning dest sourceFolder {0} but continuing with remaining folders.", folderName);
 
-                        ClientAppLogging.Log(logMessage, ex, TraceEventType.Error, (int)ClientLogEvents.DestScanFilteredFoldersException);
+                        ClientAppLogging.Log(logMessage, ex, TraceEventType.Error, (int)LogEvents.DestScanFilteredFoldersException);
                         statistics.RecordError(ex.Message, logMessage);
                     }
                 }

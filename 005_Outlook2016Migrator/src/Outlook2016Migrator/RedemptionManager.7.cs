@@ -2,25 +2,17 @@ namespace Outlook2016Migrator {
     using System;
     using System.Linq;
     using ADODB;
-    using Extended.Redemption.Fixes;
     using BravoTro.MigrationAssistant.Common.Constants;
     using Microsoft.Win32;
     using Redemption;
-    using BravoTro.MigrationAssistant.ClientFramework.Utilities;
     using BravoTro.MigrationAssistant.Common;
     using BravoTro.MigrationAssistant.Helpers.SystemHelpers;
     using BravoTro.MigrationAssistant.Helpers.Logging;
-    using Exceptions;
 
     using BravoTro.MigrationAssistant.ClientFramework;
     using BravoTro.MigrationAssistant.WebServiceObjects;
-    using BravoTro.MigrationAssistant.Common.Objects.HistoricalDataMigration;
-    using BravoTro.MigrationAssistant.Helpers.EnterpriseAgreement;
     using BravoTro.MigrationAssistant.Helpers;
 
-    using BravoTro.MigrationAssistant.Common.Performance;
-    using BravoTro.MigrationAssistant.Common.Resource;
-    using BravoTro.MigrationAssistant.Event;
 
     public partial class RedemptionManager {
         /// <summary>

@@ -7,11 +7,10 @@ using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using MigrationEngine;
-using BravoTro.MigrationAssistant.Migration.Outlook2016;
 
 namespace Outlook2016Migrator
 {
-    public class RedemptionManager
+    public partial class RedemptionManager
     {
         #region Messages
         /// <summary>

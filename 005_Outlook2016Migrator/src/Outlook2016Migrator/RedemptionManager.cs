@@ -14,13 +14,7 @@ using Microsoft.CSharp.RuntimeBinder;
 using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 
 using BravoTro.MigrationAssistant.Common;
-using BravoTro.MigrationAssistant.Common.ExtensionMethods.BravoTro.MigrationAssistant.Common;
-using BravoTro.MigrationAssistant.Common.MigrationEngines;
-using BravoTro.MigrationAssistant.Common.Migrationpoints;
-using BravoTro.MigrationAssistant.Common.ObjWrappers;
-using BravoTro.MigrationAssistant.Common.Profile_Management;
 using BravoTro.MigrationAssistant.Helpers;
-using BravoTro.MigrationAssistant.Helpers.AsyncPipesExtension;
 using BravoTro.MigrationAssistant.Helpers.Automation;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.ClientFramework;
