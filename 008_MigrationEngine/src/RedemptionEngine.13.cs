@@ -19,7 +19,7 @@ namespace MigrationEngine
         /// threshold applies, items outside the budget or window are copied to a matching folder in
         /// the archive instead. Source items are copied, never moved.
         /// </summary>
-        private void MigrateFolders(global::Domain.Model.Configuration configuration, Redemption.RDOFolder sourceTopFolder, Redemption.RDOFolder destTopFolder, Redemption.RDOFolder archiveTopFolder, double completionRangeStart, double completionRangeEnd, int taskNumber, string verbForUIProgress, string verbForLog, ClientMigrationStatistics statistics, ref System.Text.StringBuilder sbCumulativeTrace, System.DateTime? historicMailDateThreshold, System.DateTime? historicAppointmentDateThreshold, ref double remainingBytesOfMailToMigrateInFolder, int level = 0)
+        public void MigrateFolders(global::Domain.Model.Configuration configuration, Redemption.RDOFolder sourceTopFolder, Redemption.RDOFolder destTopFolder, Redemption.RDOFolder archiveTopFolder, double completionRangeStart, double completionRangeEnd, int taskNumber, string verbForUIProgress, string verbForLog, ClientMigrationStatistics statistics, ref System.Text.StringBuilder sbCumulativeTrace, System.DateTime? historicMailDateThreshold, System.DateTime? historicAppointmentDateThreshold, ref double remainingBytesOfMailToMigrateInFolder, int level = 0)
         {
 
             Redemption.RDOFolders subFolders = sourceTopFolder.Folders;

@@ -413,7 +413,7 @@ namespace MigrationEngine
             AddStatusInDetailedResultsIfKeyNotPresent(detailedMigrationResults, "Signature Settings", newSetting);
         }
 
-        private void FindSpecialFolders(Redemption.RDOSession session)
+        public void FindSpecialFolders(Redemption.RDOSession session)
         {
             // "-1" is the sentinel for "not found". If either lookup throws, it stays in place for
             // both IDs that were not yet assigned, and the exception is swallowed.

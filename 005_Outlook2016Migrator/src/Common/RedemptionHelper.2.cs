@@ -171,7 +171,7 @@ namespace Common
         {
           ClientAppLogging.Log(String.Format("Attempt to use existing Outlook session for new profile in StartMigration"),
             TraceEventType.Verbose, (int)DebugLogging.TRACE);
-          OutlookInterop.Application outlookApp = (OutlookInterop.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+          OutlookInterop.Application outlookApp = (OutlookInterop.Application)Activator.CreateInstance(typeof(OutlookInterop.Application));
           // Sharing Outlook's MAPIOBJECT attaches this session to Outlook's already signed-in
           // profile without a second logon.
           destinationProfileSession.MAPIOBJECT = outlookApp.Session.MAPIOBJECT;

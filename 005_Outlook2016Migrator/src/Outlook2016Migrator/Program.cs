@@ -29,6 +29,7 @@ namespace Outlook2016Migrator
         private static IRedemptionHelper _redemptionHelper;
         private static ISharedOperations _sharedOperations;
         private static IDialogSearchHelper _dialogSearchHelper;
+        private static IClientOperations _clientOperations;
         private static string ApplicationTitle = "Outlook 2016 Migrator";
         /// <summary>
         /// The pointer size is 8 bytes only in a 64-bit process, which is what the startup log
@@ -48,6 +49,7 @@ namespace Outlook2016Migrator
             _redemptionHelper = myKernel.Get<IRedemptionHelper>();
             _sharedOperations = myKernel.Get<ISharedOperations>();
             _dialogSearchHelper = myKernel.Get<IDialogSearchHelper>();
+            _clientOperations = myKernel.Get<IClientOperations>();
 
             LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.Migrator, _eventDispatcher);
             // Registered right after logging is set up, so the exit message has a log to go to.
@@ -219,7 +221,7 @@ namespace Outlook2016Migrator
 
                 if (_migrationEngine == null)
                     _migrationEngine = new RedemptionManager(_eventDispatcher, _communications, _automationHelper, _redemptionHelper,
-                        _sharedOperations, _dialogSearchHelper, null);
+                        _sharedOperations, _dialogSearchHelper, _clientOperations, null);
                 return _migrationEngine;
             }
         }

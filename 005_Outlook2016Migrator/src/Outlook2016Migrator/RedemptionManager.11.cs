@@ -340,7 +340,7 @@ namespace Outlook2016Migrator
 
                     // Attaches to the running Outlook through COM by class ID and shares its MAPI
                     // session, so the profile name read below is the one Outlook has open.
-                    Microsoft.Office.Interop.Outlook.Application outlook = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                    Microsoft.Office.Interop.Outlook.Application outlook = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(typeof(Microsoft.Office.Interop.Outlook.Application));
                     session.MAPIOBJECT = outlook.Session.MAPIOBJECT;
                     if (session.ProfileName == profileName)
                     {

@@ -399,6 +399,7 @@ namespace Outlook2016Migrator
                                             // before copying. A failure aborts with an exception
                                             // rather than copying without them.
                                             FindSpecialFolders(existingProfileRedemptionSession);
+                                            _folderMigrationEngine.FindSpecialFolders(existingProfileRedemptionSession);
                                         }
                                         catch (Exception ex)
                                         {
@@ -568,7 +569,12 @@ namespace Outlook2016Migrator
             {
                 // The fractions 0.10 and 0.99 bound the share of this task's progress that the
                 // folder copy reports. The final 0 is the starting value of the last parameter.
-                MigrateFolders(configuration,
+                _folderMigrationEngine.MigrateFolders(new global::Domain.Model.Configuration
+                               {
+                                   DestinationProfile = configuration.DestinationProfile, Scopes = configuration.Scopes, MaxStoreSize = configuration.MaxStoreSize,
+                                   SourceStoreId = configuration.SourceStoreId, MigratedMailSizeCutoff_KB = configuration.MigratedMailSizeCutoff_KB,
+                                   HistoricMailDateThreshold = configuration.HistoricMailDateThreshold, HistoricAppointmentDateThreshold = configuration.HistoricAppointmentDateThreshold
+                               },
                                migrateFrom.IPMRootFolder,
                                migrateTo.IPMRootFolder,
                                archiveFolder,

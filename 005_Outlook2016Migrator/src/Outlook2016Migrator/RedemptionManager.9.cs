@@ -125,7 +125,7 @@ namespace Outlook2016Migrator
                             try
                             {
                                 ClientAppLogging.Log("Attempt to use existing session");
-                                var sourceOutlookApp = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                                var sourceOutlookApp = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(typeof(Microsoft.Office.Interop.Outlook.Application));
                                 // The running Outlook session is borrowed by sharing its MAPI
                                 // object instead of signing in again. didLogon stays false, so the
                                 // finally block does not log off a session owned by Outlook.

@@ -40,6 +40,11 @@ namespace Outlook2016Migrator
         private readonly ISharedOperations _sharedOperations;
         private readonly IDialogSearchHelper _dialogSearchHelper;
         private CultureInfo migrationCulture;
+        /// <summary>
+        /// The migration engine whose folder copy (MigrateFolders) this manager runs, with its
+        /// progress sent on to the client.
+        /// </summary>
+        private readonly RedemptionEngine _folderMigrationEngine;
 
 
         private static Type _ProfManClassType;
@@ -66,8 +71,10 @@ namespace Outlook2016Migrator
         public RedemptionManager(IEventDispatcher eventDispatcher, Common.ICommunications communications,
             IAutomationHelper automationHelper, Common.IRedemptionHelper redemptionHelper,
             ISharedOperations sharedOperations, IDialogSearchHelper dialogSearchHelper,
-            CultureInfo culture = null)
+            IClientOperations clientOperations, CultureInfo culture = null)
         {
+            _folderMigrationEngine = new RedemptionEngine(clientOperations, automationHelper, sharedOperations, dialogSearchHelper, culture);
+            _folderMigrationEngine.OnUpdate += (sender, args) => communications.SendHelperMigrationUpdate((UpdateArgs)args);
             _communications = communications;
             _automationHelper = automationHelper;
             _redemptionHelper = redemptionHelper;
@@ -237,8 +244,7 @@ namespace Outlook2016Migrator
 
                     //Old-style COM object - This is the proper replacement for: 'new Microsoft.Office.Interop.Outlook.Application()'
                     Microsoft.Office.Interop.Outlook.Application activeOutlookInstance = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(
-                        Marshal.GetTypeFromCLSID(
-                        new Guid("0006F03A-0000-0000-C000-000000000046")));
+                        typeof(Microsoft.Office.Interop.Outlook.Application));
 
                     ClientAppLogging.Log(
                             string.Format(
@@ -332,10 +338,9 @@ namespace Outlook2016Migrator
                             "Get ClassType of ProfMan.Profiles"),
                         TraceEventType.Verbose);
 
-                    // throwOnError is true, so an unregistered ProgID throws here and
-                    // _ProfManClassType stays null. Later calls will try the lookup again. Once
-                    // set, the value is never reset.
-                    _ProfManClassType = Type.GetTypeFromProgID("ProfMan.Profiles", true);
+                    // The class of the ProgID "ProfMan.Profiles"; a missing registration shows up
+                    // when it is created. Once set, the value is never reset.
+                    _ProfManClassType = typeof(ProfMan.Profiles);
 
                     ClientAppLogging.Log(
                     string.Format(
