@@ -36,19 +36,7 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("OUTLOOK_STANDIN_ROOT", root);
             ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = StorageHelper._UserDataFolder = Path.Combine(root, "data");
-            Lay("profiles/Outlook/profile.json", "{ 'Default': true, 'Services': [ " + Pst("Personal Folders", "SRC") + ", " + Pst("Archive", "ARC") + " ] }");
-            Lay("stores/SRC/store.json", "{ 'Name': 'Personal Folders', 'Kind': 'skPstUnicode', 'PstPath': 'ann.pst', 'Categories': [ { 'Name': 'Travel' } ] }");
-            Folder("SRC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Quarterly report', 'Body': 'Figures attached' }");
-            Folder("SRC", "Contacts", "olFolderContacts", "IPM.Contact", "{ 'MessageClass': 'IPM.Contact', 'FullName': 'Bob Stone' }");
-            Folder("SRC", "Calendar", "olFolderCalendar", "IPM.Appointment", "{ 'MessageClass': 'IPM.Appointment', 'Subject': 'Dentist', 'Start': '2026-12-01T09:00:00' }");
-            Lay("stores/ARC/store.json", "{ 'Name': 'Archive', 'Kind': 'skPstUnicode', 'PstPath': 'archive.pst' }");
-            Folder("ARC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Ann Still Needs Some of Your User Information', 'ReceivedTime': '2026-12-01T08:00:00' }");
-            Lay("profiles/Office 365/profile.json", "{ 'Services': [ { 'ServiceName': 'MSEMS', 'DisplayName': 'ann@contoso.com', 'StoreId': 'DST', 'Providers': [ { 'ResourceType': 33 } ] } ] }");
-            Lay("profiles/O365_ann/profile.json", "{ }");
-            Lay("stores/DST/store.json", "{ 'Name': 'Mailbox - Ann', 'Kind': 'skPrimaryExchangeMailbox' }");
-            Folder("DST", "Inbox", "olFolderInbox", "IPM.Note");
-            Folder("DST", "Contacts", "olFolderContacts", "IPM.Contact");
-            Folder("DST", "Calendar", "olFolderCalendar", "IPM.Appointment");
+            LayOutOutlook(root);
 
             var kernel = new StandardKernel(
                 new CYDATIA.Client.Events.NinjectModule(),
@@ -74,19 +62,39 @@ namespace Tests
             return "{ 'ServiceName': 'MSUPST MS', 'DisplayName': '" + name + "', 'StoreId': '" + store + "', 'Providers': [ { 'ResourceType': 33 } ] }";
         }
 
-        private void Lay(string path, string json)
+        /// <summary>
+        /// Lays out the Outlook of the summary above under root (the migrator's tests use it too).
+        /// </summary>
+        internal static void LayOutOutlook(string root)
         {
-            path = Path.Combine(root, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, json.Replace('\'', '"'));
-        }
+            Lay("profiles/Outlook/profile.json", "{ 'Default': true, 'Services': [ " + Pst("Personal Folders", "SRC") + ", " + Pst("Archive", "ARC") + " ] }");
+            Lay("stores/SRC/store.json", "{ 'Name': 'Personal Folders', 'Kind': 'skPstUnicode', 'PstPath': 'ann.pst', 'Categories': [ { 'Name': 'Travel' } ] }");
+            Folder("SRC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Quarterly report', 'Body': 'Figures attached' }");
+            Folder("SRC", "Contacts", "olFolderContacts", "IPM.Contact", "{ 'MessageClass': 'IPM.Contact', 'FullName': 'Bob Stone' }");
+            Folder("SRC", "Calendar", "olFolderCalendar", "IPM.Appointment", "{ 'MessageClass': 'IPM.Appointment', 'Subject': 'Dentist', 'Start': '2026-12-01T09:00:00' }");
+            Lay("stores/ARC/store.json", "{ 'Name': 'Archive', 'Kind': 'skPstUnicode', 'PstPath': 'archive.pst' }");
+            Folder("ARC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Ann Still Needs Some of Your User Information', 'ReceivedTime': '2026-12-01T08:00:00' }");
+            Lay("profiles/Office 365/profile.json", "{ 'Services': [ { 'ServiceName': 'MSEMS', 'DisplayName': 'ann@contoso.com', 'StoreId': 'DST', 'Providers': [ { 'ResourceType': 33 } ] } ] }");
+            Lay("profiles/O365_ann/profile.json", "{ }");
+            Lay("stores/DST/store.json", "{ 'Name': 'Mailbox - Ann', 'Kind': 'skPrimaryExchangeMailbox' }");
+            Folder("DST", "Inbox", "olFolderInbox", "IPM.Note");
+            Folder("DST", "Contacts", "olFolderContacts", "IPM.Contact");
+            Folder("DST", "Calendar", "olFolderCalendar", "IPM.Appointment");
 
-        private void Folder(string store, string name, string defaultFolder, string messageClass, string item = null)
-        {
-            string folder = "stores/" + store + "/folders/Top of Information Store/" + name + "/";
-            Lay(folder + "folder.json", "{ 'DefaultFolder': '" + defaultFolder + "', 'DefaultMessageClass': '" + messageClass + "' }");
-            if (item != null)
-                Lay(folder + "item.json", item);
+            void Lay(string path, string json)
+            {
+                path = Path.Combine(root, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, json.Replace('\'', '"'));
+            }
+
+            void Folder(string store, string name, string defaultFolder, string messageClass, string item = null)
+            {
+                string folder = "stores/" + store + "/folders/Top of Information Store/" + name + "/";
+                Lay(folder + "folder.json", "{ 'DefaultFolder': '" + defaultFolder + "', 'DefaultMessageClass': '" + messageClass + "' }");
+                if (item != null)
+                    Lay(folder + "item.json", item);
+            }
         }
 
         private void Settings(string sourceProfile, string destinationProfile = "Office 365")

@@ -128,7 +128,7 @@ namespace Outlook2016Migrator
                                     // failure with a message naming the profile and both
                                     // addresses; the exception text goes only to the console
                                     // writer.
-                                    MigrationEngine.PerformMigrationScopes(migrateFromEmailAddress, migrateFromUserName, migrateFromPassword, migrateToEmailAddress, migrateToUserName,
+                                    helperActionResultData.detailedResultsDict = MigrationEngine.PerformMigrationScopes(migrateFromEmailAddress, migrateFromUserName, migrateFromPassword, migrateToEmailAddress, migrateToUserName,
                                         migrateToAuthType, migrateToPassword, CommandLineProfileName, MigrationOption);
 
                                     var successMessage = $"Successfully migrated '{CommandLineProfileName}' from '{migrateFromEmailAddress}' to '{migrateToEmailAddress}'";

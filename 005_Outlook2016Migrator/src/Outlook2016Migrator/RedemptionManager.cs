@@ -485,7 +485,7 @@ namespace Outlook2016Migrator
         #region Newest migration process
 
 
-        public bool PerformMigrationScopes(string sourceProfileName, string sourceStoreName, string sourcepw,
+        public DetailedResults PerformMigrationScopes(string sourceProfileName, string sourceStoreName, string sourcepw,
             string destinationProfileName, string destinationEmailAddress, string destinationUserName, string destpw,
             string scopes, string options)
         {
@@ -558,15 +558,14 @@ namespace Outlook2016Migrator
             config.StoreSettings.Add(storeConfig);
 
             var detailedMigrationResults = new DetailedResults();
-            // The returned results are not used, and the method reports true whether or not the
-            // migration succeeded.
+            // The results, scope by scope, go back to the caller, which hands them to the client.
             detailedMigrationResults = PerformMigrationScopes(config, detailedMigrationResults);
             // The passwords are overwritten with blanks after the run so the config no longer
             // holds them. This replaces the string references and does not clear the original
             // strings in memory.
             config.Password365 = "                                                            ";
             config.SourcePassword = "                                                            ";
-            return true;
+            return detailedMigrationResults;
         }
         #endregion
 
