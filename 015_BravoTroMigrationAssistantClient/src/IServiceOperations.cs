@@ -86,6 +86,11 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         ActionResult MeasureBandwidth();
         ActionResult NoAction();
         bool PerformServiceAction(CVAction currentAction);
+        /// <summary>
+        /// Carries out a service action without reporting it: the client's requests (e.g.
+        /// SetAutodiscoverRegistryKeys), whose client action the client checks and reports itself.
+        /// </summary>
+        ActionResult ExecuteServiceAction(CVAction currentAction);
         bool ReportCompletedAction(CVAction cvAction, ActionResult result, int duration);
         ActionResult RetrieveLogs(string currentAppDataPath, string currentBravoTroUser, int logLevel);
         ActionResult RunBundleUninstall(string bundleUninstallString, int maxMillisecondsToWait = 120000);

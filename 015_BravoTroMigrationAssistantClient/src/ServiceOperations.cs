@@ -238,6 +238,13 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         public bool PerformServiceAction(CVAction currentAction)
         {
             var start = DateTime.UtcNow;
+            var result = ExecuteServiceAction(currentAction);
+            ReportCompletedAction(currentAction, result, (int)DateTime.UtcNow.Subtract(start).TotalMilliseconds);
+            return result.Successful;
+        }
+
+        public ActionResult ExecuteServiceAction(CVAction currentAction)
+        {
             ActionResult result;
             try
             {
@@ -307,9 +314,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
                     Information = new ActionInformation { Status = "Exception performing " + currentAction.ActionDescription, Exception = ex.Message }
                 };
             }
-
-            ReportCompletedAction(currentAction, result, (int)DateTime.UtcNow.Subtract(start).TotalMilliseconds);
-            return result.Successful;
+            return result;
         }
 
         private static ActionResult Outcome(bool successful, string success, string failure)
