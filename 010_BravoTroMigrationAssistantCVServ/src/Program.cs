@@ -4,6 +4,7 @@ using Ninject;
 using System.ServiceProcess;
 using GALLANIX.RALDEZO.Common;
 using GALLANIX.RALDEZO.EventManagement;
+using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 
@@ -22,7 +23,10 @@ namespace BravoTro.MigrationAssistant.CVService
                 // later.
                 System.Net.ServicePointManager.DefaultConnectionLimit = 10; //Sets the number of connection to be 10 for concurrent requests
 
-                var service = NinjectKernelConfig.GenerateKernel().Get<BravoTroService>();
+                // Logging is set up once per process, to the service's log file.
+                var kernel = NinjectKernelConfig.GenerateKernel();
+                LoggingHelper.SetupLogging(ApplicationConstants.LocalFiles.LogFiles.Service, kernel.Get<IEventDispatcher>());
+                var service = kernel.Get<BravoTroService>();
 
                 // Console launches bypass the service control manager: Start runs directly and
                 // Stop only after Enter.
