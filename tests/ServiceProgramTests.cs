@@ -45,6 +45,22 @@ namespace Tests
             }
         }
 
+        private static bool PipeConnects()
+        {
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(".", Pipe.Names.CommonClientServicePipe))
+                {
+                    pipe.Connect(200);
+                }
+                return true;
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
+        }
+
         [Fact]
         public void TheServicePollsForTheUserTheClientNamesTakesItsHandshakeAndClosesThePipeOnStop()
         {
@@ -84,7 +100,8 @@ namespace Tests
                 AppSettings.DefaultServicePollingIntervalInMilliseconds = interval;
             }
 
-            Assert.Throws<TimeoutException>(() => new NamedPipeClientStream(".", Pipe.Names.CommonClientServicePipe).Connect(500));
+            // Under Mono a listener blocked in accept may still take one connection as it closes.
+            Assert.True(SpinWait.SpinUntil(() => !PipeConnects(), 5000));
         }
     }
 }
