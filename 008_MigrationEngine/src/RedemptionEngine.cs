@@ -7,13 +7,9 @@ using ProfMan;
 using Redemption;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common;
-using BravoTro.MigrationAssistant.Configuration.Properties;
-using BravoTro.MigrationAssistant.Configuration;
-using BravoTro.MigrationAssistant.DomainObjects;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Automation;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.SourcewareClient;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using System;
 using System.Collections.Generic;
@@ -201,7 +197,7 @@ namespace MigrationEngine
                                                          System.Diagnostics.TraceEventType.Verbose);
                         }
                         catch (Exception ex)
-                        { ClientAppLogging.Log("Exception getting default profile", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+                        { ClientAppLogging.Log("Exception getting default profile", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
                     }
                     else
                         ClientAppLogging.Log(string.Format("PickLogonProfile is not set and there are no profiles."),
@@ -233,11 +229,11 @@ namespace MigrationEngine
                         }
                     }
                     catch (Exception ex)
-                    { ClientAppLogging.Log(string.Format("Exception getting profile #{0}", i), ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+                    { ClientAppLogging.Log(string.Format("Exception getting profile #{0}", i), ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
                 }
             }
             catch (Exception ex)
-            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
 
             profiles = null;
             return profileList;
@@ -258,7 +254,7 @@ namespace MigrationEngine
 
             // Creates the Redemption session directly from its COM class ID rather than through
             // RedemptionLoader. This relies on that class being registered on the machine.
-            RDOSession session = (RDOSession)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("29ab7a12-b531-450e-8f7a-ea94c2f3c05f")));
+            RDOSession session = (RDOSession)Activator.CreateInstance(typeof(RDOSession));
             RDOProfiles profiles = session.Profiles;
 
             try
@@ -320,7 +316,7 @@ namespace MigrationEngine
                 }
             }
             catch (Exception ex)
-            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Configuration.Properties.ExceptionIDs.CALL_FAILED); }
+            { ClientAppLogging.Log("Exception in GetListOfProfiles", ex, System.Diagnostics.TraceEventType.Error, BravoTro.MigrationAssistant.Common.Properties.ExceptionIDs.CALL_FAILED); }
 
             return profileList;
         }
@@ -808,13 +804,13 @@ namespace MigrationEngine
             {
                 try
                 {
-                    RDOSession session = (RDOSession)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("29ab7a12-b531-450e-8f7a-ea94c2f3c05f")));
+                    RDOSession session = (RDOSession)Activator.CreateInstance(typeof(RDOSession));
                     ClientAppLogging.Log(string.Format("Attempt to access existing session in IsProfileOpenInOutlook"),
                                      System.Diagnostics.TraceEventType.Verbose);
                     // Attaches to the Outlook application by its COM class ID. Its MAPI session is
                     // then shared into the Redemption session, so ProfileName reflects the profile
                     // Outlook has open.
-                    Outlook.Application app = (Outlook.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                    Outlook.Application app = (Outlook.Application)Activator.CreateInstance(typeof(Outlook.Application));
 
                     session.MAPIOBJECT = app.Session.MAPIOBJECT;
 
