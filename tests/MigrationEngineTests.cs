@@ -18,24 +18,20 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 008: RedemptionEngine built as the MAPI helper builds it, from the kernel of its modules, on an
-    /// Outlook laid out under a temp OUTLOOK_STANDIN_ROOT: the default profile "Outlook" with the PST
-    /// stores "Personal Folders" (a mail, a contact, an appointment, a category) and "Archive" (an
-    /// invitation mail), the profile "Office 365" with the Exchange mailbox of ann@contoso.com, and
-    /// one the tool made.
-    /// The engine reports to the web-service stand-in on the tests' WebServiceRoot.
+    /// An Outlook laid out under a temp OUTLOOK_STANDIN_ROOT, with the client's per-user files in its
+    /// DataHome (the LocalApplicationData a helper process is given): the default profile "Outlook"
+    /// with the PST stores "Personal Folders" (a mail, a contact, an appointment, a category) and
+    /// "Archive" (an invitation mail), the profile "Office 365" with the Exchange mailbox of
+    /// ann@contoso.com, and one the tool made.
     /// </summary>
-    [Collection("Persisted client data")]
-    public class MigrationEngineTests : IClassFixture<ConfiguredStandInServer>, IDisposable
+    public sealed class StandInOutlook : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "MigrationEngineTests-" + Guid.NewGuid().ToString("N"));
-        private readonly RedemptionEngine engine;
-        private readonly List<EventArgs> events = new List<EventArgs>();
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "StandInOutlook-" + Guid.NewGuid().ToString("N"));
 
-        public MigrationEngineTests()
+        public StandInOutlook()
         {
-            Environment.SetEnvironmentVariable("OUTLOOK_STANDIN_ROOT", root);
-            ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = StorageHelper._UserDataFolder = Path.Combine(root, "data");
+            Environment.SetEnvironmentVariable("OUTLOOK_STANDIN_ROOT", Root);
+            ApplicationConstants.SystemFolders.CYDATIAAppDataFolder = StorageHelper._UserDataFolder = Path.Combine(DataHome, "BravoTro", "OutlookAssistant");
             Lay("profiles/Outlook/profile.json", "{ 'Default': true, 'Services': [ " + Pst("Personal Folders", "SRC") + ", " + Pst("Archive", "ARC") + " ] }");
             Lay("stores/SRC/store.json", "{ 'Name': 'Personal Folders', 'Kind': 'skPstUnicode', 'PstPath': 'ann.pst', 'Categories': [ { 'Name': 'Travel' } ] }");
             Folder("SRC", "Inbox", "olFolderInbox", "IPM.Note", "{ 'MessageClass': 'IPM.Note', 'Subject': 'Quarterly report', 'Body': 'Figures attached' }");
@@ -49,7 +45,77 @@ namespace Tests
             Folder("DST", "Inbox", "olFolderInbox", "IPM.Note");
             Folder("DST", "Contacts", "olFolderContacts", "IPM.Contact");
             Folder("DST", "Calendar", "olFolderCalendar", "IPM.Appointment");
+        }
 
+        public string DataHome => Path.Combine(Root, "data");
+
+        public void Dispose()
+        {
+            Directory.Delete(Root, true);
+        }
+
+        private static string Pst(string name, string store)
+        {
+            return "{ 'ServiceName': 'MSUPST MS', 'DisplayName': '" + name + "', 'StoreId': '" + store + "', 'Providers': [ { 'ResourceType': 33 } ] }";
+        }
+
+        public void Lay(string path, string json)
+        {
+            path = Path.Combine(Root, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, json.Replace('\'', '"'));
+        }
+
+        private void Folder(string store, string name, string defaultFolder, string messageClass, string item = null)
+        {
+            string folder = "stores/" + store + "/folders/Top of Information Store/" + name + "/";
+            Lay(folder + "folder.json", "{ 'DefaultFolder': '" + defaultFolder + "', 'DefaultMessageClass': '" + messageClass + "' }");
+            if (item != null)
+                Lay(folder + "item.json", item);
+        }
+
+        /// <summary>
+        /// The size of the source store's items, as the engine reckons it.
+        /// </summary>
+        public long SourceStoreSize => Directory.GetFiles(Path.Combine(Root, "stores/SRC"), "item.json", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+
+        /// <summary>
+        /// The client's migration settings (clientmigrationdata.xml): the scopes of "Personal Folders",
+        /// encrypted as a helper process reads it.
+        /// </summary>
+        public void Settings(string sourceProfile, string destinationProfile = "Office 365")
+        {
+            ApplicationConstants.LocalFiles.ClientMigrationDataXMLFile.Encrypt = true;
+            var store = new MigrationStore { StoreID = "Personal Folders", Scopes = { "Mail", "Contacts", "Calendar", "Categories" } };
+            var settings = new ConfigurationSettings { ProfileName = destinationProfile, UserName365 = "ann@contoso.com", SourceProfileName = sourceProfile, SourceStoreName = "Personal Folders", StoreSettings = new MigrationStoreCollection { store } };
+            new ClientMigrationData { MigrationSettings = new UserMigrationSettings { ConfigurationSettings = settings } }.SaveDataToFile();
+        }
+
+        /// <summary>
+        /// The destination mailbox, the default store of "Office 365".
+        /// </summary>
+        public RDOStore Mailbox()
+        {
+            var session = RedemptionLoader.new_RDOSession();
+            session.Logon("Office 365");
+            return session.Stores.DefaultStore;
+        }
+    }
+
+    /// <summary>
+    /// 008: RedemptionEngine built as the MAPI helper builds it, from the kernel of its modules, on
+    /// the stand-in Outlook.
+    /// The engine reports to the web-service stand-in on the tests' WebServiceRoot.
+    /// </summary>
+    [Collection("Persisted client data")]
+    public class MigrationEngineTests : IClassFixture<ConfiguredStandInServer>, IDisposable
+    {
+        private readonly StandInOutlook outlook = new StandInOutlook();
+        private readonly RedemptionEngine engine;
+        private readonly List<EventArgs> events = new List<EventArgs>();
+
+        public MigrationEngineTests()
+        {
             var kernel = new StandardKernel(
                 new CYDATIA.Client.Events.NinjectModule(),
                 new CYDATIA.Client.EventHandlers.NinjectModule(),
@@ -66,39 +132,12 @@ namespace Tests
 
         public void Dispose()
         {
-            Directory.Delete(root, true);
-        }
-
-        private static string Pst(string name, string store)
-        {
-            return "{ 'ServiceName': 'MSUPST MS', 'DisplayName': '" + name + "', 'StoreId': '" + store + "', 'Providers': [ { 'ResourceType': 33 } ] }";
-        }
-
-        private void Lay(string path, string json)
-        {
-            path = Path.Combine(root, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, json.Replace('\'', '"'));
-        }
-
-        private void Folder(string store, string name, string defaultFolder, string messageClass, string item = null)
-        {
-            string folder = "stores/" + store + "/folders/Top of Information Store/" + name + "/";
-            Lay(folder + "folder.json", "{ 'DefaultFolder': '" + defaultFolder + "', 'DefaultMessageClass': '" + messageClass + "' }");
-            if (item != null)
-                Lay(folder + "item.json", item);
-        }
-
-        private void Settings(string sourceProfile, string destinationProfile = "Office 365")
-        {
-            var store = new MigrationStore { StoreID = "Personal Folders", Scopes = { "Mail", "Contacts", "Calendar", "Categories" } };
-            var settings = new ConfigurationSettings { ProfileName = destinationProfile, UserName365 = "ann@contoso.com", SourceProfileName = sourceProfile, SourceStoreName = "Personal Folders", StoreSettings = new MigrationStoreCollection { store } };
-            new ClientMigrationData { MigrationSettings = new UserMigrationSettings { ConfigurationSettings = settings } }.SaveDataToFile();
+            outlook.Dispose();
         }
 
         private DetailedResults Migrate(string sourceProfile)
         {
-            Settings(sourceProfile);
+            outlook.Settings(sourceProfile);
             return engine.PerformMigrationScopes(new DetailedResults());
         }
 
@@ -111,8 +150,7 @@ namespace Tests
             Assert.Equal(new[] { "Personal Folders [PST Store]", "Archive [PST Store]" }, engine.GetNamesOfStoresAvailableToMigrateOnProfile("Outlook", out string defaultStore, out bool isOutlookProfile));
             Assert.Equal("Personal Folders", defaultStore);
 
-            long itemBytes = Directory.GetFiles(Path.Combine(root, "stores/SRC"), "item.json", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
-            Assert.Equal(itemBytes, engine.CalculateStoreSize("Outlook", "Personal Folders", out int? rules, out int? connections));
+            Assert.Equal(outlook.SourceStoreSize, engine.CalculateStoreSize("Outlook", "Personal Folders", out int? rules, out int? connections));
         }
 
         [Fact]
@@ -139,13 +177,13 @@ namespace Tests
         public void OnlyAProfileWithAnExchangeServiceIsAValidDestination()
         {
             string reason = null;
-            Settings("Outlook");
+            outlook.Settings("Outlook");
             Assert.True(engine.ValidateDestinationProfile(ref reason), reason);
 
-            Settings("Outlook", "Outlook");
+            outlook.Settings("Outlook", "Outlook");
             Assert.False(engine.ValidateDestinationProfile(ref reason));
             Assert.Contains("no Exchange service", reason);
-            Settings("Outlook", "Gone");
+            outlook.Settings("Outlook", "Gone");
             Assert.False(engine.ValidateDestinationProfile(ref reason));
             Assert.Contains("cannot be opened", reason);
         }
@@ -156,9 +194,7 @@ namespace Tests
             var results = Migrate("Outlook");
 
             Assert.All(new[] { "Mail", "Contacts", "Calendar", "Categories" }, scope => Assert.Equal("Completed", results.value(scope)));
-            var session = RedemptionLoader.new_RDOSession();
-            session.Logon("Office 365");
-            var mailbox = session.Stores.DefaultStore;
+            var mailbox = outlook.Mailbox();
             Assert.Equal("Quarterly report", mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderInbox).Items.GetFirst().Subject);
             Assert.Equal("Bob Stone", ((RDOContactItem)mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderContacts).Items.GetFirst()).FullName);
             Assert.Equal("Dentist", mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar).Items.GetFirst().Subject);
@@ -174,7 +210,7 @@ namespace Tests
             var results = Migrate("Gone");
 
             Assert.All(new[] { "Mail", "Contacts", "Calendar" }, scope => Assert.Equal("Failed", results.value(scope)));
-            Assert.Equal(0, Directory.GetFiles(Path.Combine(root, "stores/DST"), "*.json", SearchOption.AllDirectories).Count(f => !f.EndsWith("folder.json") && !f.EndsWith("store.json")));
+            Assert.Equal(0, Directory.GetFiles(Path.Combine(outlook.Root, "stores/DST"), "*.json", SearchOption.AllDirectories).Count(f => !f.EndsWith("folder.json") && !f.EndsWith("store.json")));
             Assert.IsType<CompletedArgs>(events.Last());
         }
     }

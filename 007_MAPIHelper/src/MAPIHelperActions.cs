@@ -11,6 +11,7 @@ namespace MAPIHelper
 	using BravoTro.MigrationAssistant.Helpers;
 	using BravoTro.MigrationAssistant.Helpers.Automation;
 	using BravoTro.MigrationAssistant.Helpers.Logging;
+	using BravoTro.MigrationAssistant.Helpers.Storage;
 	using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores;
 	using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.PersistedObjects;
 	using BravoTro.MigrationAssistant.WebServiceObjects;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security;
 using System.Threading;
@@ -45,6 +46,7 @@ namespace MAPIHelper
         private static readonly bool IsCompiledAs64Bit = IntPtr.Size == 8;
 
         private static Mutex _instanceMutex;
+        private static FileStream _instanceFile;
 
         #endregion
 
@@ -118,6 +120,12 @@ namespace MAPIHelper
                 // in another user's session also sees createdNew as false and exits with -1. The
                 // mutex is held in a static field so it lives as long as the process.
                 _instanceMutex = new Mutex(true, @"Global\" + MapiHelperApp.ApplicationTitle, out createdNew);
+                // Mono keeps a named mutex within its process; there a lock on a file of that name
+                // stands for it across processes.
+                if (createdNew && Type.GetType("Mono.Runtime") != null)
+                {
+                    createdNew = TryLockInstanceFile();
+                }
                 if (!createdNew)
                 {
                     ClientAppLogging.Log($"Do not start another instance of '{MapiHelperApp.ApplicationTitle}'", TraceEventType.Warning, 7575757);
@@ -211,6 +219,20 @@ namespace MAPIHelper
                 break;
             default:
                 break;
+            }
+        }
+
+        private static bool TryLockInstanceFile()
+        {
+            try
+            {
+                _instanceFile = new FileStream(Path.Combine(Path.GetTempPath(), ApplicationTitle + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                _instanceFile.Lock(0, 1);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
             }
         }
 

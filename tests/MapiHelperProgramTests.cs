@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using AsyncPipes;
+using BravoTro.MigrationAssistant.Helpers.Storage;
+using BravoTro.MigrationAssistant.Common;
+using Redemption;
+using Xunit;
+using static BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
+
+namespace Tests
+{
+    /// <summary>
+    /// 007: MAPI64Helper.exe started under Mono on the stand-in Outlook (its per-user files in the
+    /// Outlook's DataHome) and asked over its pipe as the tray app's MigrationEngineProxy asks: the
+    /// reply is the HelperActionResultData carrying the request's message id. Killed when disposed.
+    /// </summary>
+    [Collection("Persisted client data")]
+    public class MapiHelperProgramTests : IClassFixture<ConfiguredStandInServer>, IDisposable
+    {
+        private readonly StandInOutlook outlook = new StandInOutlook();
+        private readonly NamedPipeStreamClient pipe = new NamedPipeStreamClient(Pipe.Names.MAPIHelperPipe);
+        private readonly BlockingCollection<ActionMessage> received = new BlockingCollection<ActionMessage>();
+        private readonly List<string> progress = new List<string>();
+        private readonly Process helper;
+
+        public MapiHelperProgramTests()
+        {
+            outlook.Settings("Outlook");
+            pipe.MessageReceived += (sender, args) => received.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
+            helper = StartHelper();
+        }
+
+        private Process StartHelper()
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MAPI64Helper.exe") + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["XDG_DATA_HOME"] = outlook.DataHome;
+            return Process.Start(start);
+        }
+
+        public void Dispose()
+        {
+            if (!helper.HasExited)
+            {
+                helper.Kill();
+            }
+            helper.WaitForExit();
+            pipe.Dispose();
+            outlook.Dispose();
+        }
+
+        /// <summary>
+        /// Sends the request and returns its reply; the messages before it are kept in progress.
+        /// </summary>
+        private HelperActionResultData Ask(string action, string data)
+        {
+            Guid id = pipe.SendMessage(Pipe.Targets.Client, Pipe.Targets.Helper, action, data);
+            while (true)
+            {
+                Assert.True(received.TryTake(out var message, 60000), "no reply to " + action);
+                if (message.Action != "HelperActionResultData")
+                {
+                    progress.Add(message.Action);
+                    continue;
+                }
+                var result = message.Data.DeserializeFromBase64<HelperActionResultData>();
+                if (result.requestMessageId == id)
+                {
+                    Assert.Equal(action, result.action);
+                    return result;
+                }
+            }
+        }
+
+        [Fact]
+        public void TheProfilesAreListedWithTheDefaultAndAnotherIsMadeDefault()
+        {
+            var listed = Ask("GetListOfProfiles", "skipBravoTroProfiles;useProfMan");
+            Assert.True(listed.success, listed.reason);
+            Assert.Equal(new[] { "Outlook", "Office 365" }, listed.stringList);
+            Assert.Equal("Outlook", listed.strValue1);
+
+            var made = Ask("MakeProfileDefault", "Office 365");
+            Assert.True(made.success, made.reason);
+            Assert.False(made.boolValue1);
+            Assert.Equal("Office 365", Ask("GetListOfProfiles", "skipBravoTroProfiles;useProfMan").strValue1);
+        }
+
+        [Fact]
+        public void AStoresSizeAndRuleCountAreCalculated()
+        {
+            outlook.Lay("stores/SRC/folders/Top of Information Store/Inbox/.hidden/rule.json", "{ 'MessageClass': 'IPM.Rule.Message' }");
+
+            var result = Ask("CalculateStoreSize", "<xml><profile>Outlook</profile><store>Personal Folders</store></xml>");
+
+            Assert.True(result.success, result.reason);
+            Assert.Equal(outlook.SourceStoreSize, result.doubleValue1.Value);
+            Assert.Equal(1, result.intValue1);
+        }
+
+        [Fact]
+        public void TheMigrationCopiesTheItemsAndReportsProgressBeforeItsReply()
+        {
+            var result = Ask("PerformMigrationScopes", string.Empty);
+
+            Assert.True(result.success, result.reason);
+            Assert.Equal("Completed", result.detailedResultsDict.value("Mail"));
+            Assert.Contains("MigrationUpdate", progress);
+            Assert.Contains("MigrationMilestone", progress);
+            Assert.Equal("MigrationCompleted", progress[progress.Count - 1]);
+            Assert.Equal("Quarterly report", outlook.Mailbox().GetDefaultFolder(rdoDefaultFolders.olFolderInbox).Items.GetFirst().Subject);
+        }
+
+        [Fact]
+        public void AnUnknownActionIsRefusedAndASecondHelperExitsWithMinusOne()
+        {
+            var result = Ask("Fly", string.Empty);
+            Assert.False(result.success);
+            Assert.Contains("Unrecognized action", result.reason);
+
+            var second = StartHelper();
+            Assert.True(second.WaitForExit(60000));
+            // Exit codes are bytes on Linux: -1 comes back as 255.
+            Assert.Equal(-1, (sbyte)second.ExitCode);
+        }
+
+        [Fact]
+        public void TheServicesHandshakeAndTerminateActivityAreAnsweredOnItsPipe()
+        {
+            using (var service = new NamedPipeStreamServer(Pipe.Names.CommonClientServicePipe))
+            {
+                var answers = new BlockingCollection<ActionMessage>();
+                service.MessageReceived += (sender, args) => answers.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
+                ActionMessage answer = null;
+                // The helper joins the service's pipe in the background; a handshake before that goes nowhere.
+                for (int i = 0; i < 60 && answer == null; i++)
+                {
+                    service.SendMessage(Pipe.Targets.Service, Pipe.Targets.Client, "Handshake", "");
+                    answers.TryTake(out answer, 1000);
+                }
+                Assert.Equal("Handshake", answer?.Action);
+                Assert.Equal("True", answer.Data);
+
+                service.SendMessage(Pipe.Targets.Service, Pipe.Targets.Client, "TerminateActivity", "");
+                Assert.True(answers.TryTake(out answer, 30000));
+                Assert.Equal("ActivityTerminated", answer.Action);
+            }
+        }
+    }
+}
