@@ -15,7 +15,8 @@ namespace Tests
     /// <summary>
     /// 007: MAPI64Helper.exe started under Mono on the stand-in Outlook (its per-user files in the
     /// Outlook's DataHome) and asked over its pipe as the tray app's MigrationEngineProxy asks: the
-    /// reply is the HelperActionResultData carrying the request's message id. Killed when disposed.
+    /// reply is the HelperActionResultData carrying the request's message id. The helpers started are
+    /// killed when disposed.
     /// </summary>
     [Collection("Persisted client data")]
     public class MapiHelperProgramTests : IClassFixture<ConfiguredStandInServer>, IDisposable
@@ -24,29 +25,33 @@ namespace Tests
         private readonly NamedPipeStreamClient pipe = new NamedPipeStreamClient(Pipe.Names.MAPIHelperPipe);
         private readonly BlockingCollection<ActionMessage> received = new BlockingCollection<ActionMessage>();
         private readonly List<string> progress = new List<string>();
-        private readonly Process helper;
+        private readonly List<Process> helpers = new List<Process>();
 
         public MapiHelperProgramTests()
         {
             outlook.Settings("Outlook");
             pipe.MessageReceived += (sender, args) => received.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
-            helper = StartHelper();
+            StartHelper();
         }
 
         private Process StartHelper()
         {
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MAPI64Helper.exe") + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["XDG_DATA_HOME"] = outlook.DataHome;
-            return Process.Start(start);
+            helpers.Add(Process.Start(start));
+            return helpers[helpers.Count - 1];
         }
 
         public void Dispose()
         {
-            if (!helper.HasExited)
+            foreach (var helper in helpers)
             {
-                helper.Kill();
+                if (!helper.HasExited)
+                {
+                    helper.Kill();
+                }
+                helper.WaitForExit();
             }
-            helper.WaitForExit();
             pipe.Dispose();
             outlook.Dispose();
         }
