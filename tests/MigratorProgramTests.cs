@@ -18,15 +18,11 @@ namespace Tests
     /// Outlook of the engine's tests, answering on a response pipe of the test's. The processes,
     /// which wait five minutes after their answer, are killed at the end.
     /// </summary>
+    [Collection("Persisted client data")]
     public class MigratorProgramTests : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "MigratorProgramTests-" + Guid.NewGuid().ToString("N"));
+        private readonly StandInOutlook outlook = new StandInOutlook();
         private readonly List<Process> started = new List<Process>();
-
-        public MigratorProgramTests()
-        {
-            MigrationEngineTests.LayOutOutlook(root);
-        }
 
         public void Dispose()
         {
@@ -36,7 +32,7 @@ namespace Tests
                     process.Kill();
                 process.WaitForExit();
             }
-            Directory.Delete(root, true);
+            outlook.Dispose();
         }
 
         /// <summary>
@@ -50,7 +46,7 @@ namespace Tests
                 responsePipe.MessageReceived += (sender, args) => received.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Outlook2016Migrator.exe");
                 var start = new ProcessStartInfo("mono", $"\"{exe}\" {arguments[0]} \"{responsePipe.PipeName}\" " + string.Join(" ", arguments.Skip(1).Select(a => $"\"{a}\""))) { UseShellExecute = false };
-                start.EnvironmentVariables["OUTLOOK_STANDIN_ROOT"] = root;
+                start.EnvironmentVariables["OUTLOOK_STANDIN_ROOT"] = outlook.Root;
                 started.Add(Process.Start(start));
                 var messages = new List<ActionMessage>();
                 do
@@ -79,7 +75,7 @@ namespace Tests
         /// </summary>
         private string Copied(string folder)
         {
-            return string.Concat(Directory.GetFiles(Path.Combine(root, "stores/DST/folders/Top of Information Store", folder)).Where(f => !f.EndsWith("folder.json")).Select(File.ReadAllText));
+            return string.Concat(Directory.GetFiles(Path.Combine(outlook.Root, "stores/DST/folders/Top of Information Store", folder)).Where(f => !f.EndsWith("folder.json")).Select(File.ReadAllText));
         }
 
         [Fact]
