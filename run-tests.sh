@@ -20,7 +20,9 @@ for _ in $(seq 30); do
     sleep 1
 done
 log=$(mktemp)
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/Tests.dll -noshadow "$@" | tee "$log"
+# One test at a time: tests share the client's static settings, the stand-ins' port and pipe
+# names, and Mono's AppDomain creation (Ninject's extension scan) is not safe in parallel.
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/Tests.dll -noshadow -parallel none "$@" | tee "$log"
 status=${PIPESTATUS[0]}
 summary=$(grep -E "Total: [0-9]+" "$log" | tail -1)
 rm -f "$log"

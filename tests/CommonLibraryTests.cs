@@ -58,7 +58,7 @@ namespace Tests
                 Trace.Listeners.Add(jsonListener);
                 try
                 {
-                    LogManager.ContextVariables.Add("BravoTroUser", "alice");
+                    LogManager.ContextVariables["BravoTroUser"] = "alice";
                     using (Log.Context("Job", "Migrate"))
                     {
                         LogManager.GetInstance<CommonLibraryTests>().Info("Migration {0} started", 7);
