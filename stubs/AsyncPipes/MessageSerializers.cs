@@ -102,8 +102,9 @@ namespace AsyncPipes
     {
         private const int MaxPayloadLength = 256 * 1024 * 1024;
 
-        public static byte[] Frame(byte[] payload)
+        public static byte[] Frame(IMessage message)
         {
+            byte[] payload = MessageSerializers.SerializeMessage(message);
             var frame = new byte[4 + payload.Length];
             frame[0] = (byte)payload.Length;
             frame[1] = (byte)(payload.Length >> 8);

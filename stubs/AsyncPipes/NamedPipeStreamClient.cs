@@ -58,7 +58,7 @@ namespace AsyncPipes
         public Guid SendMessage(string from, string to, string action, string data, object result = null)
         {
             var message = new ActionMessage(from, to, action, data, result);
-            byte[] frame = PipeFrames.Frame(MessageSerializers.SerializeMessage(message));
+            byte[] frame = PipeFrames.Frame(message);
             lock (_sync)
             {
                 if (_disposed)
@@ -146,11 +146,7 @@ namespace AsyncPipes
 
                 try
                 {
-                    byte[] payload;
-                    while ((payload = PipeFrames.Read(pipe)) != null)
-                    {
-                        _handlers.Raise(this, payload);
-                    }
+                    _handlers.RaiseEach(this, pipe);
                 }
                 catch (Exception)
                 {

@@ -53,7 +53,7 @@ namespace AsyncPipes
         public Guid SendMessage(string from, string to, string action, string data, object result = null)
         {
             var message = new ActionMessage(from, to, action, data, result);
-            byte[] frame = PipeFrames.Frame(MessageSerializers.SerializeMessage(message));
+            byte[] frame = PipeFrames.Frame(message);
 
             NamedPipeServerStream[] connections;
             lock (_sync)
@@ -181,11 +181,7 @@ namespace AsyncPipes
         {
             try
             {
-                byte[] payload;
-                while ((payload = PipeFrames.Read(connection)) != null)
-                {
-                    _handlers.Raise(this, payload);
-                }
+                _handlers.RaiseEach(this, connection);
             }
             catch (Exception)
             {

@@ -2,6 +2,7 @@
 // MessageReceived subscribers of a server or client, and the background threads both run on.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 
 namespace AsyncPipes
@@ -36,7 +37,7 @@ namespace AsyncPipes
         /// Runs on the connection's reader thread, so one connection's messages are handled one
         /// at a time and in order. A handler's exception is traced and does not end the connection.
         /// </summary>
-        public void Raise(object sender, byte[] message)
+        private void Raise(object sender, byte[] message)
         {
             EventHandler<MessageEventArgs> handlers;
             lock (_sync)
@@ -61,6 +62,18 @@ namespace AsyncPipes
             catch (Exception ex)
             {
                 Trace.TraceError("AsyncPipes: a MessageReceived handler threw: " + ex);
+            }
+        }
+
+        /// <summary>
+        /// Raises MessageReceived for each frame read from the stream until the other end closes it.
+        /// </summary>
+        public void RaiseEach(object sender, Stream stream)
+        {
+            byte[] payload;
+            while ((payload = PipeFrames.Read(stream)) != null)
+            {
+                Raise(sender, payload);
             }
         }
 
