@@ -161,7 +161,7 @@ namespace ProfMan
         public void Configure(ServiceConfigureUIEnum ShowUI, int ParentWindow, PropertyBag Properties)
         {
             foreach (var property in Properties.Values)
-                _service.Section[ProfSect.Key(property.Key)] = property.Value;
+                _service.Section[OutlookData.PropertyKey(property.Key)] = property.Value;
             _profile.Save();
         }
     }
@@ -240,17 +240,12 @@ namespace ProfMan
             _values = values;
         }
 
-        internal static string Key(int tag)
-        {
-            return "0x" + tag.ToString("X8");
-        }
-
         public object this[int PropTag]
         {
-            get { return _values.TryGetValue(Key(PropTag), out object value) ? OutlookData.FromJson(value) : null; }
+            get { return _values.TryGetValue(OutlookData.PropertyKey(PropTag), out object value) ? OutlookData.FromJson(value) : null; }
             set
             {
-                _values[Key(PropTag)] = value;
+                _values[OutlookData.PropertyKey(PropTag)] = value;
                 _profile.Save();
             }
         }

@@ -118,6 +118,14 @@ namespace Redemption
             return value;
         }
 
+        /// <summary>
+        /// The key of a MAPI property in a profile section: a tag as "0x" and 8 hex digits, else the name.
+        /// </summary>
+        internal static string PropertyKey(object name)
+        {
+            return name is int tag ? "0x" + tag.ToString("X8") : Convert.ToString(name);
+        }
+
         internal static COMException NotFound(string what)
         {
             return new COMException(what + " was not found", MAPI_E_NOT_FOUND);

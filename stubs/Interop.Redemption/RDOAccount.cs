@@ -119,16 +119,11 @@ namespace Redemption
         /// </summary>
         public dynamic this[object Name]
         {
-            get { return Service.Section.TryGetValue(Key(Name), out object value) ? OutlookData.FromJson(value) : null; }
-            set { Service.Section[Key(Name)] = value; }
+            get { return Service.Section.TryGetValue(OutlookData.PropertyKey(Name), out object value) ? OutlookData.FromJson(value) : null; }
+            set { Service.Section[OutlookData.PropertyKey(Name)] = value; }
         }
 
         public RDOAccountFields Fields => new RDOAccountFields(this);
-
-        internal static string Key(object name)
-        {
-            return name is int tag ? "0x" + tag.ToString("X8") : Convert.ToString(name);
-        }
 
         public void Save()
         {
