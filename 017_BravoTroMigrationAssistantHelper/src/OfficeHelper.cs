@@ -150,9 +150,21 @@ namespace BravoTro.MigrationAssistant.Helpers
             }
         }
 
+        /// <summary>
+        /// OutlookVersionForRegistry, or "16.0" without Outlook.
+        /// </summary>
+        private static string OfficeRegistryVersion
+        {
+            get
+            {
+                var version = OutlookVersionForRegistry;
+                return string.IsNullOrEmpty(version) ? "16.0" : version;
+            }
+        }
+
         public static string OutlookKey
         {
-            get { return string.Format(@"Software\Microsoft\Office\{0}\Outlook", string.IsNullOrEmpty(OutlookVersionForRegistry) ? "16.0" : OutlookVersionForRegistry); }
+            get { return string.Format(@"Software\Microsoft\Office\{0}\Outlook", OfficeRegistryVersion); }
         }
 
         public static bool IsOutlookInstalled
@@ -236,7 +248,7 @@ namespace BravoTro.MigrationAssistant.Helpers
         /// </summary>
         public static bool Is64BitOutlook()
         {
-            var bitness = ReadValue(RegistryHelper.LocalMachineMain, @"SOFTWARE\Microsoft\Office\" + (string.IsNullOrEmpty(OutlookVersionForRegistry) ? "16.0" : OutlookVersionForRegistry) + @"\Outlook", "Bitness")
+            var bitness = ReadValue(RegistryHelper.LocalMachineMain, @"SOFTWARE\Microsoft\Office\" + OfficeRegistryVersion + @"\Outlook", "Bitness")
                 ?? ReadValue(RegistryHelper.LocalMachineMain, ClickToRunKey, "Platform");
             return string.Equals(bitness, "x64", StringComparison.OrdinalIgnoreCase);
         }
@@ -295,7 +307,7 @@ namespace BravoTro.MigrationAssistant.Helpers
         public static int GetUILanguageLCIDForCurrentUser()
         {
             int lcid;
-            var value = ReadValue(RegistryHelper.CurrentUser, string.Format(@"Software\Microsoft\Office\{0}\Common\LanguageResources", string.IsNullOrEmpty(OutlookVersionForRegistry) ? "16.0" : OutlookVersionForRegistry), "UILanguage");
+            var value = ReadValue(RegistryHelper.CurrentUser, string.Format(@"Software\Microsoft\Office\{0}\Common\LanguageResources", OfficeRegistryVersion), "UILanguage");
             return int.TryParse(value, out lcid) ? lcid : CultureInfo.CurrentUICulture.LCID;
         }
 
@@ -403,7 +415,7 @@ namespace BravoTro.MigrationAssistant.Helpers
 
         public static void ReadOutlookPolicyKeys(RegistryKey root, StringBuilder sb, string indent)
         {
-            ListKey(root, string.Format(@"Software\Policies\Microsoft\Office\{0}\Outlook", string.IsNullOrEmpty(OutlookVersionForRegistry) ? "16.0" : OutlookVersionForRegistry), sb, indent);
+            ListKey(root, string.Format(@"Software\Policies\Microsoft\Office\{0}\Outlook", OfficeRegistryVersion), sb, indent);
         }
 
         /// <summary>
