@@ -15,18 +15,13 @@ namespace BravoTro.MigrationAssistant.Helpers
     {
         private const string WindowsMessagingProfilesKey = @"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles";
 
-        private static string OutlookKey
-        {
-            get { return string.Format(@"Software\Microsoft\Office\{0}\Outlook", string.IsNullOrEmpty(OfficeHelper.OutlookVersionForRegistry) ? "16.0" : OfficeHelper.OutlookVersionForRegistry); }
-        }
-
         /// <summary>
         /// The profile Outlook opens by default: Outlook's own setting (2013 and later), else the
         /// Windows messaging one; empty when there is none.
         /// </summary>
         public static string DefaultOutlookProfile()
         {
-            foreach (var path in new[] { OutlookKey, WindowsMessagingProfilesKey })
+            foreach (var path in new[] { OfficeHelper.OutlookKey, WindowsMessagingProfilesKey })
             {
                 using (var key = RegistryHelper.CurrentUser.OpenSubKey(path))
                 {
@@ -47,7 +42,7 @@ namespace BravoTro.MigrationAssistant.Helpers
         public static void HandleOutlookDirectConnect(StringBuilder sb, bool disable)
         {
             bool created = false;
-            using (var key = RegistryHelper.CreateSubKeysIfNeccessary(RegistryHelper.CurrentUser, OutlookKey + @"\AutoDiscover", sb, ref created))
+            using (var key = RegistryHelper.CreateSubKeysIfNeccessary(RegistryHelper.CurrentUser, OfficeHelper.OutlookKey + @"\AutoDiscover", sb, ref created))
             {
                 if (key == null)
                 {
