@@ -30,13 +30,13 @@ namespace Tests
         public MapiHelperProgramTests()
         {
             outlook.Settings("Outlook");
-            pipe.MessageReceived += (sender, args) => received.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
+            pipe.MessageReceived += Programs.Into(received);
             StartHelper();
         }
 
         private Process StartHelper()
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MAPI64Helper.exe") + "\"") { UseShellExecute = false };
+            var start = Programs.StartInfo("MAPI64Helper.exe", "");
             start.EnvironmentVariables["XDG_DATA_HOME"] = outlook.DataHome;
             helpers.Add(Process.Start(start));
             return helpers[helpers.Count - 1];
@@ -44,14 +44,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (var helper in helpers)
-            {
-                if (!helper.HasExited)
-                {
-                    helper.Kill();
-                }
-                helper.WaitForExit();
-            }
+            helpers.ForEach(Programs.Stop);
             pipe.Dispose();
             outlook.Dispose();
         }
@@ -137,7 +130,7 @@ namespace Tests
             using (var service = new NamedPipeStreamServer(Pipe.Names.CommonClientServicePipe))
             {
                 var answers = new BlockingCollection<ActionMessage>();
-                service.MessageReceived += (sender, args) => answers.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
+                service.MessageReceived += Programs.Into(answers);
                 ActionMessage answer = null;
                 // The helper joins the service's pipe in the background; a handshake before that goes nowhere.
                 for (int i = 0; i < 60 && answer == null; i++)

@@ -26,12 +26,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (Process process in started)
-            {
-                if (!process.HasExited)
-                    process.Kill();
-                process.WaitForExit();
-            }
+            started.ForEach(Programs.Stop);
             outlook.Dispose();
         }
 
@@ -43,9 +38,8 @@ namespace Tests
             var received = new BlockingCollection<ActionMessage>();
             using (var responsePipe = new NamedPipeStreamServer("MigratorProgramTests_" + Guid.NewGuid().ToString("N")))
             {
-                responsePipe.MessageReceived += (sender, args) => received.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
-                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Outlook2016Migrator.exe");
-                var start = new ProcessStartInfo("mono", $"\"{exe}\" {arguments[0]} \"{responsePipe.PipeName}\" " + string.Join(" ", arguments.Skip(1).Select(a => $"\"{a}\""))) { UseShellExecute = false };
+                responsePipe.MessageReceived += Programs.Into(received);
+                var start = Programs.StartInfo("Outlook2016Migrator.exe", $"{arguments[0]} \"{responsePipe.PipeName}\" " + string.Join(" ", arguments.Skip(1).Select(a => $"\"{a}\"")));
                 start.EnvironmentVariables["OUTLOOK_STANDIN_ROOT"] = outlook.Root;
                 started.Add(Process.Start(start));
                 var messages = new List<ActionMessage>();

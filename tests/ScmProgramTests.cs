@@ -24,9 +24,8 @@ namespace Tests
 
         public ScmProcess(int validSeconds)
         {
-            Client.MessageReceived += (sender, args) => received.Add((ActionMessage)MessageSerializers.DeserializeMessage(args.Message));
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookAssistantSCM.exe");
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Token(validSeconds)}\"") { UseShellExecute = false });
+            Client.MessageReceived += Programs.Into(received);
+            process = Process.Start(Programs.StartInfo("OutlookAssistantSCM.exe", $"\"{Token(validSeconds)}\""));
         }
 
         public string Device => Path.Combine(Hub, "pc");
@@ -71,11 +70,7 @@ namespace Tests
 
         public void Dispose()
         {
-            if (!process.HasExited)
-            {
-                process.Kill();
-            }
-            process.WaitForExit();
+            Programs.Stop(process);
             Client.Dispose();
             Directory.Delete(Hub, true);
         }

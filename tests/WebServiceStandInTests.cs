@@ -38,7 +38,9 @@ namespace Tests
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(bin, "example-data.json"), dataFile, true);
             Root = "http://127.0.0.1:" + port + "/";
-            process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(bin, "MigrationWebService.exe"), port, dataFile)) { UseShellExecute = false, RedirectStandardOutput = true });
+            var start = Programs.StartInfo("MigrationWebService.exe", port + " \"" + dataFile + "\"");
+            start.RedirectStandardOutput = true;
+            process = Process.Start(start);
             for (int i = 0; i < 100; i++)
             {
                 try
@@ -55,8 +57,7 @@ namespace Tests
 
         public void Dispose()
         {
-            process.Kill();
-            process.WaitForExit();
+            Programs.Stop(process);
             File.Delete(dataFile);
         }
     }
