@@ -31,6 +31,7 @@ namespace AsyncPipes
         private readonly Queue<byte[]> _outgoing = new Queue<byte[]>();
         private NamedPipeClientStream _pipe;
         private bool _disposed;
+        private readonly EventHandler _flushOnExit;
 
         public NamedPipeStreamClient(string pipeName)
         {
@@ -40,6 +41,9 @@ namespace AsyncPipes
             }
 
             PipeName = pipeName;
+            // A message sent just before Environment.Exit (an acknowledgement, say) still goes out.
+            _flushOnExit = (sender, args) => Dispose();
+            AppDomain.CurrentDomain.ProcessExit += _flushOnExit;
             ReceivedHandlers.StartThread(ConnectAndReadLoop, "AsyncPipes client " + pipeName);
             ReceivedHandlers.StartThread(WriteLoop, "AsyncPipes client writer " + pipeName);
         }
@@ -53,7 +57,8 @@ namespace AsyncPipes
         }
 
         /// <summary>
-        /// Queues the message for the server and returns its id at once.
+        /// Queues the message for the server and returns its id at once; what is queued goes out
+        /// before Dispose or the process's exit ends the client.
         /// </summary>
         public Guid SendMessage(string from, string to, string action, string data, object result = null)
         {
@@ -103,6 +108,7 @@ namespace AsyncPipes
                 Monitor.PulseAll(_sync);
             }
             pipe?.Dispose();
+            AppDomain.CurrentDomain.ProcessExit -= _flushOnExit;
         }
 
         private void ConnectAndReadLoop()
