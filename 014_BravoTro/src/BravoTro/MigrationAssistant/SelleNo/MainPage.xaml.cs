@@ -941,11 +941,14 @@ namespace BravoTro.MigrationAssistant.SelleNo {
 				// dialog as if clicked. Returning false then tells the caller that no selection
 				// exists yet.
 				if (!App.ProfileSelection.AreProfileAndStoreSettingsSaved && App.ProfileSelection.HasProfiles) {
-					// AutomationPeers and InvokeProviders are used to act as though the Settings menu was opened and the invoke button (User Settings) was clicked
-					IInvokeProvider invokeProvider = new MenuItemAutomationPeer(this.SettingsMenuItem).GetPattern(PatternInterface.Invoke) as IInvokeProvider;
-					if (invokeProvider != null) {
-						invokeProvider.Invoke();
-					}
+					// AutomationPeers and InvokeProviders are used to act as though the Settings menu was opened and the invoke button (User Settings) was clicked,
+					// on the UI thread, since this runs in the profile selection worker.
+					this.Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(() => {
+						IInvokeProvider invokeProvider = new MenuItemAutomationPeer(this.SettingsMenuItem).GetPattern(PatternInterface.Invoke) as IInvokeProvider;
+						if (invokeProvider != null) {
+							invokeProvider.Invoke();
+						}
+					}));
 					return false;
 				}
 			}
@@ -1580,15 +1583,19 @@ namespace BravoTro.MigrationAssistant.SelleNo {
 			} else if (App.PromptForUserDestPassword) {
 				App userProvider = (App)App.Current;
 				userProvider.UserDestPasswordSuccess = false;
-				App.Instance.ShowAndFocusMainWindow(true);
-				ClientAppLogging.Log("MainPage: launching UserDestPasswordDialog to get user to enter password.", System.Diagnostics.TraceEventType.Verbose);
-				// ShowDialog blocks until the dialog closes. Only an explicit true counts as a
-				// password that was supplied.
-				if (App.ShowDialog<UserDestPasswordDialog>(this) == true) {
-					userProvider.UserDestPasswordSuccess = true;
-				} else {
-					userProvider.UserDestPasswordSuccess = false;
-				}
+				// The window and the dialog are made on the UI thread; Invoke returns once the
+				// dialog has closed.
+				this.Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(() => {
+					App.Instance.ShowAndFocusMainWindow(true);
+					ClientAppLogging.Log("MainPage: launching UserDestPasswordDialog to get user to enter password.", System.Diagnostics.TraceEventType.Verbose);
+					// ShowDialog blocks until the dialog closes. Only an explicit true counts as a
+					// password that was supplied.
+					if (App.ShowDialog<UserDestPasswordDialog>(this) == true) {
+						userProvider.UserDestPasswordSuccess = true;
+					} else {
+						userProvider.UserDestPasswordSuccess = false;
+					}
+				}));
 				App.PromptForUserDestPassword = false;
 				// coWaitHandle is signalled after UserDestPasswordSuccess is set, so the waiter
 				// reads the final result.
