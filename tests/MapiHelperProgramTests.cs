@@ -3,9 +3,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using AsyncPipes;
 using BravoTro.MigrationAssistant.Helpers.Storage;
 using BravoTro.MigrationAssistant.Common;
+using MigrationWebService;
 using Redemption;
 using Xunit;
 using static BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
@@ -21,14 +24,16 @@ namespace Tests
     [Collection("Persisted client data")]
     public class MapiHelperProgramTests : IClassFixture<ConfiguredStandInServer>, IDisposable
     {
+        private readonly ConfiguredStandInServer server;
         private readonly StandInOutlook outlook = new StandInOutlook();
         private readonly NamedPipeStreamClient pipe = new NamedPipeStreamClient(Pipe.Names.MAPIHelperPipe);
         private readonly BlockingCollection<ActionMessage> received = new BlockingCollection<ActionMessage>();
         private readonly List<string> progress = new List<string>();
         private readonly List<Process> helpers = new List<Process>();
 
-        public MapiHelperProgramTests()
+        public MapiHelperProgramTests(ConfiguredStandInServer server)
         {
+            this.server = server;
             outlook.Settings("Outlook");
             pipe.MessageReceived += Programs.Into(received);
             StartHelper();
@@ -117,6 +122,8 @@ namespace Tests
             var result = Ask("Fly", string.Empty);
             Assert.False(result.success);
             Assert.Contains("Unrecognized action", result.reason);
+            // Its log lines go to the LogglyInputUrl of its settings, on the stand-in.
+            Assert.True(SpinWait.SpinUntil(() => DataFile.Load(server.dataFile).Posts.Any(p => p.Operation == "Log" && p.Request.ToString().Contains("client - Fly")), 30000));
 
             var second = StartHelper();
             Assert.True(second.WaitForExit(60000));

@@ -23,6 +23,8 @@ using CYDATIA.Client.EventHandlers;
 using MigrationEngine;
 using BravoTro.MigrationAssistant.Helpers;
 
+[assembly: CYDATIA.Client.Events.Model.Attributes.EventOrigin(CYDATIA.Client.Events.Model.EventOrigin.MapiHelper)]
+
 namespace MAPIHelper
 {
     internal class MapiHelperApp

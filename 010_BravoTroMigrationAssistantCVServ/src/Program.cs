@@ -8,6 +8,8 @@ using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 
+[assembly: CYDATIA.Client.Events.Model.Attributes.EventOrigin(CYDATIA.Client.Events.Model.EventOrigin.Service)]
+
 namespace BravoTro.MigrationAssistant.CVService
 {
     internal static class Program

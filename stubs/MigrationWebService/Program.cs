@@ -1,7 +1,8 @@
 // Stand-in of the migration web service that the client app, the Windows service and the client
 // framework call (<root>CVMigration.svc/<Operation>, POST, DataContract XML both ways, the reply a
-// CVWebServiceReturn), with its alive page skoaisalive.aspx. The real server commands the client
-// machines and is not rebuilt: this one answers on 127.0.0.1 from one data file (see DataFile.cs).
+// CVWebServiceReturn), with its alive page skoaisalive.aspx and the programs' log lines
+// (<root>logs/<tag>). The real server commands the client machines and is not rebuilt: this one
+// answers on 127.0.0.1 from one data file (see DataFile.cs).
 // Usage: mono MigrationWebService.exe <port> <data file>
 using System;
 using System.Collections.Generic;
@@ -83,6 +84,14 @@ namespace MigrationWebService
             if (operation.Equals("skoaisalive.aspx", StringComparison.OrdinalIgnoreCase))
             {
                 Write(context.Response, "text/plain", Encoding.UTF8.GetBytes("alive"));
+                return;
+            }
+            if (context.Request.HttpMethod == "POST" && path.StartsWith("/logs/"))
+            {
+                // A log line of a program whose LogglyInputUrl points here (JSON), kept as a post.
+                var logged = DataFile.Load(dataPath);
+                logged.Posts.Add(new DataFile.Posted { Operation = "Log", Time = DateTime.UtcNow, Request = JToken.Parse(new StreamReader(context.Request.InputStream).ReadToEnd()) });
+                logged.Save();
                 return;
             }
             Type requestType;

@@ -15,6 +15,8 @@ using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.Storage;
 using Common;
 
+[assembly: CYDATIA.Client.Events.Model.Attributes.EventOrigin(CYDATIA.Client.Events.Model.EventOrigin.Migrator)]
+
 namespace Outlook2016Migrator
 {
     /// <summary>

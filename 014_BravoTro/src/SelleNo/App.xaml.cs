@@ -31,6 +31,8 @@ using BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.Persiste
 using BravoTro.MigrationAssistant.SelleNo;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 
+[assembly: CYDATIA.Client.Events.Model.Attributes.EventOrigin(CYDATIA.Client.Events.Model.EventOrigin.CydatiaClient)]
+
 namespace SelleNo
 {
     public partial class App : Application

@@ -109,6 +109,9 @@ namespace BravoTro.MigrationAssistant.Common.Constants
             get
             {
                 string baseUrl = "https://logs-01.loggly.com/inputs/LOGGLY_CUSTOMER_TOKEN/tag/{0}";
+                // A "LogglyInputUrl" appSetting (e.g. http://127.0.0.1:8085/logs/{0}) sends the log lines to another server.
+                if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["LogglyInputUrl"]))
+                    baseUrl = ConfigurationManager.AppSettings["LogglyInputUrl"];
 
                 string logSource = ConfigurationManager.AppSettings["LogSourceId"];
 
