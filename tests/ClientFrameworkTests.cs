@@ -96,11 +96,11 @@ namespace Tests
         {
             var shared = kernel.Get<ISharedOperations>();
             var saved = File.ReadAllText(server.dataFile);
-            File.WriteAllText(server.dataFile, "not the data");
+            server.WriteDataFile("not the data");
 
             Assert.False(shared.ReportCompletedAction(new CVAction { ActionID = 41, ActionDescription = "Forty-one" }, new ActionResult { Successful = true }, 5));
 
-            File.WriteAllText(server.dataFile, saved);
+            server.WriteDataFile(saved);
             Assert.True(shared.SendPendingCompletedActionResults());
             Assert.Contains(DataFile.Load(server.dataFile).Posts, p => p.Operation == "ReportAction" && (int)p.Request["ActionID"] == 41);
             Assert.False(shared.SendPendingCompletedActionResults());

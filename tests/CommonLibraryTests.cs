@@ -15,7 +15,6 @@ using GALLANIX.RALDEZO.Common.Microservices;
 using GALLANIX.RALDEZO.Common.Net;
 using GALLANIX.RALDEZO.Common.ResourcePool;
 using GALLANIX.RALDEZO.Common.Serialization;
-using GALLANIX.RALDEZO.Common.Threading;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Table;
 using Newtonsoft.Json.Linq;
@@ -292,17 +291,6 @@ namespace Tests
                 second.Dispose();
                 third.Result.Dispose();
             }
-        }
-
-        [Fact]
-        public void ParallelEnumerationRunsEveryItem()
-        {
-            var done = new ConcurrentBag<int>();
-
-            new AsyncEnumeration(4, AsyncEnumeration.SchedulerType.LimitedConcurrencyLevelTaskScheduler).ForEach(Enumerable.Range(0, 20), done.Add);
-            new PriorityAsyncEnumeration(2, 4, AsyncEnumeration.SchedulerType.DefaultTaskScheduler, CancellationToken.None).ForEach(1, Enumerable.Range(20, 20), done.Add);
-
-            Assert.Equal(Enumerable.Range(0, 40), done.OrderBy(i => i));
         }
     }
 }

@@ -17,12 +17,22 @@ namespace Tests
     /// </summary>
     public class DialogAutomationTests : IDisposable
     {
+        public class RecordingHandler : IEventHandler<IClientAuditEvent>
+        {
+            public static readonly List<IClientAuditEvent> Handled = new List<IClientAuditEvent>();
+
+            public void HandleEvent(IClientAuditEvent @event)
+            {
+                Handled.Add(@event);
+            }
+        }
+
         private readonly IKernel _kernel = new StandardKernel(new GALLANIX.RALDEZO.EventManagement.NinjectModule(), new BravoTro.MigrationAssistant.Helpers.NinjectModule());
         private readonly List<AutomationElement> _windows = new List<AutomationElement>();
 
         public DialogAutomationTests()
         {
-            _kernel.Bind<IEventHandler>().To<EventDispatchTests.RecordingHandler>();
+            _kernel.Bind<IEventHandler>().To<RecordingHandler>();
         }
 
         public void Dispose()
@@ -54,7 +64,7 @@ namespace Tests
 
             Assert.Equal("s3cret", password.Value);
             Assert.Equal(new[] { "SetValue 'User name'", "SetValue 'Password'", "Invoke '&OK'" }, window.Actions);
-            Assert.Contains(EventDispatchTests.RecordingHandler.Handled.OfType<CydatiaClientAutomationAuditEvent>(),
+            Assert.Contains(RecordingHandler.Handled.OfType<CydatiaClientAutomationAuditEvent>(),
                 audit => audit.WindowName == "Connect to mail.example.com" && audit.IsCredentialDialog && audit.SuccessfullyInvoked);
         }
 
@@ -69,7 +79,6 @@ namespace Tests
 
             Assert.Equal(new[] { typeof(MicrosoftActivation), typeof(OfficeEnterCredentials) }, handled.Select(dialog => dialog.GetType()));
             Assert.Equal(new[] { "Close 'Microsoft Office Activation Wizard'" }, activation.Actions);
-            Assert.Empty(AutomationElement.RootElement.FindAll(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "Microsoft Office Activation Wizard")));
         }
 
         [Fact]

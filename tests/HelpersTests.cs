@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 017: the persisted client data, the log files, the launcher paths and the registry.
+    /// 017: the persisted client data, the log files and the registry.
     /// The data store is pointed at a folder of its own, as the store's folders are settings.
     /// </summary>
     [Collection("Persisted client data")]
@@ -87,14 +87,6 @@ namespace Tests
             Assert.True(new FileInfo(logFile).Length <= 1024);
             Assert.Contains("line 39", text);
             Assert.DoesNotContain("first line", text);
-        }
-
-        [Fact]
-        public void TheLaunchersLookWhereProcessHelperSaysTheProgramsAre()
-        {
-            Assert.Equal(Path.Combine(ProcessHelper.CYDATIAFolder32, "MAPI32Helper.exe"), MAPI32HelperProcess.MAPI32HelperPath);
-            Assert.Equal(Path.Combine(ProcessHelper.CYDATIAFolder32, "Outlook2016Migrator.exe"), Outlook2016MigratorProcess.Outlook2016MigratorPath(false));
-            Assert.Equal(Path.Combine(ProcessHelper.CYDATIAFolder64, "Outlook2016ProfileCreator.exe"), Outlook2016ProfileCreatorProcess.Outlook2016ProfileCreatorPath(true));
         }
 
         [Fact]

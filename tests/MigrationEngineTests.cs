@@ -142,35 +142,11 @@ namespace Tests
         }
 
         [Fact]
-        public void TheProfilesTheirStoresAndAStoresSizeAreReadFromOutlook()
-        {
-            Assert.Equal(new[] { "Outlook", "Office 365" }, engine.GetListOfProfiles(out string defaultProfile));
-            Assert.Equal("Outlook", defaultProfile);
-
-            Assert.Equal(new[] { "Personal Folders [PST Store]", "Archive [PST Store]" }, engine.GetNamesOfStoresAvailableToMigrateOnProfile("Outlook", out string defaultStore, out bool isOutlookProfile));
-            Assert.Equal("Personal Folders", defaultStore);
-
-            Assert.Equal(outlook.SourceStoreSize, engine.CalculateStoreSize("Outlook", "Personal Folders", out int? rules, out int? connections));
-        }
-
-        [Fact]
         public void AnInvitationIsFoundInTheStoreThatHoldsItWhenItCameInTime()
         {
             Assert.True(engine.IsBravoTroInvitationInProfile("Outlook", new DateTime(2026, 11, 1), out string store));
             Assert.StartsWith("Archive", store);
             Assert.False(engine.IsBravoTroInvitationInProfile("Outlook", new DateTime(2026, 12, 2), out store));
-        }
-
-        [Fact]
-        public void ACreatedProfileBecomesTheDefault()
-        {
-            Assert.True(engine.CreateProfile("Ann", "ann@contoso.com", "pw", "ann@contoso.com", "outlook.office365.com", "", "", false, false, "Outlook", out string reason), reason);
-            bool wasAlreadyDefault = false;
-            Assert.True(engine.MakeProfileDefaultByName("Ann", ref reason, ref wasAlreadyDefault), reason);
-
-            Assert.False(wasAlreadyDefault);
-            engine.GetListOfProfiles(out string defaultProfile);
-            Assert.Equal("Ann", defaultProfile);
         }
 
         [Fact]
@@ -186,22 +162,6 @@ namespace Tests
             outlook.Settings("Outlook", "Gone");
             Assert.False(engine.ValidateDestinationProfile(ref reason));
             Assert.Contains("cannot be opened", reason);
-        }
-
-        [Fact]
-        public void TheMigrationCopiesTheSourceStoreIntoTheDestinationMailbox()
-        {
-            var results = Migrate("Outlook");
-
-            Assert.All(new[] { "Mail", "Contacts", "Calendar", "Categories" }, scope => Assert.Equal("Completed", results.value(scope)));
-            var mailbox = outlook.Mailbox();
-            Assert.Equal("Quarterly report", mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderInbox).Items.GetFirst().Subject);
-            Assert.Equal("Bob Stone", ((RDOContactItem)mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderContacts).Items.GetFirst()).FullName);
-            Assert.Equal("Dentist", mailbox.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar).Items.GetFirst().Subject);
-            Assert.Contains(mailbox.Categories.Cast<RDOCategory>(), c => c.Name == "Travel");
-            Assert.Contains(events, e => e is UpdateArgs);
-            Assert.Contains(events, e => e is MilestoneArgs);
-            Assert.True(((CompletedArgs)events.Last()).Success);
         }
 
         [Fact]

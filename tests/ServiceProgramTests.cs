@@ -34,15 +34,7 @@ namespace Tests
 
         private string ServiceActionStatus()
         {
-            try
-            {
-                return DataFile.Load(server.dataFile).Actions.Single(a => a.Kind == "Service").Status;
-            }
-            catch (Exception)
-            {
-                // Read while the stand-in was writing it.
-                return null;
-            }
+            return DataFile.Load(server.dataFile).Actions.Single(a => a.Kind == "Service").Status;
         }
 
         private static bool PipeConnects()

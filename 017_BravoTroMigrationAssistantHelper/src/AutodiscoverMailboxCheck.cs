@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Xml;
 using System.Xml.Linq;
 using GALLANIX.Common.Types.Interfaces;
 using GALLANIX.RALDEZO.Common.Net;
@@ -17,8 +16,6 @@ namespace BravoTro.MigrationAssistant.Helpers
     /// </summary>
     public class AutodiscoverMailboxCheck
     {
-        private const string RequestSchema = "http://schemas.microsoft.com/exchange/autodiscover/outlook/requestschema/2006";
-        private const string ResponseSchema = "http://schemas.microsoft.com/exchange/autodiscover/outlook/responseschema/2006a";
         private const int MaxRedirects = 10;
 
         private readonly string _emailAddress;
@@ -74,25 +71,14 @@ namespace BravoTro.MigrationAssistant.Helpers
                     continue;
                 }
 
-                XDocument xml;
-                try
-                {
-                    xml = XDocument.Parse(body);
-                }
-                catch (XmlException xex)
-                {
-                    log?.AppendLine("Not XML: " + xex.Message);
-                    return new AutodiscoverResponse(ResponseTypeEnum.NonXMLResponse, xex, body, httpCode);
-                }
-
-                var account = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Account");
+                var response = AutodiscoverJob.Parse(body, httpCode, uri.ToString());
+                var account = response.XMLDoc?.Descendants().FirstOrDefault(e => e.Name.LocalName == "Account");
                 if (account == null)
                 {
-                    var error = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Message")?.Value ?? "No Account in the response";
-                    log?.AppendLine(error);
-                    return new AutodiscoverResponse(ResponseTypeEnum.MissingInformation, new Exception(error), body, httpCode);
+                    // Not XML, or an answer without an Account (an error).
+                    log?.AppendLine(response.ResponseException.Message);
+                    return response;
                 }
-
                 var action = Value(account, "Action");
                 if (action == "redirectUrl")
                 {
@@ -104,7 +90,7 @@ namespace BravoTro.MigrationAssistant.Helpers
                     email = Value(account, "RedirectAddr");
                     continue;
                 }
-                return Read(xml, account, uri, body, httpCode);
+                return response;
             }
 
             return new AutodiscoverResponse(ResponseTypeEnum.Other, new Exception("Too many autodiscover redirects"), string.Empty);
@@ -112,25 +98,8 @@ namespace BravoTro.MigrationAssistant.Helpers
 
         private string Post(Uri uri, string email, int timeout, out int httpCode, out string location)
         {
-            var request = (HttpWebRequest)WebRequest.Create(uri);
-            request.Method = "POST";
-            request.ContentType = "text/xml; charset=utf-8";
-            request.UserAgent = string.Format("Microsoft Office/{0} (Windows NT; Microsoft Outlook {0})", _outlookVersion);
-            request.Credentials = new NetworkCredential(_userName, _password);
-            request.AllowAutoRedirect = false;
-            request.Timeout = timeout;
-
-            var content = new XDocument(new XElement(XName.Get("Autodiscover", RequestSchema),
-                new XElement(XName.Get("Request", RequestSchema),
-                    new XElement(XName.Get("EMailAddress", RequestSchema), email),
-                    new XElement(XName.Get("AcceptableResponseSchema", RequestSchema), ResponseSchema))));
-            var bytes = Encoding.UTF8.GetBytes(content.ToString());
-            using (var stream = request.GetRequestStream())
-            {
-                stream.Write(bytes, 0, bytes.Length);
-            }
-
-            using (var response = (HttpWebResponse)request.GetResponse())
+            var userAgent = string.Format("Microsoft Office/{0} (Windows NT; Microsoft Outlook {0})", _outlookVersion);
+            using (var response = AutodiscoverJob.Post(uri, email, new NetworkCredential(_userName, _password), timeout, userAgent, false))
             {
                 httpCode = (int)response.StatusCode;
                 location = httpCode >= 300 && httpCode < 400 ? response.Headers[HttpResponseHeader.Location] : null;
@@ -153,51 +122,6 @@ namespace BravoTro.MigrationAssistant.Helpers
         private static string Value(XElement parent, string name)
         {
             return parent?.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value;
-        }
-
-        private static XElement Protocol(XElement account, string type)
-        {
-            return account.Elements().Where(e => e.Name.LocalName == "Protocol")
-                .FirstOrDefault(p => string.Equals(Value(p, "Type") ?? (string)p.Attribute("Type"), type, StringComparison.OrdinalIgnoreCase));
-        }
-
-        private static Uri ToUri(string value)
-        {
-            Uri uri;
-            return Uri.TryCreate(value, UriKind.Absolute, out uri) ? uri : null;
-        }
-
-        private static AutodiscoverResponse Read(XDocument xml, XElement account, Uri uri, string body, int httpCode)
-        {
-            var user = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "User");
-            var exch = Protocol(account, "EXCH");
-            var expr = Protocol(account, "EXPR");
-            var web = Protocol(account, "WEB");
-            var mapiHttp = Protocol(account, "mapiHttp");
-            var mailStore = mapiHttp?.Elements().FirstOrDefault(e => e.Name.LocalName == "MailStore");
-            var addressBook = mapiHttp?.Elements().FirstOrDefault(e => e.Name.LocalName == "AddressBook");
-            bool online;
-            var microsoftOnline = bool.TryParse(Value(account, "MicrosoftOnline"), out online) ? online : (bool?)null;
-            var owa = web?.Descendants().FirstOrDefault(e => e.Name.LocalName == "OWAUrl")?.Value ?? Value(expr, "OWAUrl");
-
-            return new AutodiscoverResponse(
-                ToUri(Value(exch, "EwsUrl") ?? Value(expr, "EwsUrl")),
-                ToUri(owa),
-                expr != null,
-                Value(exch, "Server") ?? Value(expr, "Server"),
-                Value(expr, "Server"),
-                Value(expr, "CertPrincipalName") ?? Value(exch, "CertPrincipalName"),
-                mapiHttp != null,
-                Value(mailStore, "ExternalUrl"),
-                Value(addressBook, "ExternalUrl"),
-                Value(user, "LegacyDN"),
-                Value(user, "DisplayName"),
-                Value(user, "AutoDiscoverSMTPAddress"),
-                microsoftOnline,
-                xml,
-                uri.ToString(),
-                body,
-                httpCode);
         }
     }
 }

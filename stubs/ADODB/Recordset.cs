@@ -1,5 +1,5 @@
 // Plain stand-in of Outlook's MAPI (ADODB) for this machine, written from the project's callers: the
-// forward-only recordset that a MAPI table's ExecSQL returns (rows of named fields).
+// forward-only recordset that a MAPI table's ExecSQL returns (rows of fields).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -10,13 +10,11 @@ namespace ADODB
 {
     public class Recordset
     {
-        private readonly List<string> _names;
         private readonly List<object[]> _rows;
         private int _position;
 
-        internal Recordset(List<string> names, List<object[]> rows)
+        internal Recordset(List<object[]> rows)
         {
-            _names = names;
             _rows = rows;
         }
 
@@ -25,7 +23,7 @@ namespace ADODB
         /// <summary>
         /// The fields of the current row.
         /// </summary>
-        public Fields Fields => new Fields(_names.Select((name, i) => new Field(name, _rows[_position][i])).ToList());
+        public Fields Fields => new Fields(_rows[_position].Select(value => new Field(value)).ToList());
 
         public void MoveNext()
         {
@@ -50,20 +48,17 @@ namespace ADODB
         public int Count => _fields.Count;
 
         /// <summary>
-        /// A field by its 0-based position or by its name.
+        /// A field by its 0-based position.
         /// </summary>
-        public Field this[object Index] => Index is string name ? _fields.First(f => f.Name == name) : _fields[(int)Index];
+        public Field this[object Index] => _fields[(int)Index];
     }
 
     public class Field
     {
-        internal Field(string name, object value)
+        internal Field(object value)
         {
-            Name = name;
             Value = value;
         }
-
-        public string Name { get; }
 
         public object Value { get; }
     }

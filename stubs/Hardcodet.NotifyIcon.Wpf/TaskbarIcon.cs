@@ -10,10 +10,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
     /// </summary>
     public enum BalloonIcon
     {
-        None = NotificationIcon.None,
-        Info = NotificationIcon.Info,
-        Warning = NotificationIcon.Warning,
-        Error = NotificationIcon.Error
+        None = NotificationIcon.None
     }
 
     /// <summary>
@@ -21,12 +18,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
     /// </summary>
     public enum PopupActivationMode
     {
-        LeftClick = H.NotifyIcon.Core.PopupActivationMode.LeftClick,
-        RightClick = H.NotifyIcon.Core.PopupActivationMode.RightClick,
-        DoubleClick = H.NotifyIcon.Core.PopupActivationMode.DoubleClick,
-        LeftOrRightClick = H.NotifyIcon.Core.PopupActivationMode.LeftOrRightClick,
-        LeftOrDoubleClick = H.NotifyIcon.Core.PopupActivationMode.LeftOrDoubleClick,
-        MiddleClick = H.NotifyIcon.Core.PopupActivationMode.MiddleClick,
         All = H.NotifyIcon.Core.PopupActivationMode.All
     }
 

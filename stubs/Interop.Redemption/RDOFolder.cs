@@ -331,7 +331,7 @@ namespace Redemption
                 throw new System.Runtime.InteropServices.COMException("Unsupported SQL: " + SQL, unchecked((int)0x80070057));
             List<string> columns = match.Groups[1].Value.Split(',').Select(c => c.Trim()).ToList();
             List<object[]> rows = _items.List.Select(item => columns.Select(item.GetProperty).ToArray()).ToList();
-            return new ADODB.Recordset(columns, rows);
+            return new ADODB.Recordset(rows);
         }
     }
 }

@@ -519,7 +519,5 @@ namespace Redemption
         {
             _data = data;
         }
-
-        public string Name => _data.Name;
     }
 }

@@ -8,7 +8,6 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlItemType
     {
-        olMailItem = 0
     }
 
     [Guid("0006F03A-0000-0000-C000-000000000046")]

@@ -13,7 +13,6 @@ namespace Microsoft.ServiceBus
 {
     public enum TransportType
     {
-        NetMessaging,
         Amqp
     }
 
@@ -122,7 +121,7 @@ namespace Microsoft.ServiceBus.Messaging
         public int PartitionCount { get; set; }
     }
 
-    public class EventData : IDisposable
+    public class EventData
     {
         private readonly Stream _stream;
 
@@ -132,11 +131,6 @@ namespace Microsoft.ServiceBus.Messaging
         }
 
         public Stream GetBodyStream() => _stream;
-
-        public void Dispose()
-        {
-            _stream?.Dispose();
-        }
     }
 
     public class EventHubClient

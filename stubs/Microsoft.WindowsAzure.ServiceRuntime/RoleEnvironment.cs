@@ -22,14 +22,14 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
 
     public class RoleInstance
     {
-        public string Id { get; set; }
+        public string Id { get; }
 
-        public Role Role { get; set; }
+        public Role Role { get; }
     }
 
     public class Role
     {
-        public string Name { get; set; }
+        public string Name { get; }
     }
 
     public class RoleEnvironmentChangedEventArgs : EventArgs

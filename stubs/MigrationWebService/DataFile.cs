@@ -46,9 +46,13 @@ namespace MigrationWebService
             return data;
         }
 
+        /// <summary>
+        /// Written beside the file and moved over it, so a reader never finds it half written.
+        /// </summary>
         public void Save()
         {
-            File.WriteAllText(Path, JsonConvert.SerializeObject(this, Settings));
+            File.WriteAllText(Path + ".tmp", JsonConvert.SerializeObject(this, Settings));
+            File.Replace(Path + ".tmp", Path, null);
         }
 
         public class User

@@ -140,8 +140,7 @@ namespace System.Threading.Tasks.Schedulers
     }
 
     /// <summary>
-    /// Runs tasks on the thread pool from a queue in which a waiting task can be moved to the front
-    /// or the back.
+    /// Runs tasks on the thread pool from a queue, in the order they were queued.
     /// </summary>
     public sealed class ReprioritizableTaskScheduler : TaskScheduler
     {
@@ -167,34 +166,6 @@ namespace System.Threading.Tasks.Schedulers
             }, null);
         }
 
-        public bool Prioritize(Task task) => Move(task, true);
-
-        public bool Deprioritize(Task task) => Move(task, false);
-
-        private bool Move(Task task, bool toFront)
-        {
-            lock (_tasks)
-            {
-                var node = _tasks.Find(task);
-                if (node == null)
-                {
-                    return false;
-                }
-
-                _tasks.Remove(node);
-                if (toFront)
-                {
-                    _tasks.AddFirst(node);
-                }
-                else
-                {
-                    _tasks.AddLast(node);
-                }
-
-                return true;
-            }
-        }
-
         protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => !taskWasPreviouslyQueued && TryExecuteTask(task);
 
         protected override IEnumerable<Task> GetScheduledTasks()
@@ -209,7 +180,7 @@ namespace System.Threading.Tasks.Schedulers
     /// <summary>
     /// Runs tasks on a fixed set of threads of its own; the base of the schedulers below.
     /// </summary>
-    public abstract class DedicatedThreadsTaskScheduler : TaskScheduler, IDisposable
+    public abstract class DedicatedThreadsTaskScheduler : TaskScheduler
     {
         private readonly BlockingCollection<Task> _tasks = new BlockingCollection<Task>();
         private readonly Thread[] _threads;
@@ -243,17 +214,6 @@ namespace System.Threading.Tasks.Schedulers
         protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => _threads.Contains(Thread.CurrentThread) && TryExecuteTask(task);
 
         protected override IEnumerable<Task> GetScheduledTasks() => _tasks.ToArray();
-
-        public void Dispose()
-        {
-            _tasks.CompleteAdding();
-            foreach (var thread in _threads)
-            {
-                thread.Join();
-            }
-
-            _tasks.Dispose();
-        }
     }
 
     /// <summary>

@@ -13,15 +13,13 @@ namespace System.Windows.Automation
     {
         Element = 1,
         Children = 2,
-        Descendants = 4,
-        Subtree = 7
+        Descendants = 4
     }
 
     public enum ToggleState
     {
         Off,
-        On,
-        Indeterminate
+        On
     }
 
     public class AutomationIdentifier
@@ -69,10 +67,7 @@ namespace System.Windows.Automation
     /// </summary>
     public sealed class AutomationElement
     {
-        public static readonly AutomationProperty NameProperty = new AutomationProperty("AutomationElementIdentifiers.NameProperty");
-        public static readonly AutomationProperty ClassNameProperty = new AutomationProperty("AutomationElementIdentifiers.ClassNameProperty");
         public static readonly AutomationProperty ControlTypeProperty = new AutomationProperty("AutomationElementIdentifiers.ControlTypeProperty");
-        public static readonly AutomationProperty ProcessIdProperty = new AutomationProperty("AutomationElementIdentifiers.ProcessIdProperty");
         public static readonly AutomationProperty IsPasswordProperty = new AutomationProperty("AutomationElementIdentifiers.IsPasswordProperty");
 
         /// <summary>
@@ -141,16 +136,6 @@ namespace System.Windows.Automation
             }
         }
 
-        public object GetCurrentPropertyValue(AutomationProperty property)
-        {
-            if (property == NameProperty) return Name;
-            if (property == ClassNameProperty) return ClassName;
-            if (property == ControlTypeProperty) return ControlType;
-            if (property == ProcessIdProperty) return ProcessId;
-            if (property == IsPasswordProperty) return IsPassword;
-            throw new ArgumentException("Unsupported property " + property.ProgrammaticName);
-        }
-
         public AutomationElementCollection FindAll(TreeScope scope, Condition condition)
         {
             var found = new List<AutomationElement>();
@@ -160,12 +145,6 @@ namespace System.Windows.Automation
                 Collect(this, scope, condition, found);
             }
             return new AutomationElementCollection(found.ToArray());
-        }
-
-        public AutomationElement FindFirst(TreeScope scope, Condition condition)
-        {
-            var found = FindAll(scope, condition);
-            return found.Count > 0 ? found[0] : null;
         }
 
         public object GetCurrentPattern(AutomationPattern pattern)
@@ -222,29 +201,18 @@ namespace System.Windows.Automation
 
             public string Name { get { return _element.Name; } }
             public string ClassName { get { return _element.ClassName; } }
-            public ControlType ControlType { get { return _element.ControlType; } }
             public int ProcessId { get { return _element.ProcessId; } }
             public bool IsPassword { get { return _element.IsPassword; } }
         }
     }
 
-    public sealed class AutomationElementCollection : ICollection
+    public sealed class AutomationElementCollection : IEnumerable
     {
         private readonly AutomationElement[] _elements;
 
         internal AutomationElementCollection(AutomationElement[] elements)
         {
             _elements = elements;
-        }
-
-        public AutomationElement this[int index] { get { return _elements[index]; } }
-        public int Count { get { return _elements.Length; } }
-        public bool IsSynchronized { get { return false; } }
-        public object SyncRoot { get { return this; } }
-
-        public void CopyTo(Array array, int index)
-        {
-            _elements.CopyTo(array, index);
         }
 
         public IEnumerator GetEnumerator()
@@ -276,7 +244,10 @@ namespace System.Windows.Automation
 
         internal override bool Matches(AutomationElement element)
         {
-            return Equals(element.GetCurrentPropertyValue(Property), Value);
+            object current = Property == AutomationElement.ControlTypeProperty ? element.ControlType
+                : Property == AutomationElement.IsPasswordProperty ? (object)element.IsPassword
+                : throw new ArgumentException("Unsupported property " + Property.ProgrammaticName);
+            return Equals(current, Value);
         }
     }
 

@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
+using GALLANIX.Common.Types.Interfaces;
 using GALLANIX.RALDEZO.Common.ServiceRunner;
 
 namespace GALLANIX.RALDEZO.Common.Net
@@ -36,45 +38,67 @@ namespace GALLANIX.RALDEZO.Common.Net
 
         public override void Run()
         {
-            var request = (HttpWebRequest)WebRequest.Create(Uri);
-            request.Method = "POST";
-            request.ContentType = "text/xml";
-            request.Timeout = Timeout;
-            request.Credentials = Credentials;
-            var body = Encoding.UTF8.GetBytes(new XDocument(new XElement(XName.Get("Autodiscover", RequestSchema),
-                new XElement(XName.Get("Request", RequestSchema),
-                    new XElement(XName.Get("EMailAddress", RequestSchema), Email),
-                    new XElement(XName.Get("AcceptableResponseSchema", RequestSchema), ResponseSchema)))).ToString());
-            using (var stream = request.GetRequestStream())
-            {
-                stream.Write(body, 0, body.Length);
-            }
-
-            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var response = Post(Uri, Email, Credentials, Timeout))
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
                 Response = Parse(reader.ReadToEnd(), (int)response.StatusCode);
             }
 
-            if (Response.ResponseType != GALLANIX.Common.Types.Interfaces.ResponseTypeEnum.OK)
+            if (Response.ResponseType != ResponseTypeEnum.OK)
             {
                 throw new Exception(Response.ToString(), Response.ResponseException);
             }
         }
 
         /// <summary>
-        /// Reads an Outlook autodiscover answer (response schema 2006a). An error answer throws.
+        /// Posts the POX request for the mailbox's Outlook settings and returns the answer. A user
+        /// agent, when given, names the Outlook that asks; without autoRedirect a redirect comes
+        /// back as the answer.
         /// </summary>
-        public static AutodiscoverResponse Parse(string responseString, int httpCode)
+        public static HttpWebResponse Post(Uri uri, string email, NetworkCredential credentials, int timeout, string userAgent = null, bool autoRedirect = true)
         {
-            var xml = XDocument.Parse(responseString);
+            var request = (HttpWebRequest)WebRequest.Create(uri);
+            request.Method = "POST";
+            request.ContentType = "text/xml";
+            request.Timeout = timeout;
+            request.Credentials = credentials;
+            request.UserAgent = userAgent;
+            request.AllowAutoRedirect = autoRedirect;
+            var body = Encoding.UTF8.GetBytes(new XDocument(new XElement(XName.Get("Autodiscover", RequestSchema),
+                new XElement(XName.Get("Request", RequestSchema),
+                    new XElement(XName.Get("EMailAddress", RequestSchema), email),
+                    new XElement(XName.Get("AcceptableResponseSchema", RequestSchema), ResponseSchema)))).ToString());
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
+            return (HttpWebResponse)request.GetResponse();
+        }
+
+        /// <summary>
+        /// Reads an Outlook autodiscover answer (response schema 2006a). An answer that is not XML
+        /// comes back as NonXMLResponse, one without an Account (an error answer) as
+        /// MissingInformation with its message. RedirectPath is the address that answered when the
+        /// caller followed the redirects itself, else the answer's own redirect.
+        /// </summary>
+        public static AutodiscoverResponse Parse(string responseString, int httpCode, string answeredAt = null)
+        {
+            XDocument xml;
+            try
+            {
+                xml = XDocument.Parse(responseString);
+            }
+            catch (XmlException xex)
+            {
+                return new AutodiscoverResponse(ResponseTypeEnum.NonXMLResponse, xex, responseString, httpCode);
+            }
             Func<XContainer, string, XElement> child = (parent, name) => parent?.Elements().FirstOrDefault(e => e.Name.LocalName == name);
             Func<XContainer, string, string> text = (parent, name) => child(parent, name)?.Value;
 
-            var error = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Error");
-            if (error != null)
+            if (!xml.Descendants().Any(e => e.Name.LocalName == "Account"))
             {
-                throw new Exception(string.Format("Autodiscover error {0}: {1}", text(error, "ErrorCode"), text(error, "Message")));
+                var error = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Message")?.Value ?? "No Account in the response";
+                return new AutodiscoverResponse(ResponseTypeEnum.MissingInformation, new Exception(error), responseString, httpCode);
             }
 
             var response = child(xml.Root, "Response");
@@ -105,7 +129,7 @@ namespace GALLANIX.RALDEZO.Common.Net
                 text(user, "AutoDiscoverSMTPAddress"),
                 microsoftOnline != null ? bool.Parse(microsoftOnline) : (bool?)null,
                 xml,
-                text(account, "RedirectUrl") ?? text(account, "RedirectAddr"),
+                answeredAt ?? text(account, "RedirectUrl") ?? text(account, "RedirectAddr"),
                 responseString,
                 httpCode);
         }
