@@ -19,25 +19,14 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The stand-in on the port of the tests' WebServiceRoot setting (App.config), which the
-    /// client framework's endpoints are built from.
-    /// </summary>
-    public class ConfiguredStandInServer : StandInServer
-    {
-        public ConfiguredStandInServer() : base(new Uri(AppSettings.WebServiceRoot).Port)
-        {
-        }
-    }
-
-    /// <summary>
     /// 015 as its module binds it, against the web-service stand-in: registration, action reports,
     /// inventory, the IoT token, the service's action queue and registry actions, and the desktop
     /// state events.
     /// </summary>
     [Collection("Persisted client data")]
-    public class ClientFrameworkTests : IClassFixture<ConfiguredStandInServer>
+    public class ClientFrameworkTests : IClassFixture<StandInServer>
     {
-        private readonly ConfiguredStandInServer server;
+        private readonly StandInServer server;
         private readonly IKernel kernel;
 
         public class DesktopStatusRecorder : IEventHandler<CydatiaClientDesktopStatusAuditEvent>
@@ -50,7 +39,7 @@ namespace Tests
             }
         }
 
-        public ClientFrameworkTests(ConfiguredStandInServer server)
+        public ClientFrameworkTests(StandInServer server)
         {
             this.server = server;
             var folder = Path.Combine(Path.GetTempPath(), "ClientFrameworkTests-" + Guid.NewGuid().ToString("N"));

@@ -22,16 +22,16 @@ namespace Tests
     /// killed when disposed.
     /// </summary>
     [Collection("Persisted client data")]
-    public class MapiHelperProgramTests : IClassFixture<ConfiguredStandInServer>, IDisposable
+    public class MapiHelperProgramTests : IClassFixture<StandInServer>, IDisposable
     {
-        private readonly ConfiguredStandInServer server;
+        private readonly StandInServer server;
         private readonly StandInOutlook outlook = new StandInOutlook();
         private readonly NamedPipeStreamClient pipe = new NamedPipeStreamClient(Pipe.Names.MAPIHelperPipe);
         private readonly BlockingCollection<ActionMessage> received = new BlockingCollection<ActionMessage>();
         private readonly List<string> progress = new List<string>();
         private readonly List<Process> helpers = new List<Process>();
 
-        public MapiHelperProgramTests(ConfiguredStandInServer server)
+        public MapiHelperProgramTests(StandInServer server)
         {
             this.server = server;
             outlook.Settings("Outlook");

@@ -108,7 +108,7 @@ namespace Tests
     /// The engine reports to the web-service stand-in on the tests' WebServiceRoot.
     /// </summary>
     [Collection("Persisted client data")]
-    public class MigrationEngineTests : IClassFixture<ConfiguredStandInServer>, IDisposable
+    public class MigrationEngineTests : IClassFixture<StandInServer>, IDisposable
     {
         private readonly StandInOutlook outlook = new StandInOutlook();
         private readonly RedemptionEngine engine;

@@ -23,11 +23,11 @@ namespace Tests
     /// the client on the service pipe.
     /// </summary>
     [Collection("Persisted client data")]
-    public class ServiceProgramTests : IClassFixture<ConfiguredStandInServer>
+    public class ServiceProgramTests : IClassFixture<StandInServer>
     {
-        private readonly ConfiguredStandInServer server;
+        private readonly StandInServer server;
 
-        public ServiceProgramTests(ConfiguredStandInServer server)
+        public ServiceProgramTests(StandInServer server)
         {
             this.server = server;
         }

@@ -3,20 +3,23 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
+using BravoTro.MigrationAssistant.Common.Constants;
 
 namespace Tests
 {
     /// <summary>
-    /// Starts the web-service stand-in (stubs/MigrationWebService) on a port with a copy of
-    /// its example data file and stops it after the tests.
+    /// Starts the web-service stand-in (stubs/MigrationWebService) with a copy of its example data
+    /// file on the port of the tests' WebServiceRoot setting (App.config), which the client
+    /// framework's endpoints are built from, and stops it after the tests.
     /// </summary>
     public class StandInServer : IDisposable
     {
         private readonly Process process;
         public readonly string dataFile = Path.GetTempFileName();
 
-        protected StandInServer(int port)
+        public StandInServer()
         {
+            var port = new Uri(AppSettings.WebServiceRoot).Port;
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(bin, "example-data.json"), dataFile, true);
             var root = "http://127.0.0.1:" + port + "/";

@@ -17,12 +17,12 @@ namespace Tests
     /// its kernel builds it, against the web-service stand-in. The rest of 014 needs WPF.
     /// </summary>
     [Collection("Persisted client data")]
-    public class TrayAppTests : IClassFixture<ConfiguredStandInServer>
+    public class TrayAppTests : IClassFixture<StandInServer>
     {
-        private readonly ConfiguredStandInServer server;
+        private readonly StandInServer server;
         private readonly IKernel kernel;
 
-        public TrayAppTests(ConfiguredStandInServer server)
+        public TrayAppTests(StandInServer server)
         {
             this.server = server;
             var folder = Path.Combine(Path.GetTempPath(), "TrayAppTests-" + Guid.NewGuid().ToString("N"));

@@ -507,17 +507,14 @@ namespace Redemption
 
         public IEnumerator GetEnumerator()
         {
-            return _data.Searches.Select(s => new RDOSearch(s)).ToList().GetEnumerator();
+            return _data.Searches.Select(s => new RDOSearch()).ToList().GetEnumerator();
         }
     }
 
     public class RDOSearch
     {
-        private readonly SearchData _data;
-
-        internal RDOSearch(SearchData data)
+        internal RDOSearch()
         {
-            _data = data;
         }
     }
 }
