@@ -33,8 +33,10 @@ namespace GALLANIX.Common.Types
         /// For any convention other than Email or Local, the username is null.
         /// </summary>
         public EmailCredential(EmailAddress address, string password, UsernameConvention convention)
-            : this(address, FindUsername(address, convention), password)
+            : base(FindUsername(address, convention), password)
         {
+            Address = address;
+            Convention = string.IsNullOrEmpty(UserName) ? UsernameConvention.Unknown : FindConvention(UserName, address);
         }
 
         public EmailCredential(EmailAddress address, string password)
