@@ -161,7 +161,13 @@ namespace GALLANIX.Common.Types
   public class InferredRuleCollection : IEmailRuleCollection
   {
     #region PLAYING
-    private readonly object sLock = new object();
+    private object sLock = new object();
+
+    [OnDeserializing]
+    private void OnDeserializing(StreamingContext context)
+    {
+      sLock = new object();
+    }
 
     /// <summary>
     /// Parameterless constructor for serializers; it leaves Domain and FoundAddresses unset.
@@ -313,7 +319,7 @@ namespace GALLANIX.Common.Types
     {
       get
       {
-        return this.ResourceRooms.ToArray();
+        return new EmailAddress[0];
       }
     }
     #endregion
