@@ -104,7 +104,7 @@ namespace GALLANIX.Common.Types
             return string.Join("\t", this.Details ?? new string[0]) + "\t"
                 + string.Join("\t",
                 new object[]{
-                        this.ErrorName,
+                        this.ErrorName ?? string.Empty,
                         this.ErrType,
                         this.Level,
                         this.Reason,
