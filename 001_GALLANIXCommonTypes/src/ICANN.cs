@@ -64,7 +64,7 @@ namespace GALLANIX.Common.Types
                     // Two labels, generic then country, as in "co.uk" or "com.au": both form a
                     // public suffix, so one more label is needed. The index x + 1 is always valid
                     // here, because a count of 2 means x + 1 is the rightmost position.
-                    if ((2 == SLDtokens.Count()) && ((ICANN.TopLevelDomains.ContainsKey(domainTokens[x])) && ICANN.CountryDomainCodes.ContainsKey(domainTokens[x + 1])))
+                    if ((2 == SLDtokens.Count()) && ((ICANN.TopLevelDomains.ContainsKey(domainTokens[x])) && GenericSecondLevelLabels.Contains(domainTokens[x]) && ICANN.CountryDomainCodes.ContainsKey(domainTokens[x + 1])))
                         continue;
 
                     // Two labels, country then generic, as in "uk.com": this is also treated as a
@@ -112,6 +112,12 @@ namespace GALLANIX.Common.Types
             // it.
             return SLD;
         }
+
+        // Generic labels that registries commonly use as a second level under a country code.
+        private static readonly HashSet<string> GenericSecondLevelLabels = new HashSet<string>
+        {
+            "co", "com", "net", "org", "edu", "gov", "mil", "int", "biz", "info", "name", "pro", "ltd"
+        };
 
         //Reference: https://www.icann.org/resources/pages/tlds-2012-02-25-en
         public static Dictionary<string, string> TopLevelDomains = new Dictionary<string, string>
