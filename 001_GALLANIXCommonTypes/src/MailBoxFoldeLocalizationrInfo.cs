@@ -58,7 +58,7 @@ namespace GALLANIX.Common.Types
                     "Danish" ,
                     new CultureInfo("da"),
                     TimeZoneLocalizationInfo.Danmark,
-                    new[] { "Indbakke", "Kladder", "Sendt post", "Slettet post", "Uønsket mai", "Noter" }),
+                    new[] { "Indbakke", "Kladder", "Sendt post", "Slettet post", "Uønsket mail", "Noter" }),
                 new FolderLocalizationInfo(
                     "Dutch",
                     new CultureInfo("nl"),
