@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -82,7 +83,7 @@ namespace GALLANIX.RALDEZO.Common.Analytics
             _writer.Write(",");
             _writer.Write(GetCsvFieldValue(@event.StringValue));
             _writer.Write(",");
-            _writer.Write(@event.NumberValue);
+            _writer.Write(Convert.ToString(@event.NumberValue, CultureInfo.InvariantCulture));
 
             // Flushing per row keeps the stream length current, which the sender uses to decide
             // when to publish.
