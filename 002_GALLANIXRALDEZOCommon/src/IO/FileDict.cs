@@ -88,7 +88,7 @@ namespace GALLANIX.RALDEZO.Common.IO
 		/// </summary>
 		public ICollection<string> Keys
 		{
-			get { return Directory.EnumerateFiles(DirectoryPath).ToArray(); }
+			get { return Directory.EnumerateFiles(DirectoryPath).Select(Path.GetFileName).ToArray(); }
 		}
 
 		/// <summary>

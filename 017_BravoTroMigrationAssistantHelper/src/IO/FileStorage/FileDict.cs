@@ -61,9 +61,7 @@ namespace BravoTro.MigrationAssistant.Helpers.IO.FileStorage
 
         public ICollection<string> Keys
         {
-            // Returns full file paths, not the bare names used as keys, so these values cannot be
-            // passed back in unchanged as keys.
-            get { return Directory.EnumerateFiles(this.DirectoryPath).ToArray(); }
+            get { return Directory.EnumerateFiles(this.DirectoryPath).Select(Path.GetFileName).ToArray(); }
         }
 
         public bool Remove(string key)
