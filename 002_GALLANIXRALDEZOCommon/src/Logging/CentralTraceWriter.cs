@@ -67,6 +67,11 @@ namespace GALLANIX.RALDEZO.Common.Logging
             {
                 // Any failure, including a thrown exception, leaves Client null so the next Write
                 // tries again.
+                var failedClient = Client;
+                if (failedClient != null)
+                {
+                    try { failedClient.Stop(); } catch { }
+                }
                 Client = null;
                 return false;
             }
@@ -88,16 +93,17 @@ namespace GALLANIX.RALDEZO.Common.Logging
             }
 
             // If connecting failed, the message is dropped without an error.
-            if (Client != null)
+            var client = Client;
+            if (client != null)
             {
                 try
                 {
-                    Client.SendAsync(message);
+                    client.SendAsync(message);
                 }
                 catch
                 {
                     // The failed message is lost. Clearing Client makes the next Write reconnect.
-                    Client.Stop();
+                    client.Stop();
                     Client = null;
                 }
             }
