@@ -42,7 +42,7 @@ namespace GALLANIX.RALDEZO.Common.Logging
 				{ // Check if there's an actual exception in what was presented (i.e. we're not a false-positive due to an awaited task)
 					eventArgs.Exception.Handle((ex) =>  // And also stop it from reraising an unobserved task exception
 					{
-						if (ex.Source.Contains("Microsoft.Azure.Devices.Client")) // Handle Microsoft IoT allocation timeout exceptions
+						if (ex.Source != null && ex.Source.Contains("Microsoft.Azure.Devices.Client")) // Handle Microsoft IoT allocation timeout exceptions
 						{
 							if (Interlocked.Exchange(ref _unobservedLock, 1) == 0) // Ensure we only write one log message from this exception
 							{ // Stop something that will just goof up our logs... In this case Microsoft IoT I'm looking at you
@@ -61,7 +61,7 @@ namespace GALLANIX.RALDEZO.Common.Logging
 						else
 						{
 							Log.Critical(eventArgs.Exception, "An exception occured in an unobserved Task.");
-							return false;
+							return true;
 						}
 					});
 				}
