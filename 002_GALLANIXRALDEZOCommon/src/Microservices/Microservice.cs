@@ -51,14 +51,19 @@ namespace GALLANIX.RALDEZO.Common.Microservices
 
                     Logger.Info("Ending Service: {0}", Name);
                 }
+                catch (AggregateException ex) when (token.IsCancellationRequested && ex.InnerException is OperationCanceledException)
+                {
+                    Logger.Info("Service cancelled: {0}", Name);
+                }
                 catch (Exception ex)
                 {
                     Logger.Critical(
                         "Microservice threw an exception. Since we're now going to exit the Run() method, all other microservices running on this machine will get cancelled.  it would be better to go back into the RunImpl(): " +
                         ex.Walk());
 
-                    // A 10-second pause after a crash; ServiceExitted fires only once it ends.
-                    Thread.Sleep(10000);
+                    // A pause of up to 10 seconds after a crash, cut short by cancellation;
+                    // ServiceExitted fires only once it ends.
+                    token.WaitHandle.WaitOne(10000);
                 }
                 finally
                 {
