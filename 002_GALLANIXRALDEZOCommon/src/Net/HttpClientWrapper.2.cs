@@ -40,9 +40,9 @@ namespace GALLANIX.RALDEZO.Common.Net
         /// <summary>
         /// Retries only on a non-success status code; an exception thrown by func propagates at
         /// once with no retry. After all attempts fail, the last failed response is returned, not
-        /// thrown.
+        /// thrown. Cancelling the token ends the send or the delay with an exception.
         /// </summary>
-        private async Task<HttpResponseMessage> ExecuteWithRetries(Func<Task<HttpResponseMessage>> func)
+        private async Task<HttpResponseMessage> ExecuteWithRetries(Func<Task<HttpResponseMessage>> func, CancellationToken cancellationToken)
         {
             var httpResponseMessage = await func();
 
@@ -57,7 +57,7 @@ namespace GALLANIX.RALDEZO.Common.Net
             var delay = TimeSpan.FromSeconds(10);
             while (attempts++ < maxAttempts)
             {
-                await Task.Delay(delay);
+                await Task.Delay(delay, cancellationToken);
 
                 httpResponseMessage = await func();
                 if (httpResponseMessage.IsSuccessStatusCode)
@@ -71,22 +71,35 @@ namespace GALLANIX.RALDEZO.Common.Net
         {
             // The lambda serializes value again on each call, so every attempt sends freshly built
             // content.
-            return ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, value.ToJsonContent()));
+            return ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, value.ToJsonContent(), cancellationToken), cancellationToken);
         }
 
-        public Task<HttpResponseMessage> PostAsAsync(string requestUri, HttpContent content, CancellationToken cancellationToken)
+        public async Task<HttpResponseMessage> PostAsAsync(string requestUri, HttpContent content, CancellationToken cancellationToken)
         {
-            return ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, content));
+            // Without retries, or with no body, the caller's content is sent once as it is.
+            if (content == null || !AutoRetry)
+                return await ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, content, cancellationToken), cancellationToken);
+            var bytes = await content.ReadAsByteArrayAsync();
+            var headers = content.Headers;
+            return await ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, CopyContent(bytes, headers), cancellationToken), cancellationToken);
+        }
+
+        private static HttpContent CopyContent(byte[] bytes, HttpContentHeaders headers)
+        {
+            var copy = new ByteArrayContent(bytes);
+            foreach (var header in headers)
+                copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            return copy;
         }
 
         public Task<HttpResponseMessage> PutAsJsonAsync(string requestUri, object value, CancellationToken cancellationToken)
         {
-            return ExecuteWithRetries(() => _httpClient.PutAsync(requestUri, value.ToJsonContent()));
+            return ExecuteWithRetries(() => _httpClient.PutAsync(requestUri, value.ToJsonContent(), cancellationToken), cancellationToken);
         }
 
         public Task<HttpResponseMessage> GetAsync(string requestUri, CancellationToken cancellationToken)
         {
-            return ExecuteWithRetries(() => _httpClient.GetAsync(requestUri));
+            return ExecuteWithRetries(() => _httpClient.GetAsync(requestUri, cancellationToken), cancellationToken);
         }
 
         public void Dispose()
@@ -96,7 +109,7 @@ namespace GALLANIX.RALDEZO.Common.Net
 
         public Task<HttpResponseMessage> DeleteAsync(string requestUri, CancellationToken cancellationToken)
         {
-            return ExecuteWithRetries(() => _httpClient.DeleteAsync(requestUri));
+            return ExecuteWithRetries(() => _httpClient.DeleteAsync(requestUri, cancellationToken), cancellationToken);
         }
     }
 }
