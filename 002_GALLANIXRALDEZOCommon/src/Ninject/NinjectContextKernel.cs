@@ -38,9 +38,10 @@ namespace Ninject
 
                 try
                 {
-                    // Throws KeyNotFoundException if the id is still in the call context but its
+                    // Returns null if the id is still in the call context but its
                     // entry was removed by a flow sharing the same id.
-                    return _kernels[kernelId.Value];
+                    IKernel kernel;
+                    return _kernels.TryGetValue(kernelId.Value, out kernel) ? kernel : null;
                 }
                 finally
                 {
