@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using GALLANIX.RALDEZO.Common.Logging;
 using GALLANIX.RALDEZO.Common.Threading;
 
@@ -39,9 +40,12 @@ namespace GALLANIX.RALDEZO.Common.Observable
             try
             {
                 var heartbeat = new Heartbeat(args);
+                Exception error = null;
                 
                 foreach (var sub in _subscriptions)
                 {
+                    try
+                    {
                     if (sub.IsActive)
                     {
                         IHeartbeatObserver hbObserver;
@@ -70,6 +74,20 @@ namespace GALLANIX.RALDEZO.Common.Observable
                             _mSw.Reset();
                         }
                     }
+                    }
+                    catch (Exception subEx)
+                    {
+                        _mSw.Reset();
+                        if (error == null)
+                        {
+                            error = subEx;
+                        }
+                    }
+                }
+
+                if (error != null)
+                {
+                    ExceptionDispatchInfo.Capture(error).Throw();
                 }
             }
             catch (Exception ex)
