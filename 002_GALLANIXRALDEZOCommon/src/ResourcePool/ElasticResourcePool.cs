@@ -220,6 +220,7 @@ namespace GALLANIX.RALDEZO.Common.ResourcePool
                         }
                         else
                         {
+                            Count--;
                             CleanupResource(item.Resource);
                             item.Cleanup();
                         }
@@ -228,8 +229,8 @@ namespace GALLANIX.RALDEZO.Common.ResourcePool
                     // create the new underlying collection and respect the new bounds
                     Pool = new BlockingCollection<PoolItem<T>>(_poolBag, newMaxCount);
 
-                    // reset the count and refill the pool with the return set
-                    Count = 0;
+                    // take the return set out of the count and refill the pool with it
+                    Count -= returnSet.Count;
 
                     foreach (var returnItem in returnSet)
                     {
