@@ -38,6 +38,7 @@ namespace GALLANIX.RALDEZO.Common.ResourcePool
                 _onTimeout = onTimeout;
                 _timer = new Timer(timeoutMS);
                 _timer.Elapsed += TimeoutTimer_Elapsed;
+                _timer.AutoReset = false;
             }
         }
 
