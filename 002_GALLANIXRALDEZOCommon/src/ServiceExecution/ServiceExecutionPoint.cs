@@ -173,14 +173,15 @@ namespace GALLANIX.RALDEZO.Common.ServiceExecution
 				if (lastState != null && lastState.ErrorProfile.Equals(errProfile))
 					state = lastState;
 				else
-					state = new ErrorState(errProfile);
+					state = new ErrorState(errProfile) { TotalFailCount = lastState != null ? lastState.TotalFailCount : 0 };
 
 				state.FailCount++;
+				state.TotalFailCount++;
 
 				Log.Debug(LogTemplateException, Name, errProfile.UniqueName, state.FailCount, context.Sender.ToString(), ex.Message, ex.FormatExceptionData());
 
 				//attempt to handle the exception until max failures are hit
-				if (state.FailCount < errProfile.MaxFails)
+				if (state.FailCount < errProfile.MaxFails && state.TotalFailCount < DEFAULT_TOTAL_MAX_FAILS)
 				{
 					try
 					{
@@ -243,14 +244,15 @@ namespace GALLANIX.RALDEZO.Common.ServiceExecution
 				if (lastState != null && lastState.ErrorProfile.Equals(errProfile))
 					state = lastState;
 				else
-					state = new ErrorState(errProfile);
+					state = new ErrorState(errProfile) { TotalFailCount = lastState != null ? lastState.TotalFailCount : 0 };
 
 				state.FailCount++;
+				state.TotalFailCount++;
 
 				Log.Debug(LogTemplateException, Name, errProfile.UniqueName, state.FailCount, context.Sender.ToString(), ex.Message, ex.FormatExceptionData());
 
 				//attempt to handle the exception until max failures are hit
-				if (state.FailCount < errProfile.MaxFails)
+				if (state.FailCount < errProfile.MaxFails && state.TotalFailCount < DEFAULT_TOTAL_MAX_FAILS)
 				{
 					try
 					{
@@ -403,6 +405,7 @@ namespace GALLANIX.RALDEZO.Common.ServiceExecution
 		{
 			public readonly IServiceErrorProfile ErrorProfile;
 			public int FailCount;
+			public int TotalFailCount;
 
 			public ErrorState(IServiceErrorProfile errorProfile)
 			{
