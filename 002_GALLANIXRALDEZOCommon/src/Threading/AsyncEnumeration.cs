@@ -194,9 +194,9 @@ namespace GALLANIX.RALDEZO.Common.Threading
                     }
                     else
                     {
-                        // Break stops new iterations from starting, while iterations already
+                        // Stop stops new iterations from starting, while iterations already
                         // running finish.
-                        loopState.Break();
+                        loopState.Stop();
                     }
                 }
             );
