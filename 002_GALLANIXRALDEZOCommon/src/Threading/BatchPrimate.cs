@@ -51,12 +51,17 @@ namespace GALLANIX.RALDEZO.Common.Threading
 
         public virtual void Flush()
         {
-            // The lock keeps the snapshot and the Clear together with respect to other flushes.
+            // The lock keeps the snapshot and the removal of those items together with respect to
+            // other flushes.
             lock (_flushLock)
             {
                 // onFlush receives a copy. An empty queue still invokes it, with an empty array.
-                _onFlush.Invoke(_itemQueue.ToArray());
-                _itemQueue.Clear();
+                var items = _itemQueue.ToArray();
+                _onFlush.Invoke(items);
+                // Only the flushed items are taken out, oldest first, so an item added meanwhile
+                // stays for the next flush.
+                T taken;
+                for (int i = 0; i < items.Length && _itemQueue.TryTake(out taken); i++) { }
             }
         }
 
