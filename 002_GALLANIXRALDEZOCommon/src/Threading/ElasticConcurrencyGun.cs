@@ -22,11 +22,20 @@ namespace GALLANIX.RALDEZO.Common.Threading {
     /// </summary>
     protected ConcurrentBag<Task> OverflowTasks { get; set; }
     private readonly object _adjustmentLock = new object();
+    private readonly System.Collections.Generic.HashSet<int> _taskNumsInUse = new System.Collections.Generic.HashSet<int>();
 
     public ElasticConcurrencyGun(Action<TBullet> target, int concurrency, CancellationToken cancelToken, int timeout = -1, int capacity = -1)
       : base(target, concurrency, cancelToken, timeout, capacity) {
 
       OverflowTasks = new ConcurrentBag<Task>();
+
+      // The base constructor has started workers 0..concurrency-1 already, so their numbers are
+      // taken before any of them reaches RunTarget.
+      lock(_adjustmentLock) {
+        for(int i = 0; i < concurrency; i++) {
+          _taskNumsInUse.Add(i);
+        }
+      }
     }
 
     public bool IsStillFireable {
@@ -67,6 +76,10 @@ namespace GALLANIX.RALDEZO.Common.Threading {
     // just return out of the consumer thread, without pulling the next value.
     protected override void RunTarget(AbstractConcurrencyGun<TBullet,TBullet>.RunContext ctx) {
 
+      lock(_adjustmentLock) {
+        _taskNumsInUse.Add(ctx.TaskNum);
+      }
+
       foreach(var shot in Clip.GetConsumingEnumerable(CancelToken)) {
         try {
           Target.Invoke(shot);
@@ -88,6 +101,7 @@ namespace GALLANIX.RALDEZO.Common.Threading {
           if(ctx.TaskNum + 1 > Concurrency) {
             // This original Target operation has come to completion, and we're currently
             // a Task above the requested Concurrency, so let's shut this task down.
+            _taskNumsInUse.Remove(ctx.TaskNum);
             return;
           }
         }
@@ -124,7 +138,7 @@ namespace GALLANIX.RALDEZO.Common.Threading {
         if(newConcurrency > this.Concurrency) {
           var numActiveTasks = NumActiveTasks;
             
-          // New TaskNums continue above the active ones. For example, 3 active and a new
+          // New tasks take the lowest TaskNums not in use. For example, 3 active and a new
           // concurrency of 5 starts tasks 3 and 4. If earlier excess tasks are still running, this
           // can be zero or negative, and no task starts.
           var numNewTasks = (newConcurrency - numActiveTasks);
@@ -133,7 +147,11 @@ namespace GALLANIX.RALDEZO.Common.Threading {
             
           // Set before the tasks start, so their first exit check already sees the new value.
           this.Concurrency = newConcurrency;
-          for(int i = numActiveTasks; i < numActiveTasks + numNewTasks; i++) {
+          for(int i = 0, started = 0; started < numNewTasks; i++) {
+            if(!_taskNumsInUse.Add(i)) {
+              continue;
+            }
+            started++;
             var ctx = new RunContext { TaskNum = i };
             // LongRunning asks the default scheduler for a dedicated thread, since each task
             // blocks on the clip for its whole life.
