@@ -327,7 +327,7 @@ namespace GALLANIX.RALDEZO.Common
 
 			if(!string.IsNullOrEmpty(sNormalUrl) && !sNormalUrl.EndsWith("/exchange")) {
 				if(sNormalUrl.EndsWith("/owa")) {
-					sNormalUrl = (sNormalUrl.Replace("/owa", "/exchange"));
+					sNormalUrl = (sNormalUrl.Substring(0, sNormalUrl.Length - "/owa".Length) + "/exchange");
 				} else if(sNormalUrl.EndsWith("/owa/")) {
 					sNormalUrl = (sNormalUrl.Replace("/owa/", "/exchange"));
 				} else if (sNormalUrl.EndsWith("/")) {
@@ -352,7 +352,7 @@ namespace GALLANIX.RALDEZO.Common
 			sNormalUrl = sNormalUrl.TrimEnd(new[] { '\\' });
 			if (!string.IsNullOrEmpty(sNormalUrl) && !sNormalUrl.EndsWith("/exchange.asmx")) {
 				if (sNormalUrl.EndsWith("/owa")) {
-					sNormalUrl = (sNormalUrl.Replace("/owa", "/ews/exchange.asmx"));
+					sNormalUrl = (sNormalUrl.Substring(0, sNormalUrl.Length - "/owa".Length) + "/ews/exchange.asmx");
 				} else if (sNormalUrl.EndsWith("/owa/")) {
 					sNormalUrl = (sNormalUrl.Replace("/owa/", "/ews/exchange.asmx"));
 				} else if (sNormalUrl.EndsWith("/owa/exchange/")) {
