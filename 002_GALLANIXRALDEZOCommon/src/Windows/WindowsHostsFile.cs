@@ -184,7 +184,7 @@ namespace GALLANIX.RALDEZO.Common.Windows
                 // The temp file takes the hosts file's place, and the previous contents move to
                 // the .bak path.
                 File.Replace(tempHostsFilePath, existingFilePath, backupFilePath);
-
+                foundIt = countFixed > 0;
             }
             catch (IOException ex)
             {
