@@ -841,6 +841,10 @@ namespace Common
                         }
                     }
                 }
+                if (removed)
+                {
+                    nickNames.Save();
+                }
                 
             }
             catch (Exception ex)
