@@ -424,7 +424,7 @@ namespace MigrationEngine
             try
             {
                 if (name.Contains("<") && name.Contains("@") && name.Contains(".") && name.Contains(">") &&
-                    name.IndexOf(">") > name.IndexOf("@" + 6) && name.IndexOf(".") > name.IndexOf("@" + 2))
+                    name.IndexOf(">") > name.IndexOf(".", name.IndexOf("@")) + 1 && name.IndexOf(".", name.IndexOf("@")) > name.IndexOf("@") + 1)
                 {
                     int startIndexExtract = name.IndexOf("<") + 1;
                     int lengthExtract = name.IndexOf(">") - startIndexExtract;
@@ -433,7 +433,7 @@ namespace MigrationEngine
                 }
 
                 if (name.Contains("(") && name.Contains("@") && name.Contains(".") && name.Contains(")") &&
-                    name.IndexOf(")") > name.IndexOf("@" + 6) && name.IndexOf(".") > name.IndexOf("@" + 2))
+                    name.IndexOf(")") > name.IndexOf(".", name.IndexOf("@")) + 1 && name.IndexOf(".", name.IndexOf("@")) > name.IndexOf("@") + 1)
                 {
                     int startIndexExtract = name.IndexOf("(") + 1;
                     int lengthExtract = name.IndexOf(")") - startIndexExtract;

@@ -66,7 +66,7 @@ namespace Common
             // before the opening one, is logged and the method falls through to an empty string.
             try
             {
-                if (name.Contains("<") && name.Contains("@") && name.Contains(".") && name.Contains(">") && (name.IndexOf(">") > name.IndexOf("@" + 6)) && (name.IndexOf(".") > name.IndexOf("@" + 2)))
+                if (name.Contains("<") && name.Contains("@") && name.Contains(".") && name.Contains(">") && (name.IndexOf(">") > name.IndexOf(".", name.IndexOf("@")) + 1) && (name.IndexOf(".", name.IndexOf("@")) > name.IndexOf("@") + 1))
                 {
                     // return the portion of the string in brackets
                     int startSubString = name.IndexOf("<") + 1;
@@ -74,7 +74,7 @@ namespace Common
                     string subString = name.Substring(name.IndexOf("<") + 1, lengthSubString).Trim();
                     return subString;
                 }
-                else if (name.Contains("(") && name.Contains("@") && name.Contains(".") && name.Contains(")") && (name.IndexOf(")") > name.IndexOf("@" + 6)) && (name.IndexOf(".") > name.IndexOf("@" + 2)))
+                else if (name.Contains("(") && name.Contains("@") && name.Contains(".") && name.Contains(")") && (name.IndexOf(")") > name.IndexOf(".", name.IndexOf("@")) + 1) && (name.IndexOf(".", name.IndexOf("@")) > name.IndexOf("@") + 1))
                 {
                     // return the portion of the string in parenthesis
                     int startSubString = name.IndexOf("(") + 1;
