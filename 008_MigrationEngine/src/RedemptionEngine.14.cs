@@ -278,7 +278,7 @@ namespace MigrationEngine
                 }
                 catch (Exception ex)
                 {
-                    ClientAppLogging.Log(string.Format("Exception on Mailbox folder '{0}'. Type is '{1}'", folder.Name, folder.DefaultMessageClass), TraceEventType.Error, 0);
+                    ClientAppLogging.Log(string.Format("Exception on Mailbox folder '{0}'. Type could not be read", folder.Name), ex, TraceEventType.Error, 0);
                 }
 
                 // Classes not listed in the switch, and classes that threw while being read, keep

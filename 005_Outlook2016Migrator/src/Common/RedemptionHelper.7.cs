@@ -412,8 +412,8 @@ namespace Common
                 }
                 catch (Exception)
                 {
-                    // The catch reads DefaultMessageClass a second time for the log message.
-                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type is '{1}'", folder.Name, folder.DefaultMessageClass), TraceEventType.Error, 0);                
+                    // The catch logs the value held so far and does not read DefaultMessageClass again.
+                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type is '{1}'", folder.Name, messageClass), TraceEventType.Error, 0);                
                 }
             }
             else
@@ -469,9 +469,9 @@ namespace Common
 
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type is '{1}'", folder.Name, folder.DefaultMessageClass), TraceEventType.Error, 0);
+                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type could not be read", folder.Name), ex, TraceEventType.Error, 0);
                 }
             }
             else

@@ -64,8 +64,8 @@ namespace Outlook2016Migrator {
                             sFolderType = "Contacts";
                             break;
                     }
-                } catch (Exception) {
-                    ClientAppLogging.Log(string.Format("Exception on Mailbox folder '{0}'. Type is '{1}'", folder.Name, folder.DefaultMessageClass), System.Diagnostics.TraceEventType.Error);
+                } catch (Exception ex) {
+                    ClientAppLogging.Log(string.Format("Exception on Mailbox folder '{0}'. Type could not be read", folder.Name), ex, System.Diagnostics.TraceEventType.Error);
                 }
 
                 // Scope entries must match these type strings exactly, e.g. "Sent Items"; an
