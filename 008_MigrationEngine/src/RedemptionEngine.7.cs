@@ -441,6 +441,7 @@ namespace MigrationEngine
                         }
                         else if (kind == TxStoreKind.skIMAP4)
                         {
+                            bHasIMAPStore = true;
                             if (rdoName == storeToMigrate)
                             {
                                 if (excludeIMAPStore)

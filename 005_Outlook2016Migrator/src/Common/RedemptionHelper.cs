@@ -639,8 +639,8 @@ namespace Common
             bool excludeIMAPStore, ref bool bHasExchangeStore, ref bool bHasIMAPStore)
         {
             RDOStore sourceStoreForMigration = null;
-            // Both flags are reset on every call. They are only set for Exchange stores seen
-            // before the loop stops, so IMAP presence is never recorded here.
+            // Both flags are reset on every call. They are only set for Exchange and IMAP stores
+            // seen before the loop stops.
             bHasExchangeStore = false;
             bHasIMAPStore = false;
 
@@ -689,6 +689,7 @@ namespace Common
                         }
                         else if (rdoStoreKind == TxStoreKind.skIMAP4)
                         {
+                            bHasIMAPStore = true;
                             if (rdoStoreName == storeToMigrate)
                             {
                                 if (excludeIMAPStore)
