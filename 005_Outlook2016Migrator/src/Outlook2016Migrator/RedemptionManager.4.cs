@@ -106,10 +106,9 @@ namespace Outlook2016Migrator
 						Redemption.RDOStore safeStore = null;
 						safeStore = _redemptionHelper.SafeGetDefaultStore(sourceProfileSession.Stores);
 
-						// safeStore.Name is read here before the null checks below, so a null
-						// default store throws to the outer catch. The remaining scopes are then
-						// left unrecorded.
-						UpdateProgress(string.Format(Resources.UpdateProgress_Migrating_Settings_From_0, safeStore.Name), 0, num2);
+						// When no default store is found, the profile name is shown instead and
+						// the null checks below handle each scope.
+						UpdateProgress(string.Format(Resources.UpdateProgress_Migrating_Settings_From_0, safeStore?.Name ?? sourceProfileName), 0, num2);
 
 						bool areCategoriesInScope = AreCategoriesInScope(configuration);
 						if (areCategoriesInScope)
@@ -203,7 +202,7 @@ namespace Outlook2016Migrator
 							}
 						}
 
-						UpdateProgress(string.Format(Resources.UpdateProgress_Migrating_Settings_From_0, safeStore.Name), 1, num2);
+						UpdateProgress(string.Format(Resources.UpdateProgress_Migrating_Settings_From_0, safeStore?.Name ?? sourceProfileName), 1, num2);
 					}
 					else
 					{
