@@ -49,9 +49,6 @@ namespace Outlook2016Migrator
 
             try
             {
-                ClientAppLogging.Log(
-                    string.Format("Destination session connection state {0}", destinationSession.ExchangeConnectionMode), TraceEventType.Verbose, 0);
-
                 destinationExchangeStore =
                     _redemptionHelper.GetExchangeMailboxStoreFromSession(destinationSession);
                 ClientAppLogging.Log("Migrating to store named: \"" + destinationExchangeStore.Name + "\"",
