@@ -90,7 +90,7 @@ namespace Outlook2016Migrator
                                     RDOItems filteredItems = null;
                                     if (configuration.HistoricAppointmentDateThreshold != null) //restrict count by date filter
                                     {
-                                        DateTime historicalDate = configuration.HistoricMailDateThreshold.Value;
+                                        DateTime historicalDate = configuration.HistoricAppointmentDateThreshold.Value;
                                         // Recurring appointments are always counted whatever their
                                         // End date, because a recurring series can still produce
                                         // future occurrences.
