@@ -351,7 +351,7 @@ namespace MigrationEngine
                                             restrictedSourceItems.Sort("Start");
                                             if (archiveTopFolder != null)
                                             {
-                                                string restrictOutOfRange = string.Format("[End] <= '{0:yyyy'-'MM'-'dd}' OR [IsRecurring] = 'False'", criticalDate);
+                                                string restrictOutOfRange = string.Format("[End] <= '{0:yyyy'-'MM'-'dd}' AND [IsRecurring] = 'False'", criticalDate);
                                                 restrictedDestinationItems = subFolder.Items.Restrict(restrictOutOfRange);
                                             }
                                         }
