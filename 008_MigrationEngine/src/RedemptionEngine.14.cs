@@ -122,9 +122,10 @@ namespace MigrationEngine
                 }
                 catch (Exception ex)
                 {
-                    // This log line reads DefaultMessageClass again. If that property is what
-                    // threw, this line throws too, out of the catch block.
-                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type is '{1}'", folder.Name, folder.DefaultMessageClass), TraceEventType.Error, 0);
+                    // This log line records the exception rather than reading DefaultMessageClass
+                    // again.
+                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type could not be read", folder.Name), ex, TraceEventType.Error, 0);
+                    defaultMessageClass = "";
                 }
             }
             else
@@ -191,7 +192,7 @@ namespace MigrationEngine
                 }
                 catch (Exception ex)
                 {
-                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type is '{1}'", folder.Name, folder.DefaultMessageClass), TraceEventType.Error, 0);
+                    ClientAppLogging.Log(string.Format("DefaultMessageClass: Mailbox folder {0} type could not be read", folder.Name), ex, TraceEventType.Error, 0);
                 }
             }
             else
