@@ -219,10 +219,9 @@ namespace MigrationEngine
             }
             catch (COMException cex)
             {
-                // The message reads ProfManClassType, which loads it lazily; if the ProgID is
-                // missing, that read can throw inside this catch before the reset and
-                // re-registration run.
-                ClientAppLogging.Log($"Exception in ProfManProfilesInstance. COMException. Re-register DLLs and try again. ClassType: '{ProfManClassType}'", cex, TraceEventType.Error, 2000373);
+                // The message reads the cached field rather than ProfManClassType, so building it
+                // does not trigger the lazy lookup before the reset and re-registration run.
+                ClientAppLogging.Log($"Exception in ProfManProfilesInstance. COMException. Re-register DLLs and try again. ClassType: '{_ProfManClassType}'", cex, TraceEventType.Error, 2000373);
                 // The cached class type is cleared before re-registering so that the retry below
                 // resolves the ProgID again and picks up whatever the registration just wrote,
                 // instead of reusing a stale Type.
