@@ -57,9 +57,8 @@ namespace MigrationEngine
 
             ClientAppLogging.Log(string.Format("New Profile has {0} services at creation",
                     targetProfile.Services.Count), System.Diagnostics.TraceEventType.Verbose);
-            // The service search below keeps the last service it looked at. If no MSEMS service
-            // exists, exchangeService holds whichever service came last, not null, so the Add
-            // below runs only when the profile has no services at all.
+            // The service search below clears exchangeService for every service that is not
+            // MSEMS, so the Add below runs whenever no MSEMS service was found.
             if (targetProfile.Services.Count > 0)
             {
                 Services services = targetProfile.Services;
@@ -82,16 +81,18 @@ namespace MigrationEngine
                         {
                             ClientAppLogging.Log(string.Format("Other Service found on new profile: '{0}' = '{1}'",
                                     exchangeService.ServiceName, exchangeService.DisplayName), System.Diagnostics.TraceEventType.Verbose);
+                            exchangeService = null;
                         }
 
                     }
                     catch (Exception exInner)
                     {
                         ClientAppLogging.Log(string.Format("Exception attempting to find service {0}", i1), exInner, TraceEventType.Error, 7575757);
+                        exchangeService = null;
                     }
                 }
             }
-            // Reached as null only when the profile had no services, such as a freshly created
+            // Reached as null when no Exchange service was found, such as on a freshly created
             // profile.
             if (exchangeService == null)
             {
@@ -447,12 +448,14 @@ namespace MigrationEngine
                         else
                         {
                             ClientAppLogging.Log($"Other Service found on new profile: '{mapiVULEService.ServiceName}' = '{mapiVULEService.DisplayName}'", System.Diagnostics.TraceEventType.Verbose);
+                            mapiVULEService = null;
                         }
 
                     }
                     catch (Exception exInner)
                     {
                         ClientAppLogging.Log(string.Format("Exception attempting to find service {0}", i1), exInner, TraceEventType.Error, 7575757);
+                        mapiVULEService = null;
                     }
                 }
             }
