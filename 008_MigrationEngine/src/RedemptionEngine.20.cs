@@ -735,7 +735,7 @@ namespace MigrationEngine
                     if (sourceSession != null && sourceSession.Stores.Count > 1)
                     {
                         bool disableAndLogonAfter = false;
-                        if (result)
+                        if (stop)
                         {
                             ClientAppLogging.Log("Pre-check: Do not test attaching additional data files.", TraceEventType.Verbose);
                         }
