@@ -240,11 +240,14 @@ namespace MigrationEngine
                                                         // above, so only SMTP memberships are recorded.
                                                         businessRules.AddMembership(distro, member.SMTPAddress.ToLower());
                                                     }
-                                                    member = members.GetNext();
                                                 }
                                                 catch (Exception exceptionInner)
                                                 {
                                                     ClientAppLogging.Log(string.Format("Skipping error on dg #{0} '{2}' item {3} with exception: {1}", iter, exceptionInner.ToString(), distro, k), System.Diagnostics.TraceEventType.Warning);
+                                                }
+                                                finally
+                                                {
+                                                    member = members.GetNext();
                                                 }
                                             }
                                         }
