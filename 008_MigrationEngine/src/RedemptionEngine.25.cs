@@ -32,6 +32,7 @@ namespace MigrationEngine
             // below, so an early exit leaves it at Failed.
             UpdateStatusInDetailedResults(detailedMigrationResults, "Categories", WebServiceConstants.Actions.ActionStatus.Failed);
             bool migratedSomething = false;
+            bool categoryAddFailed = false;
             Redemption.RDOCategories categories = null;
             Redemption.TxStoreKind storeKind = Redemption.TxStoreKind.skUnknown;
             string storeNameAndKind = SafeGetStoreNameAndKind(sourceStore, ref storeKind);
@@ -103,10 +104,10 @@ namespace MigrationEngine
                             UpdateStatusInDetailedResults(detailedMigrationResults, "Categories", WebServiceConstants.Actions.ActionStatus.Failed);
                             ClientAppLogging.Log($"Unable to migrate category '{category.Name}'.", exceptionAddingCategory, System.Diagnostics.TraceEventType.Error, (int)Error.ErrorMigratingCategories);
                             SafeReleaseComObject(category);
-                            SafeReleaseComObject(destCategories);
-                            // A single failed add stops the whole copy; the outer catch logs it,
-                            // and the default category is not set.
-                            throw exceptionAddingCategory;
+                            // A single failed add is logged, keeps the status Failed, and the copy
+                            // goes on with the next category.
+                            categoryAddFailed = true;
+                            continue;
                         }
                         SafeReleaseComObject(category);
                     }
@@ -135,9 +136,9 @@ namespace MigrationEngine
                     {
                         ClientAppLogging.Log($"Source store had no default category", System.Diagnostics.TraceEventType.Verbose);
                     }
-                    // Save runs only after every add has succeeded.
+                    // Save runs after every add has been attempted.
                     destStore.Save();
-                    migratedSomething = true;
+                    migratedSomething = !categoryAddFailed;
                     SafeReleaseComObject(destCategories);
                 }
                 catch (Exception exceptionSettingDefaultCategory)

@@ -461,6 +461,7 @@ namespace Outlook2016Migrator
         private void CopyCategories(RDOStore sourceStore, RDOExchangeMailboxStore destStore, ClientMigrationStatistics statistics, DetailedResults detailedMigrationResults)
         {
             bool success = false;
+            bool categoryAddFailed = false;
             DetailedResultsHelper.UpdateStatusInDetailedResults(detailedMigrationResults, "Categories", WebServiceConstants.Actions.ActionStatus.Failed);
 
             RDOCategories sourceCategories = null;
@@ -518,9 +519,8 @@ namespace Outlook2016Migrator
                         statistics.NumberOfCategoriesInSource++;
                         try
                         {
-                            // The first failing category is rethrown to the outer catch, so any
-                            // remaining categories are not copied and the destination store is not
-                            // saved.
+                            // A failing category is logged and keeps the step Failed; the
+                            // remaining categories are still copied and the store saved.
                             destinationCategories.Add(category.Name, category.Color, category.ShortcutKey);
                             statistics.NumberOfCategoriesCreated++;
                             ClientAppLogging.Log(String.Format("Add category {0} with color {1} and shortcut {2}", category.Name, category.Color.ToString().Replace("olCategoryColor", ""), category.ShortcutKey.ToString().Replace("olCategoryShortcutKey", "")), TraceEventType.Verbose);
@@ -530,8 +530,8 @@ namespace Outlook2016Migrator
                             DetailedResultsHelper.UpdateStatusInDetailedResults(detailedMigrationResults, "Categories", WebServiceConstants.Actions.ActionStatus.Failed);
                             ClientAppLogging.Log(String.Format("Unable to migrate category '{0}'.", category.Name), e, TraceEventType.Error, 2000451);
                             _redemptionHelper.SafeReleaseComObject(category);
-                            _redemptionHelper.SafeReleaseComObject(destinationCategories);
-                            throw e;
+                            categoryAddFailed = true;
+                            continue;
                         }
 
                         _redemptionHelper.SafeReleaseComObject(category);
@@ -562,7 +562,7 @@ namespace Outlook2016Migrator
 
                     destStore.Save();
 
-                    success = true;
+                    success = !categoryAddFailed;
                     _redemptionHelper.SafeReleaseComObject(destinationCategories);
                 }
                 catch (Exception e)
