@@ -309,7 +309,7 @@ namespace Common
         {
             PR_PROFILE_USER_SMTP_EMAIL_ADDRESS = 1715535903,
             PR_EMSMDB_SECTION_UID = 1024786690,
-            PR_STORE_PROVIDERS = 1024786669,
+            PR_STORE_PROVIDERS = 1023410434,
         }
     }
 }
