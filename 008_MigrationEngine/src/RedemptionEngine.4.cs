@@ -477,6 +477,8 @@ namespace MigrationEngine
                         ClientAppLogging.Log("Outlook is not running when preparing to switch", TraceEventType.Verbose);
                     }
 
+                    closedOutlook = true;
+
                     // Progress within the close/reopen stage starts at 0.1, moves in steps of 0.05
                     // and is capped at 0.95. Reaching 1 is left to a verified profile match. For
                     // example: 0.15 when opening, 0.2 before the wait loop, then +0.05 per
