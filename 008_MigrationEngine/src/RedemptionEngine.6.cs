@@ -105,7 +105,7 @@ namespace MigrationEngine
                     _clientOperations.SendMigrationUpdate(newMigrationUpdate);
                     RDOStore defaultStore = null;
                     if (sessionSource != null) defaultStore = SafeGetDefaultStore(sessionSource.Stores);
-                    UpdateProgress(string.Format(CommonResources.UpdateProgress_Migrating_Settings_From_0, defaultStore.Name), 0, primaryStoreChecksTaskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
+                    UpdateProgress(string.Format(CommonResources.UpdateProgress_Migrating_Settings_From_0, defaultStore != null ? defaultStore.Name : string.Empty), 0, primaryStoreChecksTaskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                     bool areCategoriesInScope = AreCategoriesInScope(configuration);
                     if (areCategoriesInScope)
@@ -197,7 +197,7 @@ namespace MigrationEngine
                                                           ActionStatus.Ignored);
                         }
                     }
-                    UpdateProgress(string.Format(CommonResources.UpdateProgress_Migrating_Settings_From_0, defaultStore.Name), 2, primaryStoreChecksTaskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
+                    UpdateProgress(string.Format(CommonResources.UpdateProgress_Migrating_Settings_From_0, defaultStore != null ? defaultStore.Name : string.Empty), 2, primaryStoreChecksTaskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                 }
                 else
                 {
