@@ -275,10 +275,14 @@ namespace BravoTro.MigrationAssistant.ClientFramework
                             if (forceVersionCheck || (checkVersionMinutes == 0 && App.state != ApplicationConstants.CYDATIAStates.IameUpdated && App.Instance.RefreshMigrationData.MigrationDate > DateTime.UtcNow.AddDays(-7)))
                             {
                                 _clientActions.CheckOutlookVersionUpdatedOrChanged();
-                                // Reset only when a check runs; without a force the countdown
-                                // keeps falling below zero and the zero test is not met again.
+                                // Reset when a check runs; a countdown that reached zero
+                                // without a check is reset below.
                                 checkVersionMinutes = CHECKVERSIONMINUTES;
                                 forceVersionCheck = false;
+                            }
+                            else if (checkVersionMinutes <= 0)
+                            {
+                                checkVersionMinutes = CHECKVERSIONMINUTES;
                             }
 
                             if(!FailedCaptureOnceInSession)
