@@ -40,9 +40,10 @@ namespace BravoTro.MigrationAssistant.SelleNo {
 		#region Background worker per page
 		/// <summary>
 		/// Workers are static and created on first use. Each page constructor attaches its handlers
-		/// to these same instances.
+		/// to these same instances, after taking off those of the page before it.
 		/// </summary>
 		private static BackgroundWorker _migrationBgWorker;
+		private static MainPage _workerEventsPage;
 		private static BackgroundWorker MigrationBgWorker {
 			get {
 				if (_migrationBgWorker == null)
@@ -96,10 +97,10 @@ namespace BravoTro.MigrationAssistant.SelleNo {
 		private static System.Timers.Timer migrationCountdownTimer;
 		private static volatile bool _MigrationCountdownTimerActive = false;
 		/// <summary>
-		/// This is per instance, while the countdown timer is static. The tick handler that was
-		/// attached when the timer was created is the one that decrements it.
+		/// This is static, like the countdown timer, so every page reads and postpones the same
+		/// count that the tick handler decrements.
 		/// </summary>
-		private int secondsRemaining = 0;
+		private static int secondsRemaining = 0;
 		private static object _MigrationCountdownTimerLock = new object();
 
 		/// <summary>
@@ -181,6 +182,16 @@ namespace BravoTro.MigrationAssistant.SelleNo {
 				_sharedOperations.OnUnsupportedOutlookFound += new EventHandler(_sharedOperations_UnsupportedOutlookFound);
 
 				//Add background worker events... (This is *not* set by the Designer, seemingly)
+				if (_workerEventsPage != null) {
+					MigrationBgWorker.DoWork -= _workerEventsPage.migrationWork;
+					ProfileSelectionBgWorker.DoWork -= _workerEventsPage.ProfileSelectionWork;
+					ProfileSelectionBgWorker.RunWorkerCompleted -= _workerEventsPage.ProfileSelectionBgWorker_RunWorkerCompleted;
+					RePreparingBgWorker.DoWork -= _workerEventsPage.CheckPreparingItems;
+					RePreparingBgWorker.RunWorkerCompleted -= _workerEventsPage.RePreparingBgWorker_RunWorkerCompleted;
+					RetryAutodiscoverBgWorker.DoWork -= _workerEventsPage.RetryAutodiscoverBgWorker_DoWork;
+					RetryAutodiscoverBgWorker.RunWorkerCompleted -= _workerEventsPage.RetryAutodiscoverBgWorker_RunWorkerCompleted;
+				}
+				_workerEventsPage = this;
 				MigrationBgWorker.DoWork += new DoWorkEventHandler(this.migrationWork);
 				ProfileSelectionBgWorker.DoWork += new DoWorkEventHandler(this.ProfileSelectionWork);
 				ProfileSelectionBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ProfileSelectionBgWorker_RunWorkerCompleted);
@@ -1470,9 +1481,9 @@ namespace BravoTro.MigrationAssistant.SelleNo {
 						// The appWatchTimerActive should be set to false BEFORE these reviews or state changes that overlap the transition may not get completed
 						if (_AppWatchTimerActive) {
 							// The timer fires on a pool thread, so UI refresh must go through the
-							// dispatcher. Invoke blocks until it is done, before CheckForMigration
-							// reads App flags.
-							this.Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(() => {
+							// dispatcher. BeginInvoke queues it without waiting on the UI thread
+							// while the lock is held.
+							this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() => {
 								RefreshCurrentStatusAndMilestoneDisplay();
 							}));
 
