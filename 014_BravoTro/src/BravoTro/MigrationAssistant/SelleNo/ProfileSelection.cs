@@ -252,6 +252,8 @@ namespace BravoTro.MigrationAssistant.SelleNo
                                     int foundCount = 0;
                                     int foundIndex = -1;
                                     string foundOn = "?";
+                                    string foundStore = string.Empty;
+                                    List<string> foundStores = null;
                                     for (int i = 0; i < profiles.Count; i++)
                                     {
                                         isDefault = false;
@@ -260,8 +262,8 @@ namespace BravoTro.MigrationAssistant.SelleNo
                                             // The shared stores field is overwritten for each
                                             // profile scanned. After the loop it holds the list of
                                             // the last profile scanned, or of the default profile
-                                            // if the loop stopped there. The IndexOf below relies
-                                            // on that list.
+                                            // if the loop stopped there. The list of the matching
+                                            // profile is kept aside for the IndexOf below.
                                             stores = _clientActions.MigrationEngineProxy.GetNamesOfStoresAvailableToMigrateOnProfile(profiles[i], out string notUsedDefaultStoreName, out isDefault);
                                             if (FindStoreInProfileThatContainsEmailAddress(profiles[i], sourceEmailAddress, out sStore, stores))
                                             {
@@ -297,6 +299,8 @@ namespace BravoTro.MigrationAssistant.SelleNo
                                                 });
                                                 continue;
                                             }
+                                            foundStore = sStore;
+                                            foundStores = stores;
                                             // A match in the profile the engine calls the default
                                             // wins outright. The count is forced to 1 and the scan
                                             // stops, so matches found earlier no longer count as
@@ -318,6 +322,8 @@ namespace BravoTro.MigrationAssistant.SelleNo
                                     // below is tried next.
                                     if (foundCount == 1)
                                     {
+                                        sStore = foundStore;
+                                        stores = foundStores;
                                         profileSelectedIndex = foundIndex;
                                         sProfileToMigrate = profiles[foundIndex];
                                         ClientAppLogging.Log(String.Format("Profile '{0}' store '{1}' contains {2}.", sProfileToMigrate, sStore, foundOn), TraceEventType.Verbose, 0);
@@ -594,7 +600,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                                     }
                                 }
                             }
-                            else
+                            else if (profileSelectedIndex < 0)
                             {
                                 profileResultText = String.Format(Resources.ProfileSelection_none_of_0_profilesWereObviousMatchesForEmailAddress_1, profiles.Count, sourceEmailAddress);
                                 ClientAppLogging.Log(string.Format(profileResultText), System.Diagnostics.TraceEventType.Warning, 0);
@@ -833,8 +839,10 @@ namespace BravoTro.MigrationAssistant.SelleNo
                     if (stores.Any(store => store.ToUpperInvariant().Contains(sStoreToMigrate.ToUpperInvariant())))
                     {
                         storeSelectedIndex = stores.IndexOf(sStoreToMigrate);
+                        if (storeSelectedIndex < 0)
+                            storeSelectedIndex = stores.FindIndex(store => store.ToUpperInvariant().Contains(sStoreToMigrate.ToUpperInvariant()));
                         matchedCount = 1;
-                        matchedStoreName = sStoreToMigrate;
+                        matchedStoreName = stores[storeSelectedIndex];
                         ClientAppLogging.Log(String.Format("Autoselect the previously saved store to migrate '{0}'", matchedStoreName), TraceEventType.Verbose, 0);
                     }
                     else
