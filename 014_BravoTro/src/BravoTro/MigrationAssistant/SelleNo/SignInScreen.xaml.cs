@@ -413,7 +413,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="RunWorkerCompletedEventArgs" /> instance containing the event data.</param>
-        private void _bgWorker_SignInCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private async void _bgWorker_SignInCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             string email = _signInInfo.UserName;
             string mac = MachineHelper.ConcatenatedMACAddressList;
@@ -431,6 +431,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                 LogManager.ContextVariables.Remove("BravoTroUser");
                 LogManager.ContextVariables.Add("BravoTroUser", email);
 
+                LogManager.ContextVariables.Remove("MachineID");
                 LogManager.ContextVariables.Add("MachineID", MachineHelper.UniqueMachineID);
 
                 ClientAppLogging.Log("Registration of " + email + " completed on MACAddress " + mac + " on MachineID " + MachineHelper.UniqueMachineID + ".");
@@ -460,9 +461,8 @@ namespace BravoTro.MigrationAssistant.SelleNo
                 ClientAppLogging.Log("Signed in: Now let 2 seconds pass before changing the state and display to SignedIn'.");
                 // The "Signed in" box was made visible just above, so this two-second pause keeps
                 // it on screen before the audit event is sent and the page moves on to MainPage.
-                // The handler runs on the UI thread, so the window does not respond during the
-                // pause.
-                Thread.Sleep(2000);
+                // The pause is awaited, so the UI thread stays free to render the box during it.
+                await System.Threading.Tasks.Task.Delay(2000);
 
                 var evt = new CydatiaClientSignedInAuditEvent(PersistedClientData.GetUserData().PCToken)
                 {
