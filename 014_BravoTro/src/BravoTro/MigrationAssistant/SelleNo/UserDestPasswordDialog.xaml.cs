@@ -130,7 +130,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                     ValidLoginBox.Visibility = Visibility.Collapsed;
                     SaveButton.IsEnabled = false;
 
-                    _bgWorker.RunWorkerAsync();
+                    _bgWorker.RunWorkerAsync(PasswordInput.Password);
                 }
             }
             catch (Exception ex)
@@ -159,7 +159,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                     clientMigrationDataInMemory.MigrationSettings.ConfigurationSettings;
 
                 //Remove surrounding whitespace
-                string enteredPassword = PasswordInput.Password.Trim();
+                string enteredPassword = ((string)e.Argument).Trim();
                 if (configSettings.Password365 == enteredPassword)
                 {
                     ClientAppLogging.Log("New password is the same as the previously saved one.", TraceEventType.Verbose, 0);
