@@ -121,11 +121,11 @@ namespace BravoTro.MigrationAssistant.SelleNo
         }
 
         /// <summary>
-        /// This is static, so it is shared by every instance of the dialog in the process. Closing
+        /// This belongs to each instance of the dialog. Closing
         /// sets it, and the save-completed handler checks it so that DialogResult is not set on a
         /// window that is already closing. WPF throws in that case.
         /// </summary>
-        static bool dialogClosed = false;
+        bool dialogClosed = false;
         private ProfileSelection profileSelection;
 
         private void DataWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -240,6 +240,8 @@ namespace BravoTro.MigrationAssistant.SelleNo
         private void _bgWorkerLoadProfiles_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             Mouse.OverrideCursor = null;
+            LoadingProfilesSpinner.Visibility = Visibility.Collapsed;
+            SettingsInstruction.Visibility = Visibility.Visible;
             // A load that succeeded with no profiles is shown the same way as an error.
             if (e.Error == null && e.Result == null && profileSelection.HasProfiles)
             {
@@ -274,10 +276,21 @@ namespace BravoTro.MigrationAssistant.SelleNo
 
         /// <summary>
         /// This runs after the save worker ends, whether or not the save threw. The first-time
-        /// setup error is marked as fixed even then.
+        /// setup error is marked as fixed only when the save succeeded.
         /// </summary>
         private void _bgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                ClientAppLogging.Log($"Exception occurred on saving user settings {e.Error}", TraceEventType.Error);
+                failure.Text = CommonResources.UserSettings_FailureGeneric;
+                failure.Visibility = Visibility.Visible;
+                success.Visibility = Visibility.Collapsed;
+                SavingSpinner.Visibility = Visibility.Collapsed;
+                SaveButton.IsEnabled = true;
+                CancelButton.IsEnabled = true;
+                return;
+            }
             // NotReady means setup has not finished yet. Saving a profile here clears the pending
             // preparing error.
             if (App.state == ApplicationConstants.CYDATIAStates.NotReady) // for first time
@@ -388,7 +401,7 @@ namespace BravoTro.MigrationAssistant.SelleNo
                     var originalEmailAddress = username;
                     var aliases = "";
                     var migrationData = ((App)Application.Current).RefreshMigrationData;
-                    if ((migrationData.MigrationSettings != null) && (migrationData.MigrationSettings.ConfigurationSettings != null))
+                    if ((migrationData != null) && (migrationData.MigrationSettings != null) && (migrationData.MigrationSettings.ConfigurationSettings != null))
                     {
                         var config = migrationData.MigrationSettings.ConfigurationSettings;
                         username = config.SourceEmailAddress;
@@ -474,9 +487,9 @@ namespace BravoTro.MigrationAssistant.SelleNo
                 success.Visibility = Visibility.Visible;
                 success.Text = "";
                 SaveButton.IsEnabled = true;
-                // This indexes profileSelection.stores with the combo box index, so the list bound
-                // to StoreInput must be that same list.
-                ClientAppLogging.Log($"store {StoreInput.SelectedValue} selected {profileSelection.stores[profileSelection.storeSelectedIndex]}", TraceEventType.Verbose);
+                // This indexes profileSelection.stores with the combo box index only when that
+                // list is the one bound to StoreInput.
+                ClientAppLogging.Log($"store {StoreInput.SelectedValue} selected {(ReferenceEquals(StoreInput.ItemsSource, profileSelection.stores) ? profileSelection.stores[profileSelection.storeSelectedIndex] : string.Empty)}", TraceEventType.Verbose);
             }
 
             // With one item or none there is nothing to choose, so the store box is disabled.
