@@ -575,6 +575,7 @@ namespace SelleNo
                         LogManager.ContextVariables.Remove("BravoTroUser");
                     }
                     LogManager.ContextVariables.Add("BravoTroUser", newUser.Username);
+                    LogManager.ContextVariables.Remove("MachineID");
                     LogManager.ContextVariables.Add("MachineID", MachineHelper.UniqueMachineID);
 
                     ClientAppLogging.Log(string.Format("Registration of {0} completed on MACAddress {1} on MachineID {2}.", newUser.Username, macAddress, MachineHelper.UniqueMachineID), TraceEventType.Verbose, 0);
@@ -667,7 +668,7 @@ namespace SelleNo
 
             // The file is written only when the effective state differs from the saved one, so
             // repeated calls with the same state do not rewrite it.
-            if (data.LastCYDATIAState != state)
+            if (data != null && data.LastCYDATIAState != state)
             {
                 ClientAppLogging.Log(String.Format("App.State changing from {0} to {1}", data.LastCYDATIAState, newState), TraceEventType.Verbose, 0);
 
