@@ -1081,7 +1081,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         public string BaseExecutableFolder()
         {
             var exeLocation = Assembly.GetExecutingAssembly().Location;
-            return  exeLocation.Substring(exeLocation.LastIndexOf('/'));
+            return  Path.GetDirectoryName(exeLocation);
         }
 
         /// <summary>
