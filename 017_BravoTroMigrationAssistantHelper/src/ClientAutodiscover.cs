@@ -386,11 +386,11 @@ ref string server365, ref string proxy365, ref string certPrinName, out string r
             }
 
             //Try alternate autodiscover path
-            if (response == null && response.ActualHttpCode != 401)
+            if (response == null || (response.ResponseType != ResponseTypeEnum.OK && response.ActualHttpCode != 401))
             {
                 string origAutodiscover = "http://autodiscover.outlook.com";
 
-                if (!curAutodiscover.Equals("https://autodiscover-s.outlook.de", StringComparison.InvariantCultureIgnoreCase))
+                if (curAutodiscover.Equals("https://autodiscover-s.outlook.de", StringComparison.InvariantCultureIgnoreCase))
                 {
                     origAutodiscover = "http://autodiscover.outlook.de";
                 }
