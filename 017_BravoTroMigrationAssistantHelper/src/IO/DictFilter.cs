@@ -50,7 +50,7 @@ namespace BravoTro.MigrationAssistant.Helpers.IO
             get
             {
                 // "{0}" -> "(?<KEY>.*)"
-                var pattern = Template.Replace("{0}", "(?<KEY>.*)");
+                var pattern = "^" + System.Text.RegularExpressions.Regex.Escape(Template).Replace("\\{0}", "(?<KEY>.*)") + "\\z";
 
                 return
                     _InnerDict
