@@ -62,7 +62,18 @@ namespace BravoTro.MigrationAssistant.Helpers
             T result = default(T);
 
             // The lambda writes the captured local, so result is visible after a successful Join.
-            Thread thread = new Thread(delegate() { result = func(); });
+            Exception error = null;
+            Thread thread = new Thread(delegate()
+            {
+                try
+                {
+                    result = func();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
             thread.Start();
 
             // Join returns false if the thread is still running after timeout milliseconds;
@@ -73,6 +84,9 @@ namespace BravoTro.MigrationAssistant.Helpers
             // completed.
             if (!completed)
                 thread.Abort();
+
+            if (completed && error != null)
+                throw new Exception(string.Format("{0} threw an exception.", func.Method.Name), error);
 
             return result;
         }
@@ -102,13 +116,17 @@ namespace BravoTro.MigrationAssistant.Helpers
             TResult result = default(TResult);
 
             // paramA is captured and passed to func when the thread runs.
-            Thread thread = new Thread(delegate() { result = func(paramA); });
+            Exception error = null;
+            Thread thread = new Thread(delegate() { try { result = func(paramA); } catch (Exception ex) { error = ex; } });
             thread.Start();
 
             completed = thread.Join(timeout);
 
             if (!completed)
                 thread.Abort();
+
+            if (completed && error != null)
+                throw new Exception(string.Format("{0} threw an exception.", func.Method.Name), error);
 
             return result;
         }
@@ -137,13 +155,17 @@ namespace BravoTro.MigrationAssistant.Helpers
         {
             TResult result = default(TResult);
 
-            Thread thread = new Thread(delegate() { result = func(paramA, paramB); });
+            Exception error = null;
+            Thread thread = new Thread(delegate() { try { result = func(paramA, paramB); } catch (Exception ex) { error = ex; } });
             thread.Start();
 
             completed = thread.Join(timeout);
 
             if (!completed)
                 thread.Abort();
+
+            if (completed && error != null)
+                throw new Exception(string.Format("{0} threw an exception.", func.Method.Name), error);
 
             return result;
         }
