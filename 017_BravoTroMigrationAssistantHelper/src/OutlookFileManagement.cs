@@ -244,9 +244,12 @@ namespace BravoTro.MigrationAssistant.Helpers
                                     // too.
                                     string newFile = file.FullName.Replace(".ost", "ost.old");
                                     newFile = newFile.Replace(".nst", "nst.old");
-                                    // MoveTo throws if the target already exists, for example
-                                    // after an earlier rename; that uses up all three retries,
-                                    // closing the client each time.
+                                    // If the target already exists, for example after an earlier
+                                    // rename, a time-stamped name is used so the older file is kept.
+                                    if (File.Exists(newFile))
+                                    {
+                                        newFile = Path.ChangeExtension(newFile, DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".old");
+                                    }
                                     file.MoveTo(newFile);
                                     ClientAppLogging.Log("Renamed " + file.FullName + " to " + newFile, TraceEventType.Information);
                                 }
