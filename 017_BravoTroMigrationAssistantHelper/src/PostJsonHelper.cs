@@ -61,6 +61,8 @@ namespace BravoTro.MigrationAssistant.Helpers
                 {
                     // wex.Response is null for failures without an HTTP reply, such as DNS or
                     // connect errors.
+                    if (wex.Response == null)
+                        throw;
                     using (System.Net.WebResponse response = wex.Response)
                     {
                         System.Net.HttpWebResponse httpResponse = (System.Net.HttpWebResponse) response;
