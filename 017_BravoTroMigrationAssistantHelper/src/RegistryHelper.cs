@@ -196,9 +196,8 @@ namespace BravoTro.MigrationAssistant.Helpers
             try
             {
                 // A missing Deleted Profiles key or profile subkey throws, and the empty catch
-                // below swallows it. Only a subkey with no children of its own can be removed this
-                // way.
-                Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\16.0\Outlook\Deleted Profiles\", true).DeleteSubKey(deletedProfileName);
+                // below swallows it. The profile subkey is removed together with its children.
+                Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\16.0\Outlook\Deleted Profiles\", true).DeleteSubKeyTree(deletedProfileName);
             }
             catch (Exception)
             {
@@ -465,7 +464,7 @@ namespace BravoTro.MigrationAssistant.Helpers
             }
             catch (Exception e)
             {
-                string logMessage = "Exception while reading child of " + currentKey.Name + " for path " + relativePath + " in registry; " + e.Message;
+                string logMessage = "Exception while reading child of " + (currentKey ?? oldKey)?.Name + " for path " + relativePath + " in registry; " + e.Message;
                 sb.Append(logMessage);
                 return null;
             }
@@ -529,6 +528,9 @@ namespace BravoTro.MigrationAssistant.Helpers
                 keyValue = string.Format("Key {0} value {1} is '{2}'", registryKey.Name, valueName, value);
             }
             catch (Exception)
+            {
+            }
+            finally
             {
                 sbResult.AppendLine(keyValue);
             }
@@ -598,10 +600,10 @@ namespace BravoTro.MigrationAssistant.Helpers
                 {
                     try
                     {
-                        var childKey = registryKey.OpenSubKey(keyName);
+                        var childKey = registryKey.OpenSubKey(keyName, true);
                         if (childKey != null)
                         {
-                            result = result && DeleteMatchingRegistryValuesUnderThisKey(childKey, regexPattern, sbResult, recursive);
+                            result = DeleteMatchingRegistryValuesUnderThisKey(childKey, regexPattern, sbResult, recursive) && result;
                         }
                     }
                     catch (Exception e)
@@ -690,10 +692,13 @@ namespace BravoTro.MigrationAssistant.Helpers
                         }
                         else
                         {
-                            // The value already equals the new one, so this overwrites any
-                            // existing backup with the current value. After that, a reset leaves
-                            // the value unchanged.
-                            entry.key.SetValue(backupName, val);
+                            // The value already equals the new one, so the current value is
+                            // recorded as the backup only when no backup exists yet. An existing
+                            // backup is kept so a reset can still restore the earlier value.
+                            if (entry.key.GetValue(backupName) == null)
+                            {
+                                entry.key.SetValue(backupName, val);
+                            }
                             var message = string.Format("Key {0} value {1} is already {2}", entry.key, entry.ValueName, val);
                             sbResult.AppendLine(message);
                             ClientAppLogging.Log(message);
