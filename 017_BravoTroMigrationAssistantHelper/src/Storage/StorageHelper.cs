@@ -95,7 +95,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
             try
             {
                 MutexLock.WaitOne(new TimeSpan(0, 2, 0));
-                using (var file = new FileStream(fileLocation, FileMode.Create))
+                using (var file = new FileStream(fileLocation, FileMode.OpenOrCreate))
                 {
                     using (var stream = new StreamWriter(file, new UTF8Encoding(false)))
                     {
@@ -124,6 +124,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
                         }
                         else
                         {
+                            file.SetLength(0);
                             stream.Write(contents);
                             retVal = true;
                         }
@@ -395,9 +396,15 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
             WindowsIdentity ident = new WindowsIdentity(userToken);
             WindowsImpersonationContext cont = ident.Impersonate();
 
-            var encryptData = Encrypt(plainText, DataProtectionScope.CurrentUser);
-
-            cont.Undo();
+            string encryptData;
+            try
+            {
+                encryptData = Encrypt(plainText, DataProtectionScope.CurrentUser);
+            }
+            finally
+            {
+                cont.Undo();
+            }
 
             return encryptData;
         }
