@@ -233,6 +233,12 @@ namespace BravoTro.MigrationAssistant.Helpers.SystemHelpers.LocalDataStores.Pers
             VerifyAutodiscoverErrorMessage = source_csd.VerifyAutodiscoverErrorMessage;
             VerifyPassword = source_csd.VerifyPassword;
             VerifyPasswordErrorMessage = source_csd.VerifyPasswordErrorMessage;
+            OutlookCompatibility = source_csd.OutlookCompatibility;
+            OutlookCompatibilityErrorMessage = source_csd.OutlookCompatibilityErrorMessage;
+            ProfileSelection = source_csd.ProfileSelection;
+            ProfileSelectionErrorMessage = source_csd.ProfileSelectionErrorMessage;
+            PCToken = source_csd.PCToken;
+            SaveSignedInCYDATIAState = source_csd.SaveSignedInCYDATIAState;
         }
 
     }
