@@ -112,7 +112,7 @@ namespace BravoTro.MigrationAssistant.WebServiceObjects
         /// <summary>
         /// Gets a value indicating whether a general error message generator logged.
         /// </summary>
-        public bool HasOperationException { get; }
+        public bool HasOperationException { get { return OperationsException != null; } }
 
         /// <summary>
         /// Gets a value indicating whether the Http code at issue is above 200.
@@ -253,10 +253,13 @@ namespace BravoTro.MigrationAssistant.WebServiceObjects
         public bool IsAnyScpOrSrvFailure { get; }
 
         /// <summary>
-        /// Explicit interface member with its own storage, separate from the public Hosts property;
-        /// values written through one are not visible through the other.
+        /// Explicit interface member backed by the public Hosts property.
         /// </summary>
-        List<string> IAutodiscoverVectorResponse.Hosts { get; set; }
+        List<string> IAutodiscoverVectorResponse.Hosts
+        {
+            get { return Hosts as List<string> ?? (Hosts != null ? new List<string>(Hosts) : null); }
+            set { Hosts = value; }
+        }
         public AutodiscoverOrigin AutodiscoverType { get { return _autodiscoverType; } set { _autodiscoverType = value; } }
 
 
