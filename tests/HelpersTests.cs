@@ -104,6 +104,8 @@ namespace Tests
                 var sb = new StringBuilder();
 
                 Assert.True(RegistryHelper.SetRegistryKeysAndBackupCurrentValues(set, sb));
+                // A second run keeps the backups of the first.
+                Assert.True(RegistryHelper.SetRegistryKeysAndBackupCurrentValues(set, sb));
                 Assert.Equal("new", RegistryHelper.GetValueForKey(RegistryHelper.CurrentUserRegistryKey(), keyPath, "Kept"));
                 Assert.Equal("1", RegistryHelper.GetValueForKey(RegistryHelper.CurrentUserRegistryKey(), keyPath, "Added"));
 

@@ -170,8 +170,29 @@ namespace Tests
             var results = Migrate("Gone");
 
             Assert.All(new[] { "Mail", "Contacts", "Calendar" }, scope => Assert.Equal("Failed", results.value(scope)));
+            Assert.Equal("Ignored", results.value("Categories"));
             Assert.Equal(0, Directory.GetFiles(Path.Combine(outlook.Root, "stores/DST"), "*.json", SearchOption.AllDirectories).Count(f => !f.EndsWith("folder.json") && !f.EndsWith("store.json")));
             Assert.IsType<CompletedArgs>(events.Last());
+        }
+
+        [Fact]
+        public void AProfileCopiedFromOneWithoutExchangeGetsAnExchangeService()
+        {
+            Assert.True(engine.CreateProfile("O365_copy_ann", "ann@contoso.com", "pw", "ann@contoso.com", "server", "proxy", "cert", false, false, "Outlook", out string reason), reason);
+            outlook.Settings("Outlook", "O365_copy_ann");
+            Assert.True(engine.ValidateDestinationProfile(ref reason), reason);
+        }
+
+        [Fact]
+        public void ACategoryTheMailboxHasAlreadyFailsTheScopeWhileTheOthersAreCopied()
+        {
+            outlook.Lay("stores/SRC/store.json", "{ 'Name': 'Personal Folders', 'Kind': 'skPstUnicode', 'PstPath': 'ann.pst', 'Categories': [ { 'Name': 'Travel' }, { 'Name': 'Work' } ] }");
+            outlook.Lay("stores/DST/store.json", "{ 'Name': 'Mailbox - Ann', 'Kind': 'skPrimaryExchangeMailbox', 'Categories': [ { 'Name': 'Travel' } ] }");
+
+            var results = Migrate("Outlook");
+
+            Assert.Equal("Failed", results.value("Categories"));
+            Assert.Contains("Work", File.ReadAllText(Path.Combine(outlook.Root, "stores/DST/store.json")));
         }
     }
 }
