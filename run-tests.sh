@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 # Mono keeps the event log in files only when told where (EventLog.WriteEntry is a no-op otherwise).
 export MONO_EVENTLOG_TYPE="${MONO_EVENTLOG_TYPE:-local:$HOME/.mono/eventlog}"
-# Azurite's table service on 127.0.0.1:10002 (UseDevelopmentStorage=true) for 002's analytics,
+# Azurite's table service on 127.0.0.1:10002 (UseDevelopmentStorage=true) for GALLANIX.RALDEZO.Common's analytics,
 # unless it already runs.
 if command -v azurite-table >/dev/null 2>&1 && ! (exec 3<>/dev/tcp/127.0.0.1/10002) 2>/dev/null; then
     azurite_data=$(mktemp -d)

@@ -19,7 +19,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 015 as its module binds it, against the web-service stand-in: registration, action reports,
+    /// BravoTro.MigrationAssistant.ClientFramework as its module binds it, against the web-service stand-in: registration, action reports,
     /// inventory, the IoT token, the service's action queue and registry actions, and the desktop
     /// state events.
     /// </summary>

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 017: pop-up dialogs put on the UI Automation stand-in's desktop, found and handled by the
+    /// BravoTro.MigrationAssistant.Helpers: pop-up dialogs put on the UI Automation stand-in's desktop, found and handled by the
     /// IDialogSearchHelper the Helpers module binds.
     /// </summary>
     public class DialogAutomationTests : IDisposable

@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 017: the persisted client data, the log files and the registry.
+    /// BravoTro.MigrationAssistant.Helpers: the persisted client data, the log files and the registry.
     /// The data store is pointed at a folder of its own, as the store's folders are settings.
     /// </summary>
     [Collection("Persisted client data")]

@@ -16,7 +16,7 @@ using static BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
 namespace Tests
 {
     /// <summary>
-    /// 007: MAPI64Helper.exe started under Mono on the stand-in Outlook (its per-user files in the
+    /// MAPIHelper: MAPI64Helper.exe started under Mono on the stand-in Outlook (its per-user files in the
     /// Outlook's DataHome) and asked over its pipe as the tray app's MigrationEngineProxy asks: the
     /// reply is the HelperActionResultData carrying the request's message id. The helpers started are
     /// killed when disposed.

@@ -103,7 +103,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// 008: RedemptionEngine built as the MAPI helper builds it, from the kernel of its modules, on
+    /// MigrationEngine: RedemptionEngine built as the MAPI helper builds it, from the kernel of its modules, on
     /// the stand-in Outlook.
     /// The engine reports to the web-service stand-in on the tests' WebServiceRoot.
     /// </summary>

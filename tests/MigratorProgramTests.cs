@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 005: Outlook2016Migrator.exe started under Mono as the tray app starts it (the action, the
+    /// Outlook2016Migrator: Outlook2016Migrator.exe started under Mono as the tray app starts it (the action, the
     /// response pipe, then source profile, store and password, destination profile, address, user
     /// and password, scopes and options, the passwords encrypted in the user's scope), on the
     /// Outlook of the engine's tests, answering on a response pipe of the test's. The processes,

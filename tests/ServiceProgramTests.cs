@@ -19,7 +19,7 @@ using Pipe = BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants.P
 namespace Tests
 {
     /// <summary>
-    /// 010's service as Program.Main builds it, against the web-service stand-in, with the test as
+    /// BravoTro.MigrationAssistant.CVService's service as Program.Main builds it, against the web-service stand-in, with the test as
     /// the client on the service pipe.
     /// </summary>
     [Collection("Persisted client data")]

@@ -13,8 +13,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The tray app's (014) poll for client actions, ClientActions.GetAndPerformClientActions, as
-    /// its kernel builds it, against the web-service stand-in. The rest of 014 needs WPF.
+    /// The tray app's (OutlookAssistant) poll for client actions, ClientActions.GetAndPerformClientActions, as
+    /// its kernel builds it, against the web-service stand-in. The rest of OutlookAssistant needs WPF.
     /// </summary>
     [Collection("Persisted client data")]
     public class TrayAppTests : IClassFixture<StandInServer>

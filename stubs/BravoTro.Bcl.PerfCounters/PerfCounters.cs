@@ -1,5 +1,5 @@
 // Stand-in of the maker's performance-counter library BravoTro.Bcl.PerfCounters (not served): the
-// types and the Ninject module that 002's PerfCountersAnalyticsAgent and ServiceController name,
+// types and the Ninject module that GALLANIX.RALDEZO.Common's PerfCountersAnalyticsAgent and ServiceController name,
 // written on System.Diagnostics. The monitor reads the configured counters on a timer per update
 // interval and reports their values; the resolver finds this process's "Process" instance name;
 // the helper lists the Ethernet adapters under their performance-counter instance names.

@@ -1,5 +1,5 @@
 // Stand-in of the Contextually library (not served): only Relevant.Info() and
-// Relevant.Info(NameValueCollection), which 002's logging calls. The relevant information flows
+// Relevant.Info(NameValueCollection), which GALLANIX.RALDEZO.Common's logging calls. The relevant information flows
 // with the logical call (threads and async continuations) and each Info(context) scope adds its
 // values until it is disposed.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in of Microsoft.ServiceBus (Event Hubs, a cloud service that is not served here): the
-// members 002's analytics sender calls. The namespace is a folder on this machine, named by the
+// members GALLANIX.RALDEZO.Common's analytics sender calls. The namespace is a folder on this machine, named by the
 // connection string's Endpoint (a file: URI or a path; an sb:// host becomes a folder of that name
 // under the temp folder). Each event hub is a sub-folder, and every event sent becomes a file there.
 using System;

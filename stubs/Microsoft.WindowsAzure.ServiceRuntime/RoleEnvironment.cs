@@ -1,5 +1,5 @@
 // Stand-in of Microsoft.WindowsAzure.ServiceRuntime (not served): the RoleEnvironment members that
-// 002 calls. This machine is not a cloud role instance, so IsAvailable is false and the role
+// GALLANIX.RALDEZO.Common calls. This machine is not a cloud role instance, so IsAvailable is false and the role
 // values are not there to read; the role events are never raised.
 using System;
 

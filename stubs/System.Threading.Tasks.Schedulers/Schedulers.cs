@@ -1,5 +1,5 @@
 // Stand-in of the task schedulers of ParallelExtensionsExtras (System.Threading.Tasks.Schedulers,
-// not served): the schedulers that 002's AsyncEnumeration and PriorityAsyncEnumeration construct,
+// not served): the schedulers that GALLANIX.RALDEZO.Common's AsyncEnumeration and PriorityAsyncEnumeration construct,
 // each a small working TaskScheduler with the constructor they call.
 using System;
 using System.Collections.Concurrent;

@@ -1,5 +1,5 @@
 // Stand-in of the desktop's UI Automation (System.Windows.Automation, from UIAutomationClient and
-// UIAutomationTypes), which does not run under Mono: only the members 017's automation helpers
+// UIAutomationTypes), which does not run under Mono: only the members BravoTro.MigrationAssistant.Helpers's automation helpers
 // call. Its desktop, AutomationElement.RootElement, holds the windows put on it with Add (none
 // until then). An action done through a pattern (invoke, set value, toggle, close) is recorded in
 // the Actions of the window it was done on; closing a window takes it off the desktop.
