@@ -9,7 +9,7 @@ namespace GALLANIX.Common.Types
     /// Lookup of mailbox languages by their localized standard folder names, and mapping of a
     /// localized folder name to its standard folder kind.
     /// </summary>
-    public class MailBoxFoldeLocalizationrInfo
+    public class MailBoxFolderLocalizationInfo
     {
         /// <summary>
         /// Each value is a position in every FolderLocalizationInfo name array, so every array must
