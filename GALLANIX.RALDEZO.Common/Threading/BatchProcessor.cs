@@ -7,13 +7,13 @@ using GALLANIX.RALDEZO.Common.Logging;
 namespace GALLANIX.RALDEZO.Common.Threading
 {
     /// <summary>
-    /// BatchPrimate<T> stores added items in a queue until {batch size} items
+    /// BatchProcessor<T> stores added items in a queue until {batch size} items
     /// are reached then sends the items to an action to be processed.  This class
     /// is useful for batching up many items for processing without having to
     /// hold the items in memory for long periods of time.  Useful for high volume
     /// Azure queues.
     /// </summary>
-    public class BatchPrimate<T> : IDisposable
+    public class BatchProcessor<T> : IDisposable
     {
         private readonly object _flushLock = new object();
 
@@ -26,10 +26,10 @@ namespace GALLANIX.RALDEZO.Common.Threading
         /// </summary>
         public int BatchSize => _itemQueue.BoundedCapacity;
 
-        private static readonly ILogger Log = LogManager.GetInstance<BatchPrimate<T>>();
+        private static readonly ILogger Log = LogManager.GetInstance<BatchProcessor<T>>();
 
 
-        public BatchPrimate(Action<IList<T>> onFlush, int batchSize = DefaultBatchSize)
+        public BatchProcessor(Action<IList<T>> onFlush, int batchSize = DefaultBatchSize)
         {
             onFlush.ArgumentNotNull("onFlush");
             batchSize.ArgumentNotZeroOrNegativeValue("batchSize");
