@@ -425,7 +425,7 @@ namespace MigrationEngine
                     0.4, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
             }
 
-            Service mapiVULEService = null;
+            Service exchangeService = null;
 
             //Log the count of services
             ClientAppLogging.Log(string.Format("New Profile has {0} services at creation",
@@ -437,32 +437,32 @@ namespace MigrationEngine
                 {
                     try
                     {
-                        mapiVULEService = services[i1];
-                        if (mapiVULEService.ServiceName == "MSEMS")
+                        exchangeService = services[i1];
+                        if (exchangeService.ServiceName == "MSEMS")
                         {
                             ClientAppLogging.Log(string.Format("Default Exchange Service found on new profile: '{0}' = '{1}'",
-                                    mapiVULEService.ServiceName, mapiVULEService.DisplayName), System.Diagnostics.TraceEventType.Verbose);
+                                    exchangeService.ServiceName, exchangeService.DisplayName), System.Diagnostics.TraceEventType.Verbose);
 
                             break;
                         }
                         else
                         {
-                            ClientAppLogging.Log($"Other Service found on new profile: '{mapiVULEService.ServiceName}' = '{mapiVULEService.DisplayName}'", System.Diagnostics.TraceEventType.Verbose);
-                            mapiVULEService = null;
+                            ClientAppLogging.Log($"Other Service found on new profile: '{exchangeService.ServiceName}' = '{exchangeService.DisplayName}'", System.Diagnostics.TraceEventType.Verbose);
+                            exchangeService = null;
                         }
 
                     }
                     catch (Exception exInner)
                     {
                         ClientAppLogging.Log(string.Format("Exception attempting to find service {0}", i1), exInner, TraceEventType.Error, 7575757);
-                        mapiVULEService = null;
+                        exchangeService = null;
                     }
                 }
             }
-            if (mapiVULEService == null)
+            if (exchangeService == null)
             {
                 ClientAppLogging.Log("Add Exchange Service to profile", System.Diagnostics.TraceEventType.Verbose);
-                mapiVULEService = targetProfile.Services.Add("MSEMS", emailAddress, false, 0);
+                exchangeService = targetProfile.Services.Add("MSEMS", emailAddress, false, 0);
             }
 
             PropertyBag pb = (PropertyBag)Activator.CreateInstance(typeof(PropertyBag));
@@ -471,7 +471,7 @@ namespace MigrationEngine
             pb.Add(0x3001001F, emailAddress);
             pb.Add(0x66010003, cacheMode); 
                
-            int providerCount = mapiVULEService.Providers.Count;
+            int providerCount = exchangeService.Providers.Count;
             ClientAppLogging.Log(string.Format("Define ({0} providers for Exchange Service for profile",
                     providerCount), System.Diagnostics.TraceEventType.Verbose);
             string okDisplayed = "";
@@ -482,7 +482,7 @@ namespace MigrationEngine
 
                 try
                 {
-                    IProvider provider = mapiVULEService.Providers[j];
+                    IProvider provider = exchangeService.Providers[j];
 
                     
                     string providerDisplayName = provider.DisplayName;
@@ -544,7 +544,7 @@ namespace MigrationEngine
                 // One attempt only. On a network error or timeout after the user cancelled, the
                 // cancellation message is thrown; any other failure is rethrown with the elapsed
                 // time.
-                mapiVULEService.Configure(ServiceConfigureUIEnum.uiNever, 0, pb);
+                exchangeService.Configure(ServiceConfigureUIEnum.uiNever, 0, pb);
                 ClientAppLogging.Log($"Successfully configured the Office 365 profile {profileName} for {userName} ({emailAddress}).", System.Diagnostics.TraceEventType.Information);
                 sw1.Stop();
                 string admonPasswordWasNotEntered = RedemptionEngine._bAutomationEnteredPassword ? "" : " not";
