@@ -1,48 +1,115 @@
 using System;
-using System.Collections.Generic;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
-using System.Net.Http.Headers;
-using System.Text;
 
 namespace GALLANIX.RALDEZO.Common.Net
 {
-    internal static class HttpClientWrapperExtensions
+    /// <summary>
+    /// Takes ownership of the given HttpClient: Dispose disposes it, so callers must not share it
+    /// beyond this wrapper's lifetime.
+    /// </summary>
+    public class HttpClientWrapper : IHttpClient, IDisposable
     {
-        /// <summary>
-        /// Serializes with Newtonsoft defaults and sends it as UTF-8 JSON.
-        /// </summary>
-        public static HttpContent ToJsonContent(this object value)
-        {
-            return new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
-        }
-    }
+        private readonly HttpClient _httpClient;
+        public bool AutoRetry { get; set; }
 
-    internal class HttpContentFactory : IHttpContentFactory
-    {
-        public HttpContent CreateFormUrlEncodedContent(KeyValuePair<string, string>[] content)
+        public HttpClientWrapper(HttpClient httpClient)
         {
-            return new FormUrlEncodedContent(content);
+            _httpClient = httpClient;
         }
-    }
 
-    internal class HttpMessageResponseWrapper : IHttpMessageResponseWrapper
-    {
-        /// <summary>
-        /// A null response or null content gives null rather than an empty string. The cancellation
-        /// token is not passed to the read.
-        /// </summary>
-        public async Task<string> ReadContentAsStringAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+        public Uri BaseAddress
         {
-            var content = response?.Content;
-            if (content == null)
+            get { return _httpClient.BaseAddress; }
+            set { _httpClient.BaseAddress = value; }
+        }
+
+        public HttpRequestHeaders DefaultRequestHeaders
+        {
+            get { return _httpClient.DefaultRequestHeaders; }
+        }
+
+        public TimeSpan Timeout
+        {
+            get { return _httpClient.Timeout;  }
+            set { _httpClient.Timeout = value;  }
+        }
+
+        /// <summary>
+        /// Retries only on a non-success status code; an exception thrown by func propagates at
+        /// once with no retry. After all attempts fail, the last failed response is returned, not
+        /// thrown. Cancelling the token ends the send or the delay with an exception.
+        /// </summary>
+        private async Task<HttpResponseMessage> ExecuteWithRetries(Func<Task<HttpResponseMessage>> func, CancellationToken cancellationToken)
+        {
+            var httpResponseMessage = await func();
+
+            // With AutoRetry off, the first response is returned as is, even on failure.
+            if (httpResponseMessage.IsSuccessStatusCode || !AutoRetry)
+                return httpResponseMessage;
+
+            // attempts counts the first call, so the loop runs for 2..6: five retries, six calls
+            // in all, with up to 50 seconds of delay.
+            var attempts = 1;
+            var maxAttempts = 6;
+            var delay = TimeSpan.FromSeconds(10);
+            while (attempts++ < maxAttempts)
             {
-                return null;
+                await Task.Delay(delay, cancellationToken);
+
+                httpResponseMessage = await func();
+                if (httpResponseMessage.IsSuccessStatusCode)
+                    return httpResponseMessage;
             }
 
-            return await content.ReadAsStringAsync();
+            return httpResponseMessage;
+        }
+
+        public Task<HttpResponseMessage> PostAsJsonAsync(string requestUri, object value, CancellationToken cancellationToken)
+        {
+            // The lambda serializes value again on each call, so every attempt sends freshly built
+            // content.
+            return ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, value.ToJsonContent(), cancellationToken), cancellationToken);
+        }
+
+        public async Task<HttpResponseMessage> PostAsAsync(string requestUri, HttpContent content, CancellationToken cancellationToken)
+        {
+            // Without retries, or with no body, the caller's content is sent once as it is.
+            if (content == null || !AutoRetry)
+                return await ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, content, cancellationToken), cancellationToken);
+            var bytes = await content.ReadAsByteArrayAsync();
+            var headers = content.Headers;
+            return await ExecuteWithRetries(() => _httpClient.PostAsync(requestUri, CopyContent(bytes, headers), cancellationToken), cancellationToken);
+        }
+
+        private static HttpContent CopyContent(byte[] bytes, HttpContentHeaders headers)
+        {
+            var copy = new ByteArrayContent(bytes);
+            foreach (var header in headers)
+                copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            return copy;
+        }
+
+        public Task<HttpResponseMessage> PutAsJsonAsync(string requestUri, object value, CancellationToken cancellationToken)
+        {
+            return ExecuteWithRetries(() => _httpClient.PutAsync(requestUri, value.ToJsonContent(), cancellationToken), cancellationToken);
+        }
+
+        public Task<HttpResponseMessage> GetAsync(string requestUri, CancellationToken cancellationToken)
+        {
+            return ExecuteWithRetries(() => _httpClient.GetAsync(requestUri, cancellationToken), cancellationToken);
+        }
+
+        public void Dispose()
+        {
+            _httpClient?.Dispose();
+        }
+
+        public Task<HttpResponseMessage> DeleteAsync(string requestUri, CancellationToken cancellationToken)
+        {
+            return ExecuteWithRetries(() => _httpClient.DeleteAsync(requestUri, cancellationToken), cancellationToken);
         }
     }
 }
