@@ -98,6 +98,10 @@ namespace MigrationEngine
                         }
                     }
                 }
+                if (ret)
+                {
+                    nickNames.Save();
+                }
             }
             catch (Exception ex)
             {
