@@ -76,10 +76,6 @@ namespace GALLANIX.RALDEZO.Common.Threading {
     // just return out of the consumer thread, without pulling the next value.
     protected override void RunTarget(AbstractConcurrencyGun<TBullet,TBullet>.RunContext ctx) {
 
-      lock(_adjustmentLock) {
-        _taskNumsInUse.Add(ctx.TaskNum);
-      }
-
       foreach(var shot in Clip.GetConsumingEnumerable(CancelToken)) {
         try {
           Target.Invoke(shot);
