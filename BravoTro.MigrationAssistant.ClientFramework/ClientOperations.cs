@@ -396,7 +396,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
         }
 
         /// <summary>
-        /// Prepares a regsvr32 process for the given dll file (unless specified to unregister).
+        /// Runs regsvr32 for the given dll file (unless specified to unregister) and waits for it.
         /// </summary>
         /// <param name="dllPath">file path to dll file</param>
         /// <param name="unregister">to unregister or not</param>
@@ -415,6 +415,8 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
                     Arguments = arguments
                 }
             };
+            proc.Start();
+            proc.WaitForExit();
         }
 
         /// <summary>
@@ -686,6 +688,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework {
                     if(ClientStateDataInMemory.CurrentPollingInterval==0) {
                         ClientStateDataInMemory.CurrentPollingInterval=AppSettings.DefaultClientPollingIntervalInMilliseconds;
                     }
+                    ClientStateDataInMemory.SaveDataToFile();
 
                     ClientPollingDelayTill = DateTime.MinValue;
                     registrationResults.Username = userData.BravoTroUserName;

@@ -53,10 +53,9 @@ namespace GALLANIX.RALDEZO.Common
         /// <returns></returns>
         public static DateTime ParseUtc(string date)
         {
-            // AssumeLocal applies only when the string has no offset. Parse then returns a Local
-            // time converted to the machine zone, and SetUtc relabels it without shifting.
-            // "2020-01-01 10:00" therefore stays 10:00, now marked UTC.
-            return SetUtc(DateTime.Parse(date, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal));
+            // AssumeLocal applies only when the string has no offset; AdjustToUniversal then
+            // converts either kind to UTC. "2020-01-01T10:00+02:00" gives 08:00 UTC.
+            return SetUtc(DateTime.Parse(date, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal));
         }
 
         /// <summary>
@@ -192,9 +191,9 @@ namespace GALLANIX.RALDEZO.Common
         {
             try
             {
-                // BaseUtcOffset ignores daylight saving. Pacific in July returns -8h even though
-                // the converted time is at -7h.
-                return Tuple.Create(TimeZoneInfo.ConvertTimeFromUtc(utcDate, timeZone), timeZone.BaseUtcOffset);
+                // The offset in force at that instant, daylight saving included: Pacific in July
+                // gives -7h.
+                return Tuple.Create(TimeZoneInfo.ConvertTimeFromUtc(utcDate, timeZone), timeZone.GetUtcOffset(SetUtc(utcDate)));
             }
             catch
             {

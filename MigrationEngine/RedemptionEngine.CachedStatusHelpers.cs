@@ -180,9 +180,8 @@ namespace MigrationEngine
         {
             try
             {
-                // AddOrUpdate overwrites an existing entry, so despite the method name a value
-                // already present for the key is replaced rather than kept.
-                detailedMigrationResults.AddOrUpdate(key, value);
+                // Add keeps a value already present for the key.
+                detailedMigrationResults.Add(key, value);
             }
             catch (Exception ex)
             {

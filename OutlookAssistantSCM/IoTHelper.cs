@@ -53,6 +53,8 @@ namespace OutlookAssistantSCM
             {
                 try
                 {
+                    // Registered now, unless the stored state keeps an earlier registration date.
+                    iotClientState.RegisterDateUtc = DateTime.UtcNow;
                     //In case there is an instance of OAS running (as a service but a different user, we need to check the state is still accurate)
                     if (IoTClientStateDataFileExists())
                     {
@@ -70,7 +72,6 @@ namespace OutlookAssistantSCM
                     using (StreamWriter file = File.CreateText(IoTClientStateDataFilePath))
                     {
                         JsonSerializer serializer = new JsonSerializer();
-                        iotClientState.RegisterDateUtc = DateTime.UtcNow;
                         serializer.Serialize(file, iotClientState);
                     }
                 }

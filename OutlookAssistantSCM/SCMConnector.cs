@@ -117,6 +117,15 @@ namespace OutlookAssistantSCM
 
 			try
 			{
+				// A token no client can be made from leaves none to receive on: the client is asked
+				// for a new token, as for an expired one. A client that did not open is opened again
+				// by the calls below.
+				if (_deviceClient == null)
+				{
+					OnRefreshToken("RefreshToken");
+					return;
+				}
+
 				int failureCountUnauthorized = 0;
 				var failureCount = 0;
 				var watch = new Stopwatch();

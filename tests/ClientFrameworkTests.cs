@@ -81,6 +81,41 @@ namespace Tests
         }
 
         [Fact]
+        public void AnOrganizationRegistrationForAnotherUserClearsTheStoredProfileChoice()
+        {
+            Register("Secret-123");
+            var client = kernel.Get<IClientOperations>();
+            client.ClientStateDataInMemory.ProfileToMigrate = "Outlook";
+            client.ClientStateDataInMemory.StoreToMigrate = "Personal Folders";
+            client.ClientStateDataInMemory.SaveDataToFile();
+
+            Assert.True(client.RegisterOrganizationUser("ORG-7Q2X-5D", "carol", "machine-cf", "alice").Successful);
+
+            Assert.Equal("", PersistedClientData.GetClientStateData().ProfileToMigrate);
+        }
+
+        [Fact]
+        public void RegisterDllRunsRegsvr32Silently()
+        {
+            var bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "regsvr32-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(bin, "regsvr32"), "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, "regsvr32") + "\"").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                kernel.Get<IClientOperations>().RegisterDLL("Redemption64.DLL", true);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+
+            Assert.Equal("/u /s Redemption64.DLL", File.ReadAllText(Path.Combine(bin, "args")).Trim());
+            Directory.Delete(bin, true);
+        }
+
+        [Fact]
         public void AReportThatFailsIsQueuedAndSentLater()
         {
             var shared = kernel.Get<ISharedOperations>();

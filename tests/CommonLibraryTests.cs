@@ -7,6 +7,8 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Threading.Tasks.Schedulers;
+using GALLANIX.Common.Configuration;
 using GALLANIX.RALDEZO.Common;
 using GALLANIX.RALDEZO.Common.Analytics;
 using GALLANIX.RALDEZO.Common.IO;
@@ -15,6 +17,8 @@ using GALLANIX.RALDEZO.Common.Microservices;
 using GALLANIX.RALDEZO.Common.Net;
 using GALLANIX.RALDEZO.Common.ResourcePool;
 using GALLANIX.RALDEZO.Common.Serialization;
+using GALLANIX.RALDEZO.Common.Threading;
+using GALLANIX.RALDEZO.Common.Windows;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Table;
 using Newtonsoft.Json.Linq;
@@ -252,6 +256,103 @@ namespace Tests
 
                 Assert.Equal(new[] { "Counter#1/counting", "Counter/counting" }, CountingService.Ran.OrderByDescending(n => n.Length));
                 Assert.NotNull(HubFileContaining(",PerfCounter,Count,CPU,", since));
+            }
+        }
+
+        /// <summary>
+        /// "spawner" adds "spawned" to its controller and waits until that has run.
+        /// </summary>
+        public class SpawningService : Microservice
+        {
+            public static readonly ManualResetEventSlim SpawnedRan = new ManualResetEventSlim();
+
+            protected override Task RunImplAsync(CancellationToken token)
+            {
+                if (Name == "spawner")
+                {
+                    ServiceController.Add(new SpawningService { Name = "spawned" });
+                    SpawnedRan.Wait(10000);
+                }
+                else
+                {
+                    SpawnedRan.Set();
+                }
+                return Task.CompletedTask;
+            }
+        }
+
+        [Fact]
+        public void AServiceAddedBeforeRunOrWhileRunningIsRun()
+        {
+            var kernel = new StandardKernel(new GALLANIX.RALDEZO.Common.NinjectModule(), new BravoTro.Bcl.PerfCounters.NinjectModule());
+            kernel.Rebind<Func<ServiceControllerConfig>>().ToConstant<Func<ServiceControllerConfig>>(() => null);
+
+            using (var controller = kernel.Get<IServiceController>())
+            {
+                controller.Add(new SpawningService { Name = "spawner" });
+                controller.Run(TimeSpan.FromSeconds(10));
+
+                Assert.True(SpawningService.SpawnedRan.IsSet);
+            }
+        }
+
+        [Fact]
+        public void ATreeWalkOnTheCallingThreadVisitsEveryNode()
+        {
+            var visited = new ConcurrentBag<int>();
+            var walker = new AsyncTreeWalkerUnsafe<int>(new CurrentThreadTaskScheduler(), CancellationToken.None, n =>
+            {
+                visited.Add(n);
+                return n < 3 ? new[] { n + 1 } : null;
+            });
+
+            walker.Start(new[] { 0 });
+
+            Assert.Equal(new[] { 0, 1, 2, 3 }, visited.OrderBy(n => n));
+        }
+
+        [Fact]
+        public void AKernelRunOnAChildFlowLeavesTheParentsKernel()
+        {
+            var parent = new StandardKernel();
+            NinjectContextKernel.Run(parent, () =>
+            {
+                var inChild = new ManualResetEventSlim();
+                var parentChecked = new ManualResetEventSlim();
+                var child = Task.Run(() => NinjectContextKernel.Run(new StandardKernel(), () =>
+                {
+                    inChild.Set();
+                    parentChecked.Wait(10000);
+                }));
+
+                Assert.True(inChild.Wait(10000));
+                Assert.Same(parent, NinjectContextKernel.Current);
+                parentChecked.Set();
+                child.Wait();
+                Assert.Same(parent, NinjectContextKernel.Current);
+            });
+            Assert.Null(NinjectContextKernel.Current);
+        }
+
+        [Fact]
+        public void AHostsLineForALongerNameDoesNotHideTheHost()
+        {
+            // The hosts file is drivers\etc\hosts in the System folder, which Mono leaves empty.
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hosts-" + Guid.NewGuid().ToString("N"))).FullName;
+            Directory.CreateDirectory(Path.Combine(folder, "drivers", "etc"));
+            File.WriteAllText(Path.Combine(folder, "drivers", "etc", "hosts"), "10.0.0.1\tmyhost.example.com\n");
+            var current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                Assert.True(WindowsHostsFile.AppendToHostsFile("host.example.com", IPAddress.Parse("10.0.0.2"), "tests", out string reason), reason);
+                Assert.True(WindowsHostsFile.GetHostsEntry("host.example.com", out string address));
+                Assert.Equal("10.0.0.2", address);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+                Directory.Delete(folder, true);
             }
         }
 

@@ -176,6 +176,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AMigrationWithoutStoreSettingsFailsOnlyTheScopesWithoutAStatus()
+        {
+            ApplicationConstants.LocalFiles.ClientMigrationDataXMLFile.Encrypt = true;
+            new ClientMigrationData { MigrationSettings = new UserMigrationSettings { ConfigurationSettings = new ConfigurationSettings { ProfileName = "Office 365" } } }.SaveDataToFile();
+            var results = new DetailedResults();
+            results.AddOrUpdate("Mail", "Completed");
+
+            engine.PerformMigrationScopes(results);
+
+            Assert.Equal("Completed", results.value("Mail"));
+            Assert.Equal("Failed", results.value("Contacts"));
+        }
+
+        [Fact]
         public void AProfileCopiedFromOneWithoutExchangeGetsAnExchangeService()
         {
             Assert.True(engine.CreateProfile("O365_copy_ann", "ann@contoso.com", "pw", "ann@contoso.com", "server", "proxy", "cert", false, false, "Outlook", out string reason), reason);

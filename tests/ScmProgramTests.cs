@@ -12,8 +12,9 @@ using static BravoTro.MigrationAssistant.Common.Constants.ApplicationConstants;
 namespace Tests
 {
     /// <summary>
-    /// Runs OutlookAssistantSCM.exe under Mono on a device token for a new stand-in hub folder and
-    /// talks to it as the client does, on its pipe; kills it when disposed.
+    /// Runs OutlookAssistantSCM.exe under Mono on a device token (by default one for a new stand-in
+    /// hub folder, valid an hour) and talks to it as the client does, on its pipe; kills it when
+    /// disposed.
     /// </summary>
     public sealed class ScmProcess : IDisposable
     {
@@ -22,10 +23,10 @@ namespace Tests
         private readonly BlockingCollection<ActionMessage> received = new BlockingCollection<ActionMessage>();
         private readonly Process process;
 
-        public ScmProcess(int validSeconds)
+        public ScmProcess(string token = null)
         {
             Client.MessageReceived += Programs.Into(received);
-            process = Process.Start(Programs.StartInfo("OutlookAssistantSCM.exe", $"\"{Token(validSeconds)}\""));
+            process = Process.Start(Programs.StartInfo("OutlookAssistantSCM.exe", $"\"{token ?? Token(3600)}\""));
         }
 
         public string Device => Path.Combine(Hub, "pc");
@@ -51,6 +52,28 @@ namespace Tests
             var path = Path.Combine(Device, folder, name);
             File.WriteAllText(path + ".tmp", content);
             File.Move(path + ".tmp", path);
+        }
+
+        /// <summary>
+        /// The state the SCM stored beside the per-user files, once it holds this token.
+        /// </summary>
+        public JObject StateWith(string token)
+        {
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BravoTro", "OutlookAssistant", "OutlookAssistantSCMStateFile.json");
+            JObject state = null;
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    state = JObject.Parse(File.ReadAllText(file));
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+                return (string)state["DeviceToken"] == token;
+            }, 30000));
+            return state;
         }
 
         public void InvokeCommand(string payload)
@@ -82,7 +105,7 @@ namespace Tests
         [Fact]
         public void CloudMessagesAndDirectCommandsReachTheClientAsPollNow()
         {
-            using (var scm = new ScmProcess(3600))
+            using (var scm = new ScmProcess())
             {
                 scm.WaitForHeartbeat();
                 // One message is received a pass; the receive loop goes on to the second.
@@ -99,7 +122,7 @@ namespace Tests
         [Fact]
         public void AMessageForTheIoTHubIsSentAsAnAuditingDeviceMessage()
         {
-            using (var scm = new ScmProcess(3600))
+            using (var scm = new ScmProcess())
             {
                 scm.WaitForHeartbeat();
                 scm.Client.SendMessage(Pipe.Targets.Client, Pipe.Targets.OutlookAssistantSCM, "SendMessageToIoT", "{\"Message\": \"signed in\"}");
@@ -113,16 +136,24 @@ namespace Tests
         }
 
         [Fact]
-        public void AnExpiredTokenAsksTheClientForANewOneAndTheRegisteredTokenLinksAgain()
+        public void AnUnusableOrExpiredTokenAsksTheClientForANewOneAndTheRegisteredTokenLinksAgain()
         {
-            using (var scm = new ScmProcess(8))
+            // No device client can be made from a token without a device.
+            using (var scm = new ScmProcess("HostName=nowhere"))
             {
-                scm.WaitForHeartbeat();
                 scm.Next("RefreshToken");
 
-                scm.Client.SendMessage(Pipe.Targets.Client, Pipe.Targets.OutlookAssistantSCM, "Register", scm.Token(3600));
+                var expiring = scm.Token(8);
+                scm.Client.SendMessage(Pipe.Targets.Client, Pipe.Targets.OutlookAssistantSCM, "Register", expiring);
+                var registered = (DateTime)scm.StateWith(expiring)["RegisterDateUtc"];
+                scm.Next("RefreshToken");
+
+                var token = scm.Token(3600);
+                scm.Client.SendMessage(Pipe.Targets.Client, Pipe.Targets.OutlookAssistantSCM, "Register", token);
                 scm.InvokeCommand("{}");
                 scm.Next("PollNow");
+                // A new token keeps the stored registration date.
+                Assert.Equal(registered, (DateTime)scm.StateWith(token)["RegisterDateUtc"]);
             }
         }
     }

@@ -104,8 +104,9 @@ namespace GALLANIX.RALDEZO.Common.Microservices
                 }
 
                 // A service added after cancellation is silently dropped rather than registered,
-                // so nothing new starts while the controller is shutting down.
-                if (!_tokenSource.IsCancellationRequested)
+                // so nothing new starts while the controller is shutting down. Before Run the
+                // controller built by DI has no token source yet.
+                if (_tokenSource?.IsCancellationRequested != true)
                 {
                     // Names are the dictionary key; a duplicate name throws while holding the
                     // lock, leaving the existing registration untouched.
@@ -116,10 +117,10 @@ namespace GALLANIX.RALDEZO.Common.Microservices
                     service.ServiceController = this;
                     service.ServiceExitted += OnServiceExit;
                     service.ShutdownRequestedEvent += OnShutdownRequest;
-                    // The task is created cold and started only in Run, so a service added before
-                    // Run does not begin until every configured service is registered. The token
-                    // is read when the task runs, after Run has replaced _tokenSource with the
-                    // linked source.
+                    // The task is created cold and started in Run, so a service added before Run
+                    // does not begin until every configured service is registered; one added
+                    // while running starts here. The token is read when the task runs, after Run
+                    // has replaced _tokenSource with the linked source.
                     var task = new Task(() => service.Run(_tokenSource.Token), TaskCreationOptions.LongRunning);
                     _services[service.Name] = new ServiceRegistration()
                     {
@@ -127,6 +128,10 @@ namespace GALLANIX.RALDEZO.Common.Microservices
                         Instance = service,
                         RunTask = task
                     };
+                    if (_started)
+                    {
+                        task.Start();
+                    }
                 }
             }
         }

@@ -76,25 +76,18 @@ namespace Ninject
                 }
                 else
                 {
-                    // A flow that already has an id reuses it, so reassigning the kernel replaces
-                    // the entry instead of adding a new one. Flows that inherited the id from a
-                    // parent share that entry.
-                    if (kernelId == null)
-                    {
-                        // Get the next kernel ID to use
-                        kernelId = Interlocked.Increment(ref _counter);
+                    // Get the next kernel ID to use. Every kernel set takes a new one, so a flow
+                    // that inherited its parent's id never overwrites the parent's entry.
+                    kernelId = Interlocked.Increment(ref _counter);
 
-                        // Set the logical call context to use our kernel instance
-                        CurrentKernelInstanceId = kernelId;
-                    }
+                    // Set the logical call context to use our kernel instance
+                    CurrentKernelInstanceId = kernelId;
 
                     // Track our kernel instance
                     _lock.EnterWriteLock();
 
                     try
                     {
-                        // The indexer overwrites silently; Add would throw when an existing id is
-                        // reassigned.
                         _kernels[kernelId.Value] = value;
                     }
                     finally
@@ -155,9 +148,9 @@ namespace Ninject
         /// <param name="action">The action to be performed with a bound kernel.</param>
         public static void Run(IKernel kernel, Action action)
         {
-            // The previous kernel is captured before the swap so that nested Run calls unwind to
+            // The previous kernel id is captured before the swap so that nested Run calls unwind to
             // the outer kernel in the finally block.
-            IKernel origKernel = Current;
+            int? origKernelId = CurrentKernelInstanceId;
 
             Current = kernel;
 
@@ -167,9 +160,9 @@ namespace Ninject
             }
             finally
             {
-                // When there was no previous kernel this assigns null, which removes the entry
-                // shared under this flow's id.
-                Current = origKernel;
+                // Removes this run's own entry, then puts back the id the flow had before.
+                Current = null;
+                CurrentKernelInstanceId = origKernelId;
             }
         }
 

@@ -73,7 +73,9 @@ namespace GALLANIX.RALDEZO.Common.Threading {
     /// <returns></returns>
     public static Task HandleExceptionsAndCountAsync(this Task task, CountdownEvent count, CancellationToken cancellationToken) {
       // No continuation options are set, so this runs on every outcome. Exception is null after
-      // success or cancellation, hence the check. The Signal balances the AddCount below.
+      // success or cancellation, hence the check. The Signal balances the AddCount here, which
+      // comes first, since the continuation of a finished task may run at once.
+      count.AddCount();
       task.ContinueWith(t => {
         if(t.Exception != null) {
           foreach(var ex in t.Exception.Flatten().InnerExceptions) {
@@ -82,7 +84,6 @@ namespace GALLANIX.RALDEZO.Common.Threading {
         }
          count.Signal();
       });
-      count.AddCount();
      
       return task;
     }

@@ -75,8 +75,7 @@ namespace GALLANIX.RALDEZO.Common.Windows
                     while ((line = r.ReadLine()) != null)
                     {
                         // This is a substring test, so a line for a longer name containing
-                        // hostName also matches. The exact second-column check below separates
-                        // those.
+                        // hostName also matches. The exact column checks below separate those.
                         if (line.Contains(hostName))
                         {
                             // A commented line records its text only while no other match has been
@@ -103,7 +102,7 @@ namespace GALLANIX.RALDEZO.Common.Windows
                                         // overwrite their text.
                                         break;
                                     }
-                                    else
+                                    else if (parts.Contains(hostName))
                                     {
                                         ipAddressString = $"delimiter problem '{line}'";
                                         foundIt = true;

@@ -8,21 +8,19 @@ namespace Outlook2016Migrator
 {
     /// <summary>
     /// Records one status string per scope name in a DetailedResults. Every write goes through
-    /// AddOrUpdate, and an exception from it is logged and swallowed, so a failed status write
-    /// never stops the migration step that made it.
+    /// AddOrUpdate, or Add where a status already recorded is kept, and an exception from it is
+    /// logged and swallowed, so a failed status write never stops the migration step that made it.
     /// </summary>
     public class DetailedResultsHelper
     {
         /// <summary>
-        /// Despite its name this calls AddOrUpdate, the same as UpdateStatusInDetailedResults, so
-        /// an existing key is overwritten rather than kept. Callers that record Failed through it
-        /// replace any status already stored.
+        /// Stores value only when the key has no status yet; a status already stored is kept.
         /// </summary>
         public static void AddStatusInDetailedResultsIfKeyNotPresent(DetailedResults detailedMigrationResults, string key, string value)
         {
             try
             {
-                detailedMigrationResults.AddOrUpdate(key, value);
+                detailedMigrationResults.Add(key, value);
             }
             catch (Exception ex)
             {
@@ -172,8 +170,7 @@ namespace Outlook2016Migrator
         }
         /// <summary>
         /// Writes Failed for every in-scope entry among Switch Profile, the eight data scopes and
-        /// the ten settings scopes. Because the write is AddOrUpdate, a status already recorded for
-        /// such a scope, including a success, becomes Failed.
+        /// the ten settings scopes that has no status yet; a status already recorded is kept.
         /// </summary>
         public static void AddFailedResultForItemsInScopeNotCompleted(Configuration configuration, DetailedResults detailedMigrationResults)
         {

@@ -81,9 +81,9 @@ namespace SelleNo {
          int realScreenHeight = (int)Math.Floor(cScreen.Height * dpiWidthFactor);
          // TransformFromDevice.M11 converts device pixels to WPF units and is applied to both
          // axes; e.g. at 150% scaling it is about 0.667, so a 1920-pixel-wide work area becomes
-         // 1280 units and the 700-unit width also shrinks to about 467 before halving the gap.
-         System.Windows.Application.Current.MainWindow.Left = ((realScreenWidth - (screenWidth * dpiWidthFactor)) / 2) + (cScreen.Left * dpiWidthFactor);
-         System.Windows.Application.Current.MainWindow.Top = ((realScreenHeight - (screenHeight * dpiWidthFactor)) / 2) + (cScreen.Top * dpiWidthFactor);
+         // 1280 units, from which the 700-unit width, already in WPF units, is taken.
+         System.Windows.Application.Current.MainWindow.Left = ((realScreenWidth - screenWidth) / 2) + (cScreen.Left * dpiWidthFactor);
+         System.Windows.Application.Current.MainWindow.Top = ((realScreenHeight - screenHeight) / 2) + (cScreen.Top * dpiWidthFactor);
 
          String primaryMessage = screen.Primary ? "Primary" : "";
          ClientAppLogging.Log($"Main window relocated to: ({System.Windows.Application.Current.MainWindow.Left} {System.Windows.Application.Current.MainWindow.Top}) on {primaryMessage} Display {screen.DeviceName} ({realScreenWidth},{realScreenHeight})", TraceEventType.Verbose);

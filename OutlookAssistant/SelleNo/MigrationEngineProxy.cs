@@ -300,10 +300,9 @@ namespace SelleNo
         {
             if (UseMapiHelper)
             {
-                // The parameter string sends the literal argument names, not their values, so
-                // skipBravoTroProfiles and useProfMan never reach the helper.
+                // The helper reads each flag as set when its name is in the parameter string.
                 HelperActionResultData actionResult = SendAndWaitForActionResult("GetListOfProfiles",
-                                                                                 "skipBravoTroProfiles;useProfMan",
+                                                                                 (skipBravoTroProfiles ? "skipBravoTroProfiles;" : "") + (useProfMan ? "useProfMan" : ""),
                                                                                  90);
                 if (actionResult.success)
                 {
@@ -995,10 +994,9 @@ namespace SelleNo
 
                 try
                 {
-                    // SendAndWaitForActionResult wraps every failure in a plain Exception, so this
-                    // catch for MapiHelperFailedException is never reached from it. Any helper
-                    // failure therefore leaves this method as an exception.
-                    DetailedResults results = SendAndWaitForActionResult("PerformMigrationScopes", string.Empty, migrationTimeout*1000).detailedResultsDict;
+                    // A helper that timed out or died comes back as MapiHelperFailedException, and
+                    // the migration is asked of a new helper once more.
+                    DetailedResults results = SendAndWaitForActionResult("PerformMigrationScopes", string.Empty, migrationTimeout).detailedResultsDict;
                     foreach (string key in results.Keys)
                     {
                         // Keys returned by the helper overwrite the caller's entries of the same
@@ -1016,7 +1014,7 @@ namespace SelleNo
                     _clientOperations.SendIssueReport(issueReport);
                     try
                     {
-                        DetailedResults results = SendAndWaitForActionResult("PerformMigrationScopes", string.Empty, migrationTimeout * 1000).detailedResultsDict;
+                        DetailedResults results = SendAndWaitForActionResult("PerformMigrationScopes", string.Empty, migrationTimeout).detailedResultsDict;
                         foreach (string key in results.Keys)
                         {
                             detailedResults.AddOrUpdate(key, results.value(key));
@@ -1129,10 +1127,8 @@ namespace SelleNo
 
         /// <summary>
         /// Sends one action to the MAPI helper and blocks until a reply carrying the same request
-        /// id arrives. Every failure leaves as a plain Exception wrapping the cause, so callers
-        /// catching MapiHelperFailedException directly never see it from here. maxTimeToWait is in
-        /// seconds; PerformMigrationScopes passes migrationTimeout*1000, so its 2-day limit turns
-        /// into 172,800,000 seconds.
+        /// id arrives. A helper that times out or is gone leaves as MapiHelperFailedException, any
+        /// other failure as a plain Exception wrapping the cause. maxTimeToWait is in seconds.
         /// </summary>
         private HelperActionResultData SendAndWaitForActionResult(string actionName, string serializedParameters, int maxTimeToWait = 30)
         {
@@ -1235,9 +1231,9 @@ namespace SelleNo
                 }
                 throw new MapiHelperFailedException("Request to Helper timed out");
             }
-            catch (MapiHelperFailedException ex)
+            catch (MapiHelperFailedException)
             {
-                throw new Exception("Request to Helper failed", ex);
+                throw;
             }
             catch (Exception ex)
             {
