@@ -59,7 +59,7 @@ namespace Tests
         /// </summary>
         public JObject StateWith(string token)
         {
-            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BravoTro", "OutlookAssistant", "OutlookAssistantSCMStateFile.json");
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BravoTro", "OutlookAssistant", LocalFiles.IoTClientStateFile.FileName);
             JObject state = null;
             Assert.True(SpinWait.SpinUntil(() =>
             {
